@@ -1,0 +1,55 @@
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using PrivoLor.Services;
+
+namespace PrivoLor.Components.Layout
+{
+    /// <summary>
+    /// Pop-up that shows while Visible is true and draws nothing at all otherwise.
+    /// </summary>
+    public class Notificacion : ComponentBase
+    {
+        private bool Visible;
+        private string Mensaje = "";
+        private string TipoClase = "info";
+        private readonly int Duracion = 5000; // 5 segundos
+
+        [Inject] private IEstadoGlobalService EstadoGlobalService { get; set; }
+
+        protected override void OnInitialized()
+        {
+            // Removing before adding leaves at most one handler when this instance initializes
+            // again.
+            EstadoGlobalService.OnNotificar -= Mostrar; // Evita suscripciones duplicadas
+            EstadoGlobalService.OnNotificar += Mostrar;
+        }
+
+        private async void Mostrar(string mensaje, string tipo)
+        {
+            Mensaje = mensaje;
+            TipoClase = tipo.ToLower();
+            Visible = true;
+            // Closes the menu so it does not cover the message.
+            EstadoGlobalService.CerrarMenu();
+            StateHasChanged();
+
+            // A second notice within five seconds is hidden by the first one's timer.
+            await Task.Delay(Duracion);
+            Visible = false;
+            StateHasChanged();
+        }
+
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        {
+            if (Visible)
+            {
+                __builder.OpenElement(0, "div");
+                // TipoClase is lowercased in Mostrar, so the CSS style class must be lowercase.
+                __builder.AddAttribute(1, "class", "snackbar " + TipoClase);
+                __builder.AddContent(2, Mensaje);
+                __builder.CloseElement();
+            }
+        }
+    }
+}
