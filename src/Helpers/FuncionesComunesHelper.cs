@@ -1,5 +1,4 @@
 using Maitre7.Shared.Models.DTOs;
-using Maitre7.Shared.Models.Tablas;
 using Maitre7Shared.Models.DTOs;
 using Maitre7Shared.Models.Tablas;
 using PrivoLor.Services;

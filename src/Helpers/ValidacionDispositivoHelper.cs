@@ -1,6 +1,5 @@
 using Android.OS;
 using Maitre7.Shared.Models.DTOs;
-using Maitre7.Shared.Models.Tablas;
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Services;
 using Microsoft.AspNetCore.Components;

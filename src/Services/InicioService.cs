@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using Maitre7.Shared.Models.DTOs;
 using Maitre7Shared.Models.Tablas;
-using Maitre7.Shared.Models;
 using Maitre7Shared.Models.DTOs;
 using System.Net.Http.Json;
 using System.Text.Json;

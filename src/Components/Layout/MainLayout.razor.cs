@@ -195,15 +195,15 @@ public class MainLayout : LayoutComponentBase
 
                 switch (resultado.Estado)
                 {
-                    case DojoEstado.OK:
+                    case DojoEstado.Exito:
                         EstadoGlobalService.Notificar("✅ Conexión con DOJO completada correctamente.", "success");
                         break;
-                    case DojoEstado.NO_INSTALADO:
-                    case DojoEstado.ERROR_COMUNICACION:
-                    case DojoEstado.ERROR_GENERAL:
+                    case DojoEstado.NoExiste:
+                    case DojoEstado.Timeout:
+                    case DojoEstado.Fallido:
                         EstadoGlobalService.Notificar($"❌ {resultado.Detalle}. Reinicie la app e intente de nuevo.", "error");
                         break;
-                    case DojoEstado.CANCELADO:
+                    case DojoEstado.Cancelado:
                         EstadoGlobalService.Notificar("🚫 Conexión DOJO cancelada.", "info");
                         break;
                     default:

@@ -1,4 +1,3 @@
-using Maitre7.Shared.Helpers;
 using Microsoft.AspNetCore.Components;
 using System.Globalization;
 

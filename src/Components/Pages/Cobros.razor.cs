@@ -452,14 +452,14 @@ namespace PrivoLor.Components.Pages
                         
                         // Any state other than OK returns here, before any invoice is built or
                         // sent.
-                        if (resultadoDojo.Estado != DojoEstado.OK )
+                        if (resultadoDojo.Estado != DojoEstado.Exito )
                         {
                             EstadoGlobalService.Notificar("❌ DOJO: " + resultadoDojo.Detalle, "error");
                             return; // abortar cobro
                         }
 
                         // 🔹 Lógica para manejar cobro cancelado
-                        if (resultadoDojo.Estado == DojoEstado.Cancelada)
+                        if (resultadoDojo.Estado == DojoEstado.Cancelado)
                         {
                             // Usuario decidió no pagar: simplemente no continuamos el flujo
                             EstadoGlobalService.Notificar("⚠️ DOJO: Cobro cancelado por el usuario.", "info");

@@ -1,4 +1,3 @@
-using PrivoLor.Models;
 using PrivoLor.Platforms.Android;
 using PrivoLor.Services;
 using Microsoft.AspNetCore.Components;

@@ -1,10 +1,6 @@
 using Maitre7.Shared.Models.DTOs;
-using Maitre7Shared.Enums;
-using Maitre7Shared.Helpers;
 using Maitre7Shared.Models.DTOs;
-using Maitre7Shared.Services;
 using PrivoLor.Helpers;
-using PrivoLor.Interfaces;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Networking;

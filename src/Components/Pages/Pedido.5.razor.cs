@@ -1,6 +1,5 @@
 using MudBlazor;
 using Maitre7Shared.Models.DTOs;
-using Maitre7Shared.Services;
 using PrivoLor.Services;
 using Maitre7Shared.Models.Tablas;
 using PrivoLor.Helpers;

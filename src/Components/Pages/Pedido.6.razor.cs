@@ -2,23 +2,12 @@ using System;
 using System.Linq;
 using MudBlazor;
 using Maitre7Shared.Models.DTOs;
-using Maitre7Shared.Models.ViewModels;
 using PrivoLor.Helpers;
-using Maitre7Shared.Enum;
-using Maitre7Shared.Helpers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Maitre7Shared.Models.Classes;
 using System.Linq.Expressions;
-using PrivoLor.Components.Pages.Modales;
-using Maitre7Shared.Enum.TipoErrorComanda;
-using PrivoLor.Components.Shared;
-using Maitre7.Shared.Helpers.Repartidor;
-using Maitre7.Shared.Enums.Repartidor;
-using Maitre7Shared.Enums.MaitreOnline;
-using Maitre7Shared.Models.DTOs.MaitreOnline;
 
 namespace PrivoLor.Components.Pages
 {

@@ -1,14 +1,4 @@
 using Maitre7.Shared.Models.DTOs;
-using Maitre7.Shared.Reports;
-using Maitre7.Shared.Services;
-using Maitre7.Shared.Services.Editor;
-using Maitre7.Shared.Services.Settings;
-using Maitre7.Shared.Services.Stock;
-using Maitre7.Shared.Services.Stock.Interfaces;
-using Maitre7.Shared.Services.Ticket;
-using MasterPedidos.Shared.Services.Facturacion;
-using Maitre7.Shared.Services.Tickets;
-using Maitre7.Shared.Services.Tickets.Interfaces;
 using Microsoft.AspNetCore.Components;
 using System.Linq;
 using System;
@@ -16,10 +6,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Components.Layout;
-using Maitre7.Shared.Services.Comandron.Impl;
 using PrivoLor.Helpers;
-using TabletMaitre.Helpers;
-using Maitre7.Shared.Services.Platform;
 using Microsoft.Extensions.Logging;
 namespace PrivoLor.Components.Pages
 {

@@ -1,7 +1,5 @@
 #nullable disable
-using Maitre7.Shared.Diagnostics;
 using Maitre7.Shared.Models.DTOs;
-using Maitre7Shared.Models;
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Components.Layout;
 using PrivoLor.Helpers;

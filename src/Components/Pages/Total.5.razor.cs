@@ -1,4 +1,3 @@
-using Maitre7Shared;
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Helpers;
 using Microsoft.AspNetCore.Components;

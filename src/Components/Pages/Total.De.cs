@@ -1,7 +1,6 @@
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Helpers;
 using PrivoLor.Services;
-using PrivoLor.Services.Implementations;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;

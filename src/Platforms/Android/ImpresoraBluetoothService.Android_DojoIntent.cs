@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.Bluetooth;
 using Microsoft.Maui.ApplicationModel;
-using Maitre7.Shared.Services;
 using PrivoLor.Services;
 using Maitre7.Shared.Models.DTOs;
 

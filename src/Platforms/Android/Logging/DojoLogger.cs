@@ -1,7 +1,7 @@
 using Android.App;
 using AndroidX.Core.Content;
 
-using Cynetro.Shared.Models.DTOs;
+using Maitre7.Shared.Models.DTOs;
 using System;
 using System.Globalization;
 using System.IO;
