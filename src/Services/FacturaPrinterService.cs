@@ -42,7 +42,7 @@ namespace PrivoLor.Services
 				pedidos = resPedidos.Valor ?? [];
 			}
 			pedidos = FiltrarPedidosParaImpresion(pedidos);
-			var mesas = await _mesaServicio.ObtenerMesasAsync(localyTpv);
+			var mesas = await _mesaServicio.ObtenerMesasAsync(localyTpv, false);
 			var mesa = mesas.Valor?.FirstOrDefault(m => m.NrMesa == nrMesa);
 			// Diners below one are treated as one, so the per-diner total further down never
 			// divides by zero; the Cubiertos line in the header still prints the raw value.
@@ -363,7 +363,7 @@ namespace PrivoLor.Services
 			var resPedidos = await _pedidoServicio.ObtenerPedidosPorMesaAsync(nrMesa, localyTpv.Local);
 			var pedidos = resPedidos.Valor ?? [];
 			pedidos = FiltrarPedidosParaImpresion(pedidos);
-			var mesas = await _mesaServicio.ObtenerMesasAsync(localyTpv);
+			var mesas = await _mesaServicio.ObtenerMesasAsync(localyTpv, false);
 			var mesa = mesas.Valor?.FirstOrDefault(m => m.NrMesa == nrMesa);
 			string mesaParaImprimir = ObtenerTextoMesaParaImpresion(nrMesa, mesa?.Etiqueta, false);
 			var resCliente = await _mesaServicio.ObtenerClienteMesaAsync(nrMesa, localyTpv.Local);

@@ -49,14 +49,14 @@ namespace PrivoLor.Services
             IEnumerable<ProductoDTO> Productos,
             IEnumerable<MesaDTO> Mesas,
             IEnumerable<ClienteDTO> Clientes,
-            IEnumerable<AgrupacionMenuModel> AgrupacionesMenus,
+            IEnumerable<AgrupacionMenuModel> AgrupacionesMenu,
             IEnumerable<ParametroDTO> Parametros,
             (
                 IEnumerable<TarjetaDTO> Tarjetas,
                 IEnumerable<SalonDTO> Salones,
                 IEnumerable<ImpuestoModel> Impuestos,
-                CabeceraPieFacturaDTO CabeceraPieFactura
-            ) Extra
+                CabeceraPieFacturaDTO CabeceraPie
+            )
         )>> CargarDatosInicialesAsync(LocalyTpvDTO localytpv);
     }
 }

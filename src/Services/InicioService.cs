@@ -339,6 +339,28 @@ namespace PrivoLor.Services
             }
         }
 
+        public async Task<OperacionResultado<bool>> ComprobarSiExisteTerminalAsync(LocalyTpvDTO localytpv)
+        {
+            try
+            {
+                var response = await _httpClient.PostAsJsonAsync("api/Inicio/ComprobarSiExisteTerminal", localytpv);
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    var error = await response.Content.ReadAsStringAsync();
+                    return OperacionResultado<bool>.Fail(error);
+                }
+
+                return await response.Content
+                                     .ReadFromJsonAsync<OperacionResultado<bool>>()
+                       ?? OperacionResultado<bool>.Fail("Respuesta vacía del servidor.");
+            }
+            catch (Exception ex)
+            {
+                return OperacionResultado<bool>.Fail($"Error al comprobar el terminal: {ex.Message}");
+            }
+        }
+
         public async Task<OperacionResultado<IEnumerable<TarjetaDTO>>> ObtenerTarjetasAsync(LocalyTpvDTO localytpv)
         {
             try

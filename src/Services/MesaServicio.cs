@@ -588,17 +588,8 @@ namespace PrivoLor.Services
         {
             try
             {
-                // Only these four fields of the PedidoDTO are sent, not the whole object.
-                // PostAsJsonAsync uses the web serializer defaults, which camel-case property
-                // names, so the JSON keys are nrLocal, nrTpv, id and texto. Adding a field here is
-                // the only way it reaches the server.
-                var response = await _httpClient.PostAsJsonAsync("api/mesa/insertar-linea-a-cuenta", new
-                {
-                    NrLocal = lineaCuenta.nrLocal,
-                    NrTpv = lineaCuenta.nrTpv,
-                    Id = lineaCuenta.id,
-                    Texto = lineaCuenta.texto
-                });
+                // The whole line is sent: table, shop, product code, amount and tip.
+                var response = await _httpClient.PostAsJsonAsync("api/mesa/insertar-linea-a-cuenta", lineaCuenta);
 
                 if (response.IsSuccessStatusCode)
                     return OperacionResultado.Ok();

@@ -36,7 +36,7 @@ public class PedidoServicio : IPedidoServicio
         // The route takes the store before the table, the reverse of the parameter order.
         var response = await _httpClient.GetAsync($"api/pedido/cargar-pedido-por-mesa/{nrTienda}/{nrMesa}");
         if (!response.IsSuccessStatusCode)
-            return OperacionResultado<List<PedidoDTO>>.Fail();
+            return OperacionResultado<List<PedidoDTO>>.Fail(((int)response.StatusCode).ToString());
         // A JSON null body yields Ok with a null list. Unlike the void and import calls, no
         // empty-list fallback is applied.
         var pedidos = await response.Content.ReadFromJsonAsync<List<PedidoDTO>>();

@@ -2,12 +2,13 @@
 // the services as the app's start does (MauiProgram.RegistrarServicios) and serves Routes to a browser.
 using Host;
 using Host.Componentes;
-using PrivoLor;
+using MauiProgram = PrivoLor.MauiProgram;
 
 EssentialsEscritorio.Instalar();
-Microsoft.Maui.ApplicationModel.Platform.CurrentActivity = new MainActivity();
+Microsoft.Maui.ApplicationModel.Platform.CurrentActivity = new PrivoLor.MainActivity();
 
 var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseStaticWebAssets();
 MauiProgram.RegistrarServicios(builder.Services);
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 

@@ -56,6 +56,7 @@ public class EstadoServidor
     public Factura NuevaFactura(int tienda, int nrMesa, List<PedidoDTO> lineas, int numero = 0)
     {
         var f = new Factura { Serie = Serie, Numero = numero > 0 ? numero : ++UltimaFactura, Fecha = DateTime.Now, Tienda = tienda, NrMesa = nrMesa, Lineas = lineas };
+        UltimaFactura = Math.Max(UltimaFactura, f.Numero);
         FechaUltimaFactura = f.Fecha;
         Facturas.Add(f);
         return f;

@@ -52,7 +52,7 @@ namespace PrivoLor.Components.Layout
         // - Más la opción "Otro motivo (especificar)"
         private readonly List<MotivoItem> Motivos =
             MotivoAnulacionHelper.ListaMotivos
-                .Select(m => new MotivoItem(m.Clave.ToString(), m.Texto))
+                .Select(m => new MotivoItem(m.Id.ToString(), m.Texto))
                 .Append(new MotivoItem(OTRO_MOTIVO, "Otro motivo (especificar)"))
                 .ToList();
 

@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace PrivoLor.Components.Layout;
 
-public class MainLayout : LayoutComponentBase
+public class MainLayout : LayoutComponentBase, IAsyncDisposable
 {
     private bool _drawerOpen = false;
     private bool _isDarkMode = false;
@@ -191,7 +191,7 @@ public class MainLayout : LayoutComponentBase
 
             try
             {
-                var resultado = await DojoService.ConectaDojoAsync(EstadoGlobalService.AppDojo);
+                var resultado = await DojoService.ConectaDojoAsync(EstadoGlobalService.AppDojo, 1);
 
                 switch (resultado.Estado)
                 {
@@ -452,7 +452,7 @@ public class MainLayout : LayoutComponentBase
     {
         try
         {
-            // Deconstruction expects an eleven-element tuple, and the order must match
+            // Deconstruction reads seven values and a nested group of four, and the order must match
             // EstadoGlobalService.EstablecerDatos. Swapping two collections of the same type would
             // compile but mix up the data.
             var resultado = await CargarConReintento(() =>
@@ -466,10 +466,10 @@ public class MainLayout : LayoutComponentBase
                 clientes,
                 agrupaciones,
                 parametros,
-                tarjetas,
+                (tarjetas,
                 salones,
                 impuestos,
-                cabeceraPie
+                cabeceraPie)
             ) = resultado;
 
             EstadoGlobalService.EstablecerDatos(
@@ -533,8 +533,10 @@ public class MainLayout : LayoutComponentBase
         }
         catch (Exception ex)
         {
-            // Any failure while loading or applying the data navigates to the error page.
+            // Any failure while loading or applying the data navigates to the error page, which
+            // the body shows only once _datosCargados is set.
             Console.WriteLine("Error al cargar datos: " + ex.Message);
+            _datosCargados = true;
             NavigationManager.NavigateTo("/Error", false);
         }
     }
@@ -587,7 +589,7 @@ public class MainLayout : LayoutComponentBase
             catch (OperationCanceledException) { /* fin normal */ }
             catch (Exception ex)
             {
-                EstadoGlobalService.Notificar($"⚠️ Error en el polling de elaborados: {ex.Message}", "warning");
+                await InvokeAsync(() => EstadoGlobalService.Notificar($"⚠️ Error en el polling de elaborados: {ex.Message}", "warning"));
                 StopPollingElaborados();
             }
         });

@@ -948,7 +948,7 @@ namespace PrivoLor.Components.Pages
                 var ok = await FuncionesComunesHelper.ImprimirBtAsync(
                     textoProforma, macBT, nombreBT,
                     ImpresoraBluetoothService, EstadoGlobalService, Logger,
-                    mesa: factura.NrMesa);
+                    mesaSeleccionada: factura.NrMesa);
 
                 // The table is marked as printed only when the Bluetooth print succeeded.
                 if (ok)
@@ -1257,7 +1257,7 @@ namespace PrivoLor.Components.Pages
                 NrMesa = MesaNumero,
                 IdentificadorRTS = resultadoDojo.IdentificadorRTS,
                 CodigoAutorizacion = resultadoDojo.CodigoAutorizacion,
-                NumeroOperacionBanco = resultadoDojo.NumeroOperacionBanco,
+                NumeroOperacionBanco = resultadoDojo.IdTransaccion,
                 FechaOperacion = resultadoDojo.FechaOperacion ?? DateTime.Now,
                 DatosExtras = resultadoDojo.RawData
             };

@@ -648,7 +648,7 @@ namespace PrivoLor.Components.Pages
                 NrMesa = MesaNumero,
                 IdentificadorRTS = resultadoDojo.IdentificadorRTS,
                 CodigoAutorizacion = resultadoDojo.CodigoAutorizacion,
-                NumeroOperacionBanco = resultadoDojo.NumeroOperacionBanco,
+                NumeroOperacionBanco = resultadoDojo.IdTransaccion,
                 FechaOperacion = resultadoDojo.FechaOperacion ?? DateTime.Now,
                 DatosExtras = resultadoDojo.RawData
             };

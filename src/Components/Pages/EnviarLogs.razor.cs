@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using PrivoLor.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -961,8 +961,8 @@ namespace PrivoLor.Components.Pages
                                     qrVF = await FuncionesComunesHelper.EsperarYObtenerQrVFAsync(
                                         MesaServicio, Logger,
                                         nrMesa: MesaSeleccionada,
-                                        local: LocalyTpv.Local,
-                                        timeoutSegundos: 60,
+                                        nrTienda: LocalyTpv.Local,
+                                        maxSegundos: 60,
                                         intervaloSegundos: 3
                                     );
 
@@ -993,11 +993,11 @@ namespace PrivoLor.Components.Pages
                             // the document only in the Verifactu case.
                             bool es80mm = Preferences.Get("FormatoImpresion", "80") == "80";
                             var bytes = await FacturaPrinterService.GenerarFacturaAsync(
-                                MesaSeleccionada, LocalyTpv, es80mm, Folio: null, Total: null, QrTextoWeb: flujoVerifactu ? qrVF : null
+                                MesaSeleccionada, LocalyTpv, es80mm, factura: null, lineas: null, qrVF: flujoVerifactu ? qrVF : null
                             );
                             bool ok = await FuncionesComunesHelper.ImprimirBtAsync(
                                 bytes, macImpresora, nombreImpresora,
-                                ImpresoraBluetoothService, EstadoGlobalService, Logger, nrMesa: MesaSeleccionada
+                                ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaSeleccionada
                             );
 
                             // 👇 Si se imprimió por BT correctamente → marca la mesa como impresa
@@ -1071,7 +1071,7 @@ namespace PrivoLor.Components.Pages
                         bool es80mm = Preferences.Get("FormatoImpresion", "80") == "80";
                         var pdfBytes = await FacturaPrinterService.GenerarProformaAsync(MesaSeleccionada, LocalyTpv, es80mm);
                         bool ok = await FuncionesComunesHelper.ImprimirBtAsync(
-                            pdfBytes, nombreImpresora, macImpresora, ImpresoraBluetoothService, EstadoGlobalService, Logger, nrMesa: MesaSeleccionada
+                            pdfBytes, nombreImpresora, macImpresora, ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaSeleccionada
                         );
                         // With Bluetooth, success is the local print result, whatever the server
                         // step returned.

@@ -258,7 +258,7 @@ namespace PrivoLor.Components.Pages
                     async p => 
                     {
                         var res = await SeleccionarTamañoProducto(p);
-                        return res.HasValue ? (res.Value.nombre, res.Value.codigo, res.Value.nuevoPrecio, res.Value.pvpManual, res.Value.pvpManual1, res.Value.pvpManual2) : null;
+                        return res.HasValue ? (res.Value.Nombre, res.Value.Tamaño, res.Value.Precio, res.Value.Precio1, res.Value.Precio2, res.Value.Precio3) : null;
                     },
                     _agregarState);
                 
@@ -347,7 +347,7 @@ namespace PrivoLor.Components.Pages
                     producto, NivelSeleccionado, _agregarState.ProductoCombinado != null,
                     async p => {
                         var res = await SeleccionarTamañoProducto(p);
-                        return res.HasValue ? (res.Value.nombre, res.Value.codigo, res.Value.nuevoPrecio, res.Value.pvpManual, res.Value.pvpManual1, res.Value.pvpManual2) : null;
+                        return res.HasValue ? (res.Value.Nombre, res.Value.Tamaño, res.Value.Precio, res.Value.Precio1, res.Value.Precio2, res.Value.Precio3) : null;
                     },
                     _agregarState);
                 if (producto.Activa1 || producto.Activa2 || producto.Activa3)
@@ -392,7 +392,7 @@ namespace PrivoLor.Components.Pages
                     producto, NivelSeleccionado,
                     async p => {
                         var res = await SeleccionarTamañoProducto(p);
-                        return res.HasValue ? (res.Value.nombre, res.Value.codigo, res.Value.nuevoPrecio, res.Value.pvpManual, res.Value.pvpManual1, res.Value.pvpManual2) : null;
+                        return res.HasValue ? (res.Value.Nombre, res.Value.Tamaño, res.Value.Precio, res.Value.Precio1, res.Value.Precio2, res.Value.Precio3) : null;
                     },
                     pedido, _agregarState, Logger,
                     clienteSeleccionado.Descuento != 0 ? () => AplicarDescuentoDesdeCodigoAsync(clienteSeleccionado.Descuento) : null,
@@ -423,7 +423,7 @@ namespace PrivoLor.Components.Pages
                 async p => 
                 {
                     var res = await SeleccionarTamañoProducto(p);
-                    return res.HasValue ? (res.Value.nombre, res.Value.codigo, res.Value.nuevoPrecio, res.Value.pvpManual, res.Value.pvpManual1, res.Value.pvpManual2) : null;
+                    return res.HasValue ? (res.Value.Nombre, res.Value.Tamaño, res.Value.Precio, res.Value.Precio1, res.Value.Precio2, res.Value.Precio3) : null;
                 },
                 DesplazarTablaAlFinal, Logger,
                 clienteSeleccionado.Descuento != 0 ? () => AplicarDescuentoDesdeCodigoAsync(clienteSeleccionado.Descuento) : null,
@@ -446,7 +446,7 @@ namespace PrivoLor.Components.Pages
             // (HELPER Paso 6) Verificar Stock Automático y Actualizar Precio
             var stockRes = await AgregarPedidoHelper.VerificarStockYActualizarAsync(
                 producto,
-                () => CargarConReintento(() => StockService.ObtenerStockDisponible(producto.Codigo), logPrefix: "AgregarProductoAlPedido"),
+                () => CargarConReintento(() => StockService.ObtenerStockDisponible(producto.Codigo), operacionNombre: "AgregarProductoAlPedido"),
                 (mensaje, tipo) => EstadoGlobalService.Notificar(mensaje, tipo));
                 
             // Stock is fetched with retry. An unavailable product stops here, and the helper

@@ -268,7 +268,7 @@ namespace PrivoLor.Components.Pages
 
                 // A nonzero value means the invoice was already printed. The user is warned and
                 // the send still goes ahead.
-                int impresoFactura = await CargarConReintento(() => MesaServicio.ObtenerImpresoFacturaAsync(MesaNumero, localyTpv.Local), ct: null);
+                int impresoFactura = await CargarConReintento(() => MesaServicio.ObtenerImpresoFacturaAsync(MesaNumero, localyTpv.Local));
                 Logger.LogInformation("🧾(Factura_ImpresoPrevio) Mesa:{Mesa} Impreso:{Impreso}", MesaNumero, impresoFactura);
 
                 if (impresoFactura != 0)

@@ -66,7 +66,7 @@ public partial class Pedido : BaseComponentWithReintento
             __builder.AddComponentParameter(256, "SubGrupos", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.List<global::Maitre7Shared.Models.DTOs.GrupoDTO>>(subgruposActuales));
             // The chosen subgroup is reported as an int identifier.
             __builder.AddComponentParameter(257, "OnSubgrupoSeleccionado", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<int>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, new global::System.Func<int, global::System.Threading.Tasks.Task>(SubgrupoSeleccionado))));
-            __builder.AddComponentParameter(258, "OnCancelar", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, new global::System.Action(CerrarSubgruposDialog))));
+            __builder.AddComponentParameter(258, "OnCancelar", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, new global::System.Action(CerrarDialogoSubgrupos))));
             __builder.CloseComponent();
         }
         if (mostrarDialogoMenu)
@@ -259,13 +259,13 @@ public partial class Pedido : BaseComponentWithReintento
             __builder.CloseComponent();
         }
         // The retry dialog is rendered on every pass, whatever the other flags say, so
-        // dialogReintento stays set for the retry logic. The reference is only assigned after the
+        // DialogReintento stays set for the retry logic. The reference is only assigned after the
         // first render, and it stays null before then.
         __builder.OpenComponent<global::PrivoLor.Components.Layout.DialogReintento>(352);
         // The capture runs again on each render and overwrites the field with the current
         // instance.
         __builder.AddComponentReferenceCapture(353, (__value) => {
-            dialogReintento = (PrivoLor.Components.Layout.DialogReintento)__value;
+            DialogReintento = (PrivoLor.Components.Layout.DialogReintento)__value;
         }
         );
         __builder.CloseComponent();

@@ -20,7 +20,7 @@ namespace PrivoLor.Components.Pages
         /// against the next. Never compute them or reuse them elsewhere. Inside loops the same
         /// number repeating is expected.
         /// </summary>
-        private void RenderCuerpoComanda(RenderTreeBuilder builder)
+        private void ConstruirContenidoPedido(RenderTreeBuilder builder)
         {
             // Cabecera de la mesa
             builder.OpenElement(6, "div");

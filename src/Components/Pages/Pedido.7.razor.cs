@@ -16,14 +16,14 @@ namespace PrivoLor.Components.Pages
         /// Each Cerrar method only clears its dialog's visibility flag. It does not undo anything
         /// the dialog changed.
         /// </summary>
-        private void CerrarDialogoEliminar() => _mostrarDialogoEliminar = false;
+        private void CerrarConfirmacionEliminar() => _mostrarDialogoEliminar = false;
         private void CerrarDialogoSubgrupos() => _mostrarDialogoSubgrupos = false;
         private void CerrarDialogoMenu() => mostrarDialogoMenu = false;
-        private void CerrarDialogoTexto() => _mostrarDialogoTexto = false;
+        private void CancelarDialogoTecladoTexto() { _mostrarDialogoTexto = false; _tcsTecladoTexto?.TrySetResult(null!); }
         private void CerrarDialogoUltimoPedido() => mostrarDialogoUltimoPedido = false;
         private void CerrarDialogoAnularPedido() => mostrarDialogoAnularPedido = false;
         private void CerrarDialogoCancelarPedido() => mostrarDialogoCancelarPedido = false;
-        private async Task AgregarMenu((
+        private async Task AgregarProductosSeleccionadosDelMenu((
         double codigo,
         string nombre,
         int cantidad,

@@ -26,7 +26,7 @@ namespace PrivoLor.Components.Pages
         ///  - Para el resto de productos: devuelve el stock si LimiteDia==1 y resta una unidad o quita la línea.
         /// Tras eliminar aplica Descuento + Incremento y refresca la UI.
         /// </summary>
-        private async Task Eliminar_Click()
+        private async Task ConfirmarEliminacionProducto()
         {
             if (productoPendienteEliminar != null)
             {
@@ -68,13 +68,9 @@ namespace PrivoLor.Components.Pages
                     {
                         Logger.LogInformation("↩️(Stock_Devolver_Peso) Mesa:{Mesa} L{Linea} [{Codigo}] \"{Nombre}\"",
                             MesaNumero, productoSeleccionado.Linea, productoSeleccionado.CodigoProducto, productoSeleccionado.Nombre);
-                        // Weighed lines return stock by deleting the weight lot, using the unit
-                        // and the registered weight, instead of through ActualizarStockAsync.
                         await EjecutarConReintento(() =>
-                            Http.BorrarLotePesoYActualizarStockAsync(
-                                productoSeleccionado.Codigo,
-                                productoSeleccionado.UnidadPeso,
-                                productoSeleccionado.PesoRegistrado), null, "ConfirmarEliminacionProducto");
+                            StockService.DevolverStock(
+                                productoSeleccionado.Codigo), null, "ConfirmarEliminacionProducto");
                     }
 
                     if (DebeGrabarHistoricoTeclaC())
@@ -98,7 +94,7 @@ namespace PrivoLor.Components.Pages
                             Cantidad = -Math.Abs(Math.Round(productoSeleccionado.Cantidad, 3)),
                             TipoDevolucion = "Comanda",
                         };
-                        var okHistorico = await EjecutarConReintento(() => Http.PedidoHistoricoDevoluccion(devPeso), null, "ConfirmarEliminacionProducto");
+                        var okHistorico = await EjecutarConReintento(() => PedidoServicio.InsertarDevolucionAsync(devPeso, localyTpv), null, "ConfirmarEliminacionProducto");
                         Logger.LogInformation("🧾(HistoricoDevolucion {Ok}) Mesa:{Mesa} L? [{Codigo}] \"{Nombre}\" Cant:{Cant:0.###} PU:{PU:0.00} Imp:{Imp:0.00} Tipo:{Tipo}",
                             okHistorico == true ? "OK" : "ERR", MesaNumero, devPeso.CodigoProducto, devPeso.Nombre,
                             devPeso.Cantidad, devPeso.PrecioUnitario, devPeso.ImporteLinea, devPeso.Tipo);
@@ -159,8 +155,6 @@ namespace PrivoLor.Components.Pages
                     }
                     else if (productoSeleccionado.CodigoMenuPadre != 0)
                     {
-                        // Here the child's CodigoMenuPadre is matched against the parent's Codigo.
-                        // This is a different key from the one used to collect the children below.
                         var padre = pedido.FirstOrDefault(p => p.Codigo == productoSeleccionado.CodigoMenuPadre);
                         if (padre != null)
                         {
@@ -188,17 +182,9 @@ namespace PrivoLor.Components.Pages
 
                     if (esMitadMitad)
                     {
-                        // [MITAD/MITAD ELIMINAR] ELIMINAR CONJUNTO COMPLETO: padre + TODOS los hijos del mismo padre(Codigo=-1, CodigoMenuPadre=código del padre)
+                        // [MITAD/MITAD ELIMINAR] ELIMINAR CONJUNTO COMPLETO: padre + TODOS los hijos del mismo padre (CodigoMenuPadre = Linea del padre, o código del menú)
                         // + las líneas de restar-mitad (Codigo=2001, CodigoMenuPadre=2001) dentro del bloque del padre.
                         var padre = pedido.FirstOrDefault(p => p.Linea == lineaPadre);
-
-                        // Children are linked by comparing their CodigoMenuPadre with the parent's
-                        // CodigoProducto, not its Codigo. Only lines with Codigo -1 count.
-                        var hijosMitadMitad = pedido
-                            .Where(p => p.Linea != lineaPadre && p.CodigoProducto != codigoProductoPadre)
-                            .Where(p => p.CodigoMenuPadre != 0)
-                            .Where(p => p.Codigo == -1 && (double)p.CodigoMenuPadre == codigoProductoPadre)
-                            .ToList();
 
                         // Fin del bloque: primera línea posterior al padre que vuelve a ser un producto padre.
                         var siguienteFueraDeBloque = pedido
@@ -208,6 +194,13 @@ namespace PrivoLor.Components.Pages
                         // With no later parent line, the block runs to the end of the order
                         // (int.MaxValue), so every restar-mitad line after the parent is included.
                         var lineaFinBloque = siguienteFueraDeBloque?.Linea ?? int.MaxValue;
+
+                        // Half-pizza children carry the parent's Linea in CodigoMenuPadre; menu children carry the menu's code.
+                        var hijosMitadMitad = pedido
+                            .Where(p => p.Linea != lineaPadre && p.CodigoProducto != codigoProductoPadre)
+                            .Where(p => p.CodigoMenuPadre != 0)
+                            .Where(p => p.CodigoMenuPadre == lineaPadre || (p.CodigoMenuPadre == codigoProductoPadre && p.Linea > lineaPadre && p.Linea < lineaFinBloque))
+                            .ToList();
 
                         // Líneas de restar-mitad (Codigo=2001 + CodigoMenuPadre=2001).
                         var hijos2001 = pedido
@@ -235,7 +228,7 @@ namespace PrivoLor.Components.Pages
                         {
                             Logger.LogInformation("↩️(Stock_Devolver Padre) Mesa:{Mesa} L{Linea} [{Codigo}] \"{Nombre}\"",
                                 MesaNumero, padre!.Linea, padre.CodigoProducto, padre.Nombre);
-                            await EjecutarConReintento(() => Http.ActualizarStockAsync(padre.Codigo), null, "ConfirmarEliminacionProducto");
+                            await EjecutarConReintento(() => StockService.DevolverStock(padre.Codigo), null, "ConfirmarEliminacionProducto");
                         }
                         foreach (var h in lineasAEliminar)
                         {
@@ -243,7 +236,7 @@ namespace PrivoLor.Components.Pages
                             {
                                 Logger.LogInformation("↩️(Stock_Devolver Hijo) Mesa:{Mesa} L{Linea} [{Codigo}] \"{Nombre}\"",
                                     MesaNumero, h.Linea, h.CodigoProducto, h.Nombre);
-                                await EjecutarConReintento(() => Http.ActualizarStockAsync(h.Codigo), null, "ConfirmarEliminacionProducto");
+                                await EjecutarConReintento(() => StockService.DevolverStock(h.Codigo), null, "ConfirmarEliminacionProducto");
                             }
                         }
 
@@ -297,7 +290,7 @@ namespace PrivoLor.Components.Pages
                         {
                             Logger.LogInformation("↩️(Stock_Devolver) Mesa:{Mesa} L{Linea} [{Codigo}] \"{Nombre}\"",
                                 MesaNumero, productoSeleccionado.Linea, productoSeleccionado.CodigoProducto, productoSeleccionado.Nombre);
-                            await EjecutarConReintento(() => Http.ActualizarStockAsync(productoSeleccionado.Codigo), null, "ConfirmarEliminacionProducto");
+                            await EjecutarConReintento(() => StockService.DevolverStock(productoSeleccionado.Codigo), null, "ConfirmarEliminacionProducto");
                         }
 
                         // Si el producto eliminado es un extra (Tipo "Ex"), su precio ya está sumado al producto
@@ -404,7 +397,7 @@ namespace PrivoLor.Components.Pages
                                 TipoDevolucion = "Comanda"
                             };
 
-                            var okHistorico = await EjecutarConReintento(() => Http.PedidoHistoricoDevoluccion(devolucion), null, "ConfirmarEliminacionProducto");
+                            var okHistorico = await EjecutarConReintento(() => PedidoServicio.InsertarDevolucionAsync(devolucion, localyTpv), null, "ConfirmarEliminacionProducto");
                             Logger.LogInformation("🧾(HistoricoDevolucion {Ok}) Mesa:{Mesa} L? [{Codigo}] \"{Nombre}\" Cant:-1 PU:{PU:0.00} Imp:{Imp:0.00} Tipo:{Tipo}",
                                 okHistorico == true ? "OK" : "ERR", MesaNumero, devolucion.CodigoProducto, devolucion.Nombre,
                                 devolucion.PrecioUnitario, devolucion.ImporteLinea, devolucion.Tipo);
@@ -417,6 +410,19 @@ namespace PrivoLor.Components.Pages
                     }
                 }
             }
+        }
+
+        // Histórico de devoluciones: la línea retirada entera, en negativo.
+        private Task<bool> GrabarEliminacionConsumoDesdePedidoAsync(PedidoDTO linea)
+        {
+            var devolucion = new PedidoDTO
+            {
+                CodigoProducto = linea.CodigoProducto, Nombre = linea.Nombre, Grupo = linea.Grupo, Tipo = linea.Tipo,
+                PrecioUnitario = linea.PrecioUnitario, PrecioReal = linea.PrecioReal, ImporteLinea = linea.ImporteLinea,
+                TipoIVA = linea.TipoIVA, NrMesa = linea.NrMesa, NrTienda = linea.NrTienda, Camarero = linea.Camarero,
+                Cantidad = -Math.Abs(linea.Cantidad), TipoDevolucion = "Comanda"
+            };
+            return EjecutarConReintento(() => PedidoServicio.InsertarDevolucionAsync(devolucion, localyTpv), null, "ConfirmarEliminacionProducto");
         }
     }
 }

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 
 namespace PrivoLor.Components.Pages;
 
-[Route("/comanda/{MesaNumero:int}")]
 public partial class Pedido : BaseComponentWithReintento
 {
     /// <summary>
@@ -36,7 +35,7 @@ public partial class Pedido : BaseComponentWithReintento
         var nrTienda = Preferences.Get("CODIGOCOMANDERO_LOCAL", 1);
         var nrFactura = await CargarConReintento(
             () => MesaServicio.ObtenerNumeroFacturaAsync(MesaNumero, nrTienda),
-            operacion: "AgregarLineasAnulacion");
+            operacionNombre: "AgregarLineasAnulacion");
 
         Logger.LogInformation(
             "🧹 Iniciando ANULACIÓN de último pedido → Mesa:{Mesa} · Líneas a anular:{Lineas} · NrFacturaActual:{NrFac}",
@@ -199,7 +198,7 @@ public partial class Pedido : BaseComponentWithReintento
     {
         double clienteCodigo = await CargarConReintento(
             () => MesaServicio.ObtenerClienteMesaAsync(MesaNumero, localyTpv.Local),
-            operacion: "EstablecerNivelPorPrioridad");
+            operacionNombre: "EstablecerNivelPorPrioridad");
 
 
         // 1. Prioridad: Cliente asignado a la mesa
@@ -295,7 +294,7 @@ public partial class Pedido : BaseComponentWithReintento
             () => PedidoServicio.ActualizarClienteEnMesaAsync(
                 MesaNumero,
                 clienteSeleccionado.Cliente),
-            operacion: "AsignarClienteSeleccionado");
+            operacionNombre: "AsignarClienteSeleccionado");
 
         if (!exito) return;
 
@@ -731,7 +730,7 @@ public partial class Pedido : BaseComponentWithReintento
         {
             var cantidadStock = await CargarConReintento(
                 () => StockService.ObtenerStockDisponible(productoSeleccionado.CodigoProducto),
-                operacion: "IncrementarCantidad");
+                operacionNombre: "IncrementarCantidad");
             if (cantidadStock < 0)
             {
                 EstadoGlobalService.Notificar("⚠️ No hay stock disponible para este producto.", "error");

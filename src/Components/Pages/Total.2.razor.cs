@@ -24,7 +24,7 @@ namespace PrivoLor.Components.Pages
             // 🔒 Protección terminal: rechazar si la mesa está abierta en otro TPV
             var terminalOcupando = await CargarConReintento(
                 () => MesaServicio.ObtenerTerminalOcupacionAsync(MesaNumero, localyTpv),
-                ctx: "ConfirmarImprimirFactura");
+                operacionNombre: "ConfirmarImprimirFactura");
             cargando = false;
             // Zero means no terminal holds the table, so only a different terminal blocks the
             // print. cargando is cleared before this check so the page is not left in a loading
@@ -65,14 +65,14 @@ namespace PrivoLor.Components.Pages
                 if (esTbai)
                 {
                     exito = await EjecutarConReintento(
-                        () => MesaServicio.ImprimirProformaAsync(MesaNumero, localyTpv, EstadoGlobalService.CamareroActual.Cajero, impresoraFactura, tipoTicket: "P"),
-                        ctx: "ConfirmarImprimirFactura");
+                        () => MesaServicio.ImprimirProformaAsync(MesaNumero, localyTpv, EstadoGlobalService.CamareroActual.Cajero, impresoraFactura, tipoLinea: "P"),
+                        operacionNombre: "ConfirmarImprimirFactura");
                 }
                 else if (!hayBT)
                 {
                     exito = await EjecutarConReintento(
-                        () => MesaServicio.ImprimirFacturaAsync(MesaNumero, localyTpv, EstadoGlobalService.CamareroActual.Cajero, impresoraFactura, tipoTicket: "F"),
-                        ctx: "ConfirmarImprimirFactura");
+                        () => MesaServicio.ImprimirFacturaAsync(MesaNumero, localyTpv, EstadoGlobalService.CamareroActual.Cajero, impresoraFactura, tipoLinea: "F"),
+                        operacionNombre: "ConfirmarImprimirFactura");
                 }
                 else if (flujoVerifactu)
                 {
@@ -81,8 +81,8 @@ namespace PrivoLor.Components.Pages
                     // 2) Esperar que el QR Verifactu esté disponible
                     // 3) Imprimir por BT incluyendo ese QR
                     exito = await EjecutarConReintento(
-                        () => MesaServicio.ImprimirFacturaAsync(MesaNumero, localyTpv, EstadoGlobalService.CamareroActual.Cajero, impresoraFactura, tipoTicket: "*"),
-                        ctx: "ConfirmarImprimirFactura");
+                        () => MesaServicio.ImprimirFacturaAsync(MesaNumero, localyTpv, EstadoGlobalService.CamareroActual.Cajero, impresoraFactura, tipoLinea: "*"),
+                        operacionNombre: "ConfirmarImprimirFactura");
                     if (exito)
                     {
                         var qrVF = await FuncionesComunesHelper.EsperarYObtenerQrVFAsync(MesaServicio, Logger, MesaNumero, localyTpv.Local);
@@ -100,7 +100,7 @@ namespace PrivoLor.Components.Pages
                         var facturaBytes = await FacturaPrinterService.GenerarFacturaAsync(MesaNumero, localyTpv, usarFormato80, null, null, qrVF);
                         printedOk = await FuncionesComunesHelper.ImprimirBtAsync(
                             facturaBytes, macImpresora, nombreImpresora,
-                            ImpresoraBluetoothService, EstadoGlobalService, Logger, mesa: MesaNumero);
+                            ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaNumero);
                         // The table is marked as printed only after the printer confirms, so a
                         // failed print leaves it unmarked and it can be printed again.
                         if (printedOk)
@@ -115,7 +115,7 @@ namespace PrivoLor.Components.Pages
 
                     printedOk = await FuncionesComunesHelper.ImprimirBtAsync(
                         facturaBytes, macImpresora, nombreImpresora,
-                        ImpresoraBluetoothService, EstadoGlobalService, Logger, mesa: MesaNumero);
+                        ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaNumero);
                     if (printedOk)
                         await FuncionesComunesHelper.MarcarMesaBtComoImpresaAsync(MesaNumero, localyTpv, MesaServicio, Logger);
 
@@ -190,7 +190,7 @@ namespace PrivoLor.Components.Pages
             StateHasChanged();
             var ocupada = await CargarConReintento(
                 () => MesaServicio.EsMesaOcupadaAsync(mesaDestinoPendiente, localyTpv),
-                ctx: "CambiarMesaAsync");
+                operacionNombre: "CambiarMesaAsync");
             isLoading = false;
             StateHasChanged();
 
@@ -198,7 +198,7 @@ namespace PrivoLor.Components.Pages
             {
                 int numeroFactura = await CargarConReintento(
                     () => MesaServicio.ObtenerNumeroFacturaAsync(mesaDestinoPendiente, localyTpv.Local),
-                    ctx: "CambiarMesaAsync");
+                    operacionNombre: "CambiarMesaAsync");
                 // A destination that already has an invoice number cannot receive more lines. An
                 // occupied table without one only needs the user's confirmation.
                 if (numeroFactura > 0)
@@ -234,7 +234,7 @@ namespace PrivoLor.Components.Pages
 
             var exito = await EjecutarConReintento(
                 () => MesaServicio.CambioMesasAsync(CambioMesa),
-                ctx: "EjecutarCambioMesa");
+                operacionNombre: "EjecutarCambioMesa");
 
             isLoading = false;
             StateHasChanged();
@@ -245,7 +245,7 @@ namespace PrivoLor.Components.Pages
             {
                 await EjecutarConReintento(
                     () => MesaServicio.DesocuparMesaAsync(origen, localyTpv),
-                    ctx: "EjecutarCambioMesa");
+                    operacionNombre: "EjecutarCambioMesa");
                 EstadoGlobalService.Notificar($"✅ Mesa {origen} trasladada a {destino}.","success");
                 if (EstadoGlobalService.SalonActivo == 0)
                     NavigationManager.NavigateTo($"/listamesas/{MesaNumero}");
@@ -359,7 +359,7 @@ namespace PrivoLor.Components.Pages
             {
                 var stockDisponible = await CargarConReintento(
                     () => StockService.ObtenerStockDisponible(productoSeleccionado.CodigoProducto),
-                    ctx: "IncrementarCantidad");
+                    operacionNombre: "IncrementarCantidad");
                 Logger.LogInformation(
                     "📦(Inc_Qtty_Stock) Mesa:{Mesa} L{Linea} [{Codigo}] StockDisp:{Stock}",
                     MesaNumero, productoSeleccionado.Linea, productoSeleccionado.CodigoProducto, stockDisponible);
@@ -397,7 +397,7 @@ namespace PrivoLor.Components.Pages
                 prevCant, productoSeleccionado.Cantidad, prevImporte, productoSeleccionado.ImporteLinea);
 
             // Actualizar en la lista de productos agregados sin reemplazar toda la lista
-            AgregarOActualizarProductoEnLista(productoSeleccionado);
+            AgregarOActualizarProductoEnLista(productoSeleccionado, 1);
 
             // Si es asociado precio 3, incrementamos el conteo de unidades vendidas para ese grupo
             if (productoSeleccionado.EsAsociado)

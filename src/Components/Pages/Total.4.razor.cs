@@ -73,9 +73,8 @@ namespace PrivoLor.Components.Pages
         private async Task AbandonarYSalirDeMesa()
         {
             _mostrarDialogoValidacionUnidades = false;
-            // mensajeError is null, so the retry helper is given no error text for this call.
             await EjecutarConReintento(() => MesaServicio.DesocuparMesaAsync(MesaNumero, localyTpv),
-                mensajeError: null, origenLog: "AbandonarYSalirDeMesa");
+                operacionNombre: "AbandonarYSalirDeMesa");
 
             if (EstadoGlobalService.SalonActivo == 0)
             {
@@ -450,7 +449,7 @@ namespace PrivoLor.Components.Pages
         {
             // 1) Intentamos leer datos de la mesa y el cliente usando el método con reintento
             var clienteCodigoDB = await CargarConReintento(() =>
-                MesaServicio.ObtenerClienteMesaAsync(MesaNumero, localyTpv.Local), mensajeError: null, origenLog: "EstablecerNivelPorPrioridad");
+                MesaServicio.ObtenerClienteMesaAsync(MesaNumero, localyTpv.Local), operacionNombre: "EstablecerNivelPorPrioridad");
 
             // 2) Si hay cliente en la mesa, intentamos su nivel
             if (clienteCodigoDB > 0)

@@ -421,7 +421,7 @@ namespace PrivoLor.Components.Pages
                 __builder.AddComponentParameter(158, "ContentText", textoCancelar);
                 __builder.AddComponentParameter(159, "ButtonText", botonCancelar);
                 __builder.AddComponentParameter(160, "Visible", mostrarDialogoCancelar);
-                __builder.AddComponentParameter(161, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)ConfirmarCancelar));
+                __builder.AddComponentParameter(161, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)BtnConfirmarCancelar));
                 // Cancelling this dialog does more than close it: it runs CancelarYSalir.
                 __builder.AddComponentParameter(162, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)CancelarYSalir));
                 __builder.CloseComponent();
@@ -492,7 +492,7 @@ namespace PrivoLor.Components.Pages
             // until the first render completes.
             __builder.AddComponentReferenceCapture(189, (object __value) => { DialogReintento = (PrivoLor.Components.Layout.DialogReintento)__value; });
             __builder.CloseComponent();
-            __builder.AddMarkupContent(190, "\r\n\r\n}\r\n\r\n");
+            __builder.AddMarkupContent(190, "\r\n\r\n");
             // This style block is emitted on every render. The table-container height subtracts
             // the fixed total bar (10vh), the button bar (70px) and 48px for the header. The total
             // bar sits 70px up so it rests on top of the button bar.

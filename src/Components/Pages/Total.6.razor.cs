@@ -134,7 +134,7 @@ namespace PrivoLor.Components.Pages
         // Uses the list itself, not a copy. It must not be cleared until this call has returned.
         bool exito = await EjecutarConReintento(
             () => PedidoServicio.EnviarPedidoAsync(productosAgregados!, agrupacion, localyTpv, cubiertos),
-            origen: "ConfirmarCancelar");
+            operacionNombre: "ConfirmarCancelar");
 
         Logger.LogInformation("📬(Cancelar_Enviar_Resultado) Mesa:{Mesa} Exito:{Ok}", MesaNumero, exito);
 
@@ -144,7 +144,7 @@ namespace PrivoLor.Components.Pages
         {
             var desocup = await EjecutarConReintento(
                 () => MesaServicio.DesocuparMesaAsync(MesaNumero, localyTpv),
-                origen: "ConfirmarCancelar");
+                operacionNombre: "ConfirmarCancelar");
 
             // The result of freeing the table is only logged. The success notice and navigation
             // happen even when it returns false.

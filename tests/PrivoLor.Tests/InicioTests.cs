@@ -1,0 +1,186 @@
+// Jobs 1-8: start-up, server dialog, terminal selection, device, start-up checks, initial data,
+// finished dishes and the layout, through MainLayout against the server stand-in.
+using Android.App;
+using Android.Content;
+using Bunit;
+using Xunit;
+using Microsoft.Maui.Storage;
+using PrivoLor.Components.Layout;
+using PrivoLor.Components.Pages;
+using PrivoLor.Services;
+
+namespace PrivoLor.Tests;
+
+public class InicioTests
+{
+    static readonly TimeSpan Espera = TimeSpan.FromSeconds(10);
+
+    static List<string> Avisos(Entorno e)
+    {
+        var avisos = new List<string>();
+        e.EstadoGlobal.OnNotificar += (mensaje, _) => avisos.Add(mensaje);
+        return avisos;
+    }
+
+    [Fact]
+    public async Task Sin_servidor_el_arranque_muestra_el_dialogo_del_servidor()
+    {
+        await using var e = await Entorno.CrearAsync(configurado: false);
+        var layout = e.Bunit.Render<MainLayout>();
+        layout.WaitForAssertion(() => layout.FindComponent<DialogConfiguracionServidor>(), Espera);
+        Assert.Empty(layout.FindComponents<NumeroTerminal>());
+    }
+
+    [Fact]
+    public async Task Dialogo_del_servidor_rechaza_puerto_e_ip_malos_guarda_el_bueno_y_cancelar_cierra()
+    {
+        await using var e = await Entorno.CrearAsync(configurado: false);
+        var avisos = Avisos(e);
+        var puerto = new Uri(e.Servidor.Urls.First()).Port.ToString();
+        var layout = e.Bunit.Render<MainLayout>();
+        layout.WaitForElement("#ipServidor", Espera).Change("127.0.0.1");
+        layout.Find("#puertoServidor").Change("50a");
+        layout.Find(".modal-contenido .btn-app-primary").Click();
+        Assert.Contains("El puerto debe ser un número válido.", avisos);
+
+        layout.Find("#ipServidor").Change("no es ip");
+        layout.Find("#puertoServidor").Change(puerto);
+        layout.Find(".modal-contenido .btn-app-primary").Click();
+        layout.WaitForAssertion(() => Assert.Contains("No se pudo conectar con el servidor.", avisos), Espera);
+        layout.Find(".modal-contenido .btn-app-secondary").Click();
+        Assert.Contains(0, e.Salidas);
+
+        layout.Find("#ipServidor").Change("127.0.0.1");
+        layout.Find("#timeoutSegundos").Change("7");
+        layout.Find(".modal-contenido .btn-app-primary").Click();
+        layout.WaitForAssertion(() => layout.FindComponent<NumeroTerminal>(), Espera);
+        Assert.Equal($"http://127.0.0.1:{puerto}/", new ConfiguracionService().UrlServidor);
+        Assert.Equal(7, new ConfiguracionService().TimeoutSegundos);
+    }
+
+    [Fact]
+    public async Task Selector_de_terminal_guarda_local_y_terminal_y_pide_reiniciar()
+    {
+        await using var e = await Entorno.CrearAsync(configurado: false);
+        await new ConfiguracionService().GuardarConfiguracionAsync(e.Servidor.Urls.First() + "/");
+        var layout = e.Bunit.Render<MainLayout>();
+        layout.WaitForElement("select.terminal-select", Espera).Change("2");
+        layout.Find(".modal-footer .btn-app-primary").Click();
+
+        Assert.Equal(1, Preferences.Get("CODIGOCOMANDERO_LOCAL", 0));
+        Assert.Equal(2, Preferences.Get("CODIGOCOMANDERO_NRTPV", 0));
+        Assert.Contains("Reinicio necesario", layout.Markup);
+        layout.Find(".modal-reinicio .btn-app-primary").Click();
+        Assert.Contains(0, e.Salidas);
+    }
+
+    [Fact]
+    public async Task Terminal_de_otro_dispositivo_se_reemplaza_y_el_arranque_sigue()
+    {
+        await using var e = await Entorno.CrearAsync();
+        e.Estado.BuscarTerminal(1, 1)!.Identificador = "otra-tablet";
+        var layout = e.Bunit.Render<MainLayout>();
+        layout.WaitForAssertion(() => Assert.Contains("Reemplazar dispositivo", layout.Markup), Espera);
+        layout.Find(".modal-content .btn-app-primary").Click();
+
+        layout.WaitForAssertion(() => Assert.NotEmpty(e.EstadoGlobal.Productos), Espera);
+        Assert.Equal(await SecureStorage.GetAsync("IdentificadorDispositivo"), e.Estado.BuscarTerminal(1, 1)!.Identificador);
+    }
+
+    [Fact]
+    public async Task Comprobaciones_de_arranque_modo_demo_datafono_y_licencia_qr()
+    {
+        await using var e = await Entorno.CrearAsync(tpv: 2);
+        var avisos = Avisos(e);
+        string? accion = null;
+        Activity.RespuestaSiguiente = (intent, _) =>
+        {
+            accion = intent.Action;
+            return (Result.Ok, new Intent().PutExtra("com.dojo.pos.extra.INIT_RESULT_DETAIL", "OK"));
+        };
+        e.Arrancar();
+
+        Assert.Equal("com.dojo.pos.action.INIT", accion);
+        Assert.Contains("✅ Conexión con DOJO completada correctamente.", avisos);
+        Assert.Equal("VISA", e.EstadoGlobal.NombreTarjetaDojo);
+        Assert.False(e.EstadoGlobal.AppRegistrada);
+        Assert.False(e.EstadoGlobal.PuedeGenerarCodigo);
+    }
+
+    [Theory]
+    [InlineData("1.0.28", 0, "Versión incompatible")]
+    [InlineData("1.0.29", 1, "Fecha del sistema incorrecta")]
+    public async Task Version_antigua_o_fecha_anterior_a_la_ultima_factura_paran_y_cierran(string version, int dias, string titulo)
+    {
+        await using var e = await Entorno.CrearAsync();
+        e.Estado.Version = version;
+        e.Estado.FechaUltimaFactura = DateTime.Today.AddDays(dias);
+        var layout = e.Bunit.Render<MainLayout>();
+        layout.WaitForAssertion(() => Assert.Contains(titulo, layout.Markup), Espera);
+        layout.Find(".modal-content .btn-app-primary").Click();
+
+        Assert.Contains(0, e.Salidas);
+        Assert.Empty(e.EstadoGlobal.Productos);
+    }
+
+    [Fact]
+    public async Task Datos_iniciales_cargan_catalogos_configuracion_y_camarero_y_llevan_a_camareros()
+    {
+        await using var e = await Entorno.CrearAsync();
+        var layout = e.Arrancar();
+        layout.WaitForAssertion(() => Assert.Empty(layout.FindComponents<LoadingSpinner>()), Espera);
+
+        Assert.Equal(3, e.EstadoGlobal.Camareros.Count());
+        Assert.Equal(2, e.EstadoGlobal.Salones.Count());
+        Assert.Equal(50, e.EstadoGlobal.Configuracion.MaximoMesas);
+        Assert.Equal("RESTAURANTE EL PUERTO", e.EstadoGlobal.CabeceraPieFactura.Cabecera1);
+        Assert.Equal(0, e.EstadoGlobal.CamareroActual!.Cajero);
+
+        var inicio = e.Bunit.Render<Home>();
+        inicio.WaitForAssertion(() => Assert.Equal(3, inicio.FindAll(".camarero-card").Count), Espera);
+    }
+
+    [Fact]
+    public async Task Elaborados_muestran_aviso_con_su_numero_y_aceptar_los_finaliza()
+    {
+        await using var e = await Entorno.CrearAsync();
+        var layout = e.Arrancar();
+        layout.WaitForAssertion(() => Assert.Equal("2", layout.Find(".kitchen-alert .badge").TextContent), Espera);
+        layout.Find(".kitchen-alert").Click();
+        layout.WaitForAssertion(() => Assert.Contains("Croquetas", layout.FindComponent<DialogElaborados>().Markup), Espera);
+        layout.Find(".modal-footer-fixed .btn-app-primary").Click();
+
+        layout.WaitForAssertion(() => Assert.Empty(layout.FindAll(".kitchen-alert")), Espera);
+        Assert.Empty(e.Estado.BuscarTerminal(1, 1)!.Elaborados);
+    }
+
+    [Fact]
+    public async Task Layout_menu_modo_oscuro_avisos_y_wifi()
+    {
+        Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", "Casa;-60;192.168.1.20;72;5180");
+        try
+        {
+            await using var e = await Entorno.CrearAsync();
+            var layout = e.Arrancar();
+            layout.Find(".menu-toggle").Click();
+            layout.Find("nav.sidebar.open");
+            layout.Find(".menu-overlay").Click();
+            layout.Find("nav.sidebar.closed");
+
+            layout.Find(".mode-toggle").Click();
+            layout.Find(".layout-wrapper.dark-mode");
+            Assert.True(Preferences.Get("MODO_OSCURO", false));
+
+            await layout.InvokeAsync(() => e.EstadoGlobal.Notificar("Hola", "Success"));
+            Assert.Equal("Hola", layout.Find(".snackbar.success").TextContent);
+
+            layout.WaitForElement(".wifi-circle.wifi-level-3", Espera).Click();
+            Assert.Contains("Información WiFi", layout.Markup);
+            Assert.Contains("Intensidad: 50% (-60 dBm)", layout.Markup);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", null);
+        }
+    }
+}

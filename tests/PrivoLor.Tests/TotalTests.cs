@@ -1,0 +1,246 @@
+using Bunit;
+using Maitre7Shared.Models.DTOs;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Storage;
+using PrivoLor.Components.Pages;
+using Servidor;
+using System.Text;
+
+namespace PrivoLor.Tests;
+
+/// <summary>The bill (Total): open, discount and surcharge, line actions, leave, invoice, change table.</summary>
+public class TotalTests
+{
+    internal static readonly TimeSpan Espera = TimeSpan.FromSeconds(15);
+
+    internal static async Task<Entorno> EntornoAsync(int tpv = 1)
+    {
+        var e = await Entorno.CrearAsync(tpv);
+        e.Arrancar();
+        e.EstadoGlobal.EstablecerCamareroActual(e.EstadoGlobal.Camareros.First());
+        return e;
+    }
+
+    internal static IRenderedComponent<Total> AbrirTotal(Entorno e, int mesa)
+    {
+        var p = e.Bunit.Render<Total>(ps => ps.Add(x => x.MesaNumero, mesa));
+        p.WaitForState(() => p.FindAll(".buttons-container").Count > 0, Espera);
+        return p;
+    }
+
+    /// <summary>Clicks the first element of the selector holding the text, once it is on screen.</summary>
+    internal static void Pulsar<T>(IRenderedComponent<T> c, string texto, string selector = "button") where T : IComponent
+    {
+        c.WaitForState(() => c.FindAll(selector).Any(b => b.TextContent.Contains(texto)), Espera);
+        c.FindAll(selector).First(b => b.TextContent.Contains(texto)).Click();
+    }
+
+    /// <summary>Types a value on the numeric keypad and accepts it.</summary>
+    internal static void Teclear<T>(IRenderedComponent<T> c, string valor) where T : IComponent
+    {
+        foreach (var tecla in valor + "✔") Pulsar(c, tecla.ToString(), ".keyboard-grid button");
+    }
+
+    internal static string Uri(Entorno e) => e.Bunit.Services.GetRequiredService<NavigationManager>().Uri;
+
+    static void MenuLateral(Entorno e, string opcion) => Pulsar(e.Bunit.Render(e.EstadoGlobal.MenuLateral!), opcion, ".mud-nav-link");
+
+    static void Linea(IRenderedComponent<Total> p, string nombre, string accion)
+    {
+        Pulsar(p, nombre, "tbody tr");
+        if (p.FindAll(".menu-popover").Count == 0) Pulsar(p, "☰");
+        Pulsar(p, accion, ".menu-item");
+    }
+
+    static void Guardar(IRenderedComponent<Total> p)
+    {
+        Pulsar(p, "✔", ".buttons-container button");
+        Pulsar(p, "Aceptar", ".modal-overlay button");
+    }
+
+    [Fact]
+    public async Task Abrir_MuestraLineasYTotalYOcupaLaMesa()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+
+        Assert.Equal(3, p.FindAll("tbody tr").Count(f => f.TextContent.Contains("Caña") || f.TextContent.Contains("Tortilla") || f.TextContent.Contains("Croquetas")));
+        Assert.Contains("17.10", p.Find(".total-importe").TextContent);
+        Assert.Equal(1, e.Estado.BuscarMesa(3)!.Terminal);
+    }
+
+    [Fact]
+    public async Task Abrir_MesaDeOtroTerminal_VuelveSinOcuparla()
+    {
+        await using var e = await EntornoAsync();
+        e.Estado.BuscarMesa(3)!.Terminal = 2;
+        var p = e.Bunit.Render<Total>(ps => ps.Add(x => x.MesaNumero, 3));
+
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        Assert.Equal(2, e.Estado.BuscarMesa(3)!.Terminal);
+        Assert.DoesNotContain("Tortilla", p.Markup);
+    }
+
+    [Fact]
+    public async Task Abrir_ConReserva_OcupaConLosDatosDeLaReservaYSinPedidosVaALaComanda()
+    {
+        await using var e = await EntornoAsync();
+        var p = e.Bunit.Render<Total>(ps => ps.Add(x => x.MesaNumero, 7));
+
+        Pulsar(p, "Sí, con reserva");
+
+        p.WaitForState(() => Uri(e).EndsWith("/comanda/7"), Espera);
+        var mesa = e.Estado.BuscarMesa(7)!;
+        Assert.Equal((4, 2d, 0), (mesa.Datos.Cubiertos, mesa.Datos.Cliente ?? 0, mesa.Terminal));
+    }
+
+    [Fact]
+    public async Task Descuento_AñadeSubtotalYDescuentoYSeGuarda()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+
+        MenuLateral(e, "Descuento %");
+        Teclear(p, "10");
+
+        p.WaitForState(() => p.Markup.Contains("10.00 %Dto sobre 17.10"), Espera);
+        Assert.Contains("15.39", p.Find(".total-importe").TextContent);
+        Guardar(p);
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        Assert.Equal(15.39, EstadoServidor.Importe(e.Estado.BuscarMesa(3)!.Lineas));
+    }
+
+    [Fact]
+    public async Task SinPermisoDeDescuentos_SoloSeAplicaElIncremento()
+    {
+        await using var e = await EntornoAsync();
+        e.EstadoGlobal.EstablecerCamareroActual(new CamareroDTO { Cajero = 9, Nombre = "Sin descuentos", Permisos = "000000000011000010" });
+        var avisos = new List<string>();
+        e.EstadoGlobal.OnNotificar += (m, _) => avisos.Add(m);
+        var p = AbrirTotal(e, 3);
+
+        MenuLateral(e, "Descuento %");
+        Assert.Contains("No tienes permiso para aplicar descuentos.", avisos);
+        Assert.Empty(p.FindAll(".keyboard-grid"));
+        MenuLateral(e, "Incremento %");
+        Teclear(p, "10");
+
+        p.WaitForState(() => p.Markup.Contains("10.00 %Inc. sobre 17.10"), Espera);
+        Assert.Contains("18.81", p.Find(".total-importe").TextContent);
+    }
+
+    [Fact]
+    public async Task AccionesDeLinea_ServidoInvitaIncrementaYAnulaConMotivo()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+
+        Linea(p, "Caña", "Marcar como servido");
+        Pulsar(p, "Invita", ".buttons-container button");
+        Pulsar(p, "Aceptar", ".modal-overlay button");
+        Linea(p, "Croquetas", "Incrementar");
+        Linea(p, "Tortilla", "Eliminar");
+        p.WaitForState(() => p.FindAll(".motivo-item").Count > 0, Espera);
+        p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!.Change("3");
+        Pulsar(p, "Aceptar", ".modal-overlay button");
+        p.WaitForState(() => !p.Markup.Contains("Tortilla"), Espera);
+        Guardar(p);
+
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        var lineas = e.Estado.BuscarMesa(3)!.Lineas;
+        var caña = lineas.Single(l => l.Nombre == "Caña");
+        Assert.Equal((true, 1, 0d), (caña.Servido, caña.ProductoInvitado, caña.ImporteLinea));
+        Assert.Equal(14, lineas.Single(l => l.Nombre == "Croquetas").ImporteLinea);
+        Assert.DoesNotContain(lineas, l => l.Nombre == "Tortilla");
+        Assert.Equal("Mal Estado", e.Estado.Devoluciones.Single(d => d.Nombre == "Tortilla").MotivoAnulacion);
+    }
+
+    [Fact]
+    public async Task LineaDePeso_PideElPesoYSeMarcaParaEnviar()
+    {
+        await using var e = await EntornoAsync();
+        e.Estado.Añadir(e.Estado.BuscarMesa(3)!, new PedidoDTO { CodigoProducto = 303, Nombre = "Chuletón (kg)", Tipo = "A", Peso = 1, PrecioNivel = 1, EsperaCocina = 1, Grupo = 3, TipoIVA = 2 });
+        var p = AbrirTotal(e, 3);
+
+        Pulsar(p, "Chuletón", "tbody tr");
+        Teclear(p, "0.5");
+        p.WaitForState(() => p.Markup.Contains("22.50"), Espera);
+        Pulsar(p, "☰");
+        Pulsar(p, "Marcar para Enviar", ".menu-item");
+        Guardar(p);
+
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        var chuleton = e.Estado.BuscarMesa(3)!.Lineas.Single(l => l.CodigoProducto == 303);
+        Assert.Equal((0.5, 22.5, 0), (chuleton.Cantidad, chuleton.ImporteLinea, chuleton.EsperaCocina));
+    }
+
+    [Fact]
+    public async Task Salir_DescartandoNoCambiaNadaYGuardandoEnviaLosCambios()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+        Linea(p, "Caña", "Incrementar");
+        Pulsar(p, "✔", ".buttons-container button");
+        Pulsar(p, "Cancelar", ".modal-overlay button");
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);
+        Assert.Equal(2, e.Estado.BuscarMesa(3)!.Lineas.Single(l => l.Nombre == "Caña").Cantidad);
+
+        p = AbrirTotal(e, 3);
+        Linea(p, "Caña", "Incrementar");
+        Guardar(p);
+
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Lineas.Single(l => l.Nombre == "Caña").Cantidad == 3, Espera);
+        Assert.Equal(0, e.Estado.BuscarMesa(3)!.Terminal);
+    }
+
+    [Fact]
+    public async Task ImprimirFactura_EnLaImpresoraDelServidor()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+
+        MenuLateral(e, "Imprimir factura");
+        Pulsar(p, "Imprimir", ".modal-overlay button");
+
+        p.WaitForState(() => e.Estado.Impresiones.Count == 1, Espera);
+        Assert.Contains("FACTURA A/121", File.ReadAllText(e.Estado.Impresiones[0]));
+        Assert.Equal((1, 121), (e.Estado.BuscarMesa(3)!.Impresa, e.Estado.BuscarMesa(3)!.Datos.NrFactura));
+    }
+
+    [Fact]
+    public async Task ImprimirFactura_PorBluetoothConElQrVerifactu()
+    {
+        await using var e = await EntornoAsync();
+        Preferences.Set("NombreImpresora", "Impresora BT");
+        Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
+        var p = AbrirTotal(e, 3);
+
+        MenuLateral(e, "Imprimir factura");
+        Pulsar(p, "Imprimir", ".modal-overlay button");
+
+        var fichero = Path.Combine(e.Carpeta, "Bluetooth", "AA-BB-CC-DD-EE-01.bin");
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Impresa == 1, Espera);
+        var bytes = File.ReadAllBytes(fichero);
+        var texto = Encoding.GetEncoding("CP437").GetString(bytes);
+        Assert.Contains("RESTAURANTE EL PUERTO", texto);
+        Assert.Contains("Cana", texto);
+        Assert.Contains("\u001D(k", texto);
+        Assert.Contains("numserie=A121", texto);
+        Assert.Empty(e.Estado.Impresiones);
+    }
+
+    [Fact]
+    public async Task CambiarMesa_PasaLasLineasALaMesaDestino()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+
+        MenuLateral(e, "Cambiar mesa");
+        Teclear(p, "4");
+
+        p.WaitForState(() => e.Estado.BuscarMesa(4)!.Lineas.Count == 3, Espera);
+        Assert.Empty(e.Estado.BuscarMesa(3)!.Lineas);
+        Assert.Equal(17.1, EstadoServidor.Importe(e.Estado.BuscarMesa(4)!.Lineas));
+    }
+}
