@@ -59,7 +59,6 @@ namespace Maitre7.Shared.Models.DTOs
         public string? MerchantId { get; set; }
         public string? CodigoAutorizacion { get; set; }
         public string? IdentificadorRTS { get; set; }
-        public string? NumeroOperacionBanco { get; set; }
         public string? ReciboCliente { get; set; }
         public string? ReciboComercio { get; set; }
         public string? CodigoResultado { get; set; }

@@ -245,10 +245,6 @@ namespace Maitre7Shared.Models.DTOs
         public bool ReemplazoPendiente { get; set; }
         public bool PuedeSerAsociado { get; set; }
         public bool EsAsociado { get; set; }
-        public int nrLocal { get; set; }
-        public int nrTpv { get; set; }
-        public double id { get; set; }
-        public string? texto { get; set; }
 
         [JsonIgnore] public double Codigo => CodigoProducto;
     }

@@ -188,6 +188,8 @@ namespace Servidor
             {
                 var factura = estado.NuevaFactura(f.LocalyTpv.Local, 0, f.Lineas ?? []);
                 factura.NrMesa = 100000 + factura.Numero;
+                // The Bluetooth ticket (factura-bt) prints the number its QR carries.
+                if (estado.BuscarMesa(f.NrMesa, f.LocalyTpv.Local) is { } m) m.Preasignada = factura.Numero;
                 return factura.NrMesa;
             });
             mesa.MapPost("cobrar-factura", (FacturaDTO f) =>

@@ -3,13 +3,33 @@
 using Android.App;
 using Android.Content;
 using Bunit;
-using Xunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.Storage;
 using PrivoLor.Components.Layout;
 using PrivoLor.Components.Pages;
 using PrivoLor.Services;
 
 namespace PrivoLor.Tests;
+
+static class Interaccion
+{
+    /// <summary>
+    /// Clicks the element (the first whose text holds texto), or changes it to valor, on the renderer's
+    /// thread, so no render of the app's own comes between finding it and raising the event; then
+    /// waits for the element's handler.
+    /// </summary>
+    public static async Task PulsarAsync<T>(this IRenderedComponent<T> c, string selector, string? texto = null, object? valor = null) where T : IComponent
+    {
+        Task? evento = null;
+        await c.InvokeAsync(() =>
+        {
+            var elemento = c.FindAll(selector).First(x => texto == null || x.TextContent.Contains(texto));
+            evento = valor == null ? elemento.ClickAsync(new MouseEventArgs()) : elemento.ChangeAsync(new ChangeEventArgs { Value = valor });
+        });
+        await evento!;
+    }
+}
 
 public class InicioTests
 {
@@ -38,21 +58,22 @@ public class InicioTests
         var avisos = Avisos(e);
         var puerto = new Uri(e.Servidor.Urls.First()).Port.ToString();
         var layout = e.Bunit.Render<MainLayout>();
-        layout.WaitForElement("#ipServidor", Espera).Change("127.0.0.1");
-        layout.Find("#puertoServidor").Change("50a");
-        layout.Find(".modal-contenido .btn-app-primary").Click();
+        layout.WaitForElement("#ipServidor", Espera);
+        await layout.PulsarAsync("#ipServidor", valor: "127.0.0.1");
+        await layout.PulsarAsync("#puertoServidor", valor: "50a");
+        await layout.PulsarAsync("button", "Guardar");
         Assert.Contains("El puerto debe ser un número válido.", avisos);
 
-        layout.Find("#ipServidor").Change("no es ip");
-        layout.Find("#puertoServidor").Change(puerto);
-        layout.Find(".modal-contenido .btn-app-primary").Click();
-        layout.WaitForAssertion(() => Assert.Contains("No se pudo conectar con el servidor.", avisos), Espera);
-        layout.Find(".modal-contenido .btn-app-secondary").Click();
+        await layout.PulsarAsync("#ipServidor", valor: "no es ip");
+        await layout.PulsarAsync("#puertoServidor", valor: puerto);
+        await layout.PulsarAsync("button", "Guardar");
+        Assert.Contains("No se pudo conectar con el servidor.", avisos);
+        await layout.PulsarAsync("button", "Cancelar");
         Assert.Contains(0, e.Salidas);
 
-        layout.Find("#ipServidor").Change("127.0.0.1");
-        layout.Find("#timeoutSegundos").Change("7");
-        layout.Find(".modal-contenido .btn-app-primary").Click();
+        await layout.PulsarAsync("#ipServidor", valor: "127.0.0.1");
+        await layout.PulsarAsync("#timeoutSegundos", valor: "7");
+        await layout.PulsarAsync("button", "Guardar");
         layout.WaitForAssertion(() => layout.FindComponent<NumeroTerminal>(), Espera);
         Assert.Equal($"http://127.0.0.1:{puerto}/", new ConfiguracionService().UrlServidor);
         Assert.Equal(7, new ConfiguracionService().TimeoutSegundos);
@@ -64,13 +85,14 @@ public class InicioTests
         await using var e = await Entorno.CrearAsync(configurado: false);
         await new ConfiguracionService().GuardarConfiguracionAsync(e.Servidor.Urls.First() + "/");
         var layout = e.Bunit.Render<MainLayout>();
-        layout.WaitForElement("select.terminal-select", Espera).Change("2");
-        layout.Find(".modal-footer .btn-app-primary").Click();
+        layout.WaitForElement("select.terminal-select", Espera);
+        await layout.PulsarAsync("select.terminal-select", valor: "2");
+        await layout.PulsarAsync(".modal-footer button", "Aceptar");
 
         Assert.Equal(1, Preferences.Get("CODIGOCOMANDERO_LOCAL", 0));
         Assert.Equal(2, Preferences.Get("CODIGOCOMANDERO_NRTPV", 0));
         Assert.Contains("Reinicio necesario", layout.Markup);
-        layout.Find(".modal-reinicio .btn-app-primary").Click();
+        await layout.PulsarAsync(".modal-reinicio button", "Cerrar aplicación");
         Assert.Contains(0, e.Salidas);
     }
 
@@ -81,7 +103,7 @@ public class InicioTests
         e.Estado.BuscarTerminal(1, 1)!.Identificador = "otra-tablet";
         var layout = e.Bunit.Render<MainLayout>();
         layout.WaitForAssertion(() => Assert.Contains("Reemplazar dispositivo", layout.Markup), Espera);
-        layout.Find(".modal-content .btn-app-primary").Click();
+        await layout.PulsarAsync("button", "Reemplazar");
 
         layout.WaitForAssertion(() => Assert.NotEmpty(e.EstadoGlobal.Productos), Espera);
         Assert.Equal(await SecureStorage.GetAsync("IdentificadorDispositivo"), e.Estado.BuscarTerminal(1, 1)!.Identificador);
@@ -117,7 +139,7 @@ public class InicioTests
         e.Estado.FechaUltimaFactura = DateTime.Today.AddDays(dias);
         var layout = e.Bunit.Render<MainLayout>();
         layout.WaitForAssertion(() => Assert.Contains(titulo, layout.Markup), Espera);
-        layout.Find(".modal-content .btn-app-primary").Click();
+        await layout.PulsarAsync("button", "Cerrar aplicación");
 
         Assert.Contains(0, e.Salidas);
         Assert.Empty(e.EstadoGlobal.Productos);
@@ -146,11 +168,11 @@ public class InicioTests
         await using var e = await Entorno.CrearAsync();
         var layout = e.Arrancar();
         layout.WaitForAssertion(() => Assert.Equal("2", layout.Find(".kitchen-alert .badge").TextContent), Espera);
-        layout.Find(".kitchen-alert").Click();
+        await layout.PulsarAsync(".kitchen-alert");
         layout.WaitForAssertion(() => Assert.Contains("Croquetas", layout.FindComponent<DialogElaborados>().Markup), Espera);
-        layout.Find(".modal-footer-fixed .btn-app-primary").Click();
+        await layout.PulsarAsync(".modal-footer-fixed .btn-app-primary");
 
-        layout.WaitForAssertion(() => Assert.Empty(layout.FindAll(".kitchen-alert")), Espera);
+        Assert.Empty(layout.FindAll(".kitchen-alert"));
         Assert.Empty(e.Estado.BuscarTerminal(1, 1)!.Elaborados);
     }
 
@@ -162,19 +184,20 @@ public class InicioTests
         {
             await using var e = await Entorno.CrearAsync();
             var layout = e.Arrancar();
-            layout.Find(".menu-toggle").Click();
+            await layout.PulsarAsync(".menu-toggle");
             layout.Find("nav.sidebar.open");
-            layout.Find(".menu-overlay").Click();
+            await layout.PulsarAsync(".menu-overlay");
             layout.Find("nav.sidebar.closed");
 
-            layout.Find(".mode-toggle").Click();
+            await layout.PulsarAsync(".mode-toggle");
             layout.Find(".layout-wrapper.dark-mode");
             Assert.True(Preferences.Get("MODO_OSCURO", false));
 
             await layout.InvokeAsync(() => e.EstadoGlobal.Notificar("Hola", "Success"));
             Assert.Equal("Hola", layout.Find(".snackbar.success").TextContent);
 
-            layout.WaitForElement(".wifi-circle.wifi-level-3", Espera).Click();
+            layout.WaitForElement(".wifi-circle.wifi-level-3", Espera);
+            await layout.PulsarAsync(".wifi-circle");
             Assert.Contains("Información WiFi", layout.Markup);
             Assert.Contains("Intensidad: 50% (-60 dBm)", layout.Markup);
         }

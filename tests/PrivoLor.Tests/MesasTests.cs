@@ -2,7 +2,6 @@
 // orders, kitchen message and printers, settings, Bluetooth printer and logs.
 using System.IO.Compression;
 using Bunit;
-using Xunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -34,16 +33,12 @@ public class MesasTests
         return lista;
     }
 
-    static void Menu(Entorno e, string texto) =>
-        e.Bunit.Render(e.EstadoGlobal.MenuLateral!).FindAll(".mud-nav-link").First(a => a.TextContent.Contains(texto)).Click();
+    static Task Menu(Entorno e, string texto) => e.Bunit.Render(e.EstadoGlobal.MenuLateral!).PulsarAsync(".mud-nav-link", texto);
 
-    static AngleSharp.Dom.IElement Boton<T>(IRenderedComponent<T> pagina, string texto) where T : IComponent =>
-        pagina.FindAll("button").First(b => b.TextContent.Contains(texto));
-
-    static void Teclear<T>(IRenderedComponent<T> pagina, string numero) where T : IComponent
+    static async Task Teclear<T>(IRenderedComponent<T> pagina, string numero) where T : IComponent
     {
         foreach (var tecla in numero + "✔")
-            pagina.FindAll(".keyboard-grid button").First(b => b.TextContent == tecla.ToString()).Click();
+            await pagina.PulsarAsync(".keyboard-grid button", tecla.ToString());
     }
 
     static string Uri(Entorno e) => e.Bunit.Services.GetRequiredService<NavigationManager>().Uri;
@@ -55,15 +50,15 @@ public class MesasTests
         await using var _ = e;
         var pagina = e.Bunit.Render<Camareros>();
         pagina.WaitForAssertion(() => Assert.Equal(3, pagina.FindAll(".camarero-card").Count), Espera);
-        pagina.FindAll(".camarero-card")[1].Click();
-        Teclear(pagina, "1233");
+        await pagina.PulsarAsync(".camarero-card", "Luis");
+        await Teclear(pagina, "1233");
         Assert.Contains("Contraseña incorrecta", avisos);
         pagina.WaitForElement(".keyboard-grid", Espera);
-        Teclear(pagina, "1234");
+        await Teclear(pagina, "1234");
         Assert.EndsWith("/listamesas", Uri(e));
         Assert.Equal("Luis", e.EstadoGlobal.CamareroActual!.Nombre);
 
-        Menu(e, "Finalizar");
+        await Menu(e, "Finalizar");
         Assert.Contains(0, e.Salidas);
     }
 
@@ -76,23 +71,23 @@ public class MesasTests
         Assert.Equal(10, lista.FindAll("tbody tr").Count);
         Assert.Contains(avisos, a => a.Contains("modo DEMO"));
 
-        Menu(e, "Mesas ocupadas");
+        await Menu(e, "Mesas ocupadas");
         Assert.Equal("mesa-3", lista.Find("tbody tr").Id);
-        Menu(e, "Mesas facturadas");
+        await Menu(e, "Mesas facturadas");
         Assert.Empty(lista.FindAll("tbody tr"));
-        Menu(e, "Todas las mesas");
-        Menu(e, "Suma");
+        await Menu(e, "Todas las mesas");
+        await Menu(e, "Suma");
         Assert.Contains(avisos, a => a.Contains("Total de mesas ocupadas") && a.Contains("17"));
 
-        lista.Find("#mesa-3").Click();
+        await lista.PulsarAsync("#mesa-3");
         Assert.Contains("mesa-seleccionada", lista.Find("#mesa-3").ClassName);
         Assert.False(lista.Find(".btn-app-warning").HasAttribute("disabled"));
 
-        lista.Find(".mesa-selector").Click();
-        Teclear(lista, "99");
+        await lista.PulsarAsync(".mesa-selector");
+        await Teclear(lista, "99");
         Assert.Contains("❌ La mesa 99 no existe.", avisos);
-        lista.Find(".mesa-selector").Click();
-        Teclear(lista, "7");
+        await lista.PulsarAsync(".mesa-selector");
+        await Teclear(lista, "7");
         lista.WaitForAssertion(() => Assert.Contains(e.Bunit.JSInterop.Invocations,
             i => i.Identifier == "scrollToMesa" && (string)i.Arguments[0]! == "mesa-7"), Espera);
         Assert.Contains("Mesa nro: 7", lista.Find(".mesa-selector").TextContent);
@@ -112,7 +107,7 @@ public class MesasTests
         Assert.Contains("ocupada", salones.Find("#mesa-3").ClassName);
         salones.WaitForAssertion(() => Assert.Contains(e.Bunit.JSInterop.Invocations, i => i.Identifier == "setupLongPress"), Espera);
 
-        Menu(e, "Terraza");
+        await Menu(e, "Terraza");
         salones.WaitForElement("#mesa-10", Espera);
         Assert.Empty(salones.FindAll("#mesa-3"));
         Assert.Contains("VIP", salones.Find("#mesa-10").TextContent);
@@ -129,14 +124,14 @@ public class MesasTests
         var (e, _) = await ArrancarAsync();
         await using var __ = e;
         var lista = Lista(e);
-        lista.Find("#mesa-3").Click();
-        Boton(lista, "Proforma").Click();
-        lista.WaitForElement(".modal-content .btn-app-primary", Espera).Click();
+        await lista.PulsarAsync("#mesa-3");
+        await lista.PulsarAsync("button", "Proforma");
+        await lista.PulsarAsync(".modal-content .btn-app-primary");
         lista.WaitForAssertion(() => Assert.Contains(e.Estado.Impresiones, r => r.Contains("PROFORMA-1-3")), Espera);
 
-        lista.WaitForElement("#mesa-3", Espera).Click();
-        Boton(lista, "Factura").Click();
-        lista.WaitForElement(".modal-content .btn-app-primary", Espera).Click();
+        await lista.PulsarAsync("#mesa-3");
+        await lista.PulsarAsync("button", "Factura");
+        await lista.PulsarAsync(".modal-content .btn-app-primary");
         lista.WaitForAssertion(() => Assert.Equal(121, e.Estado.BuscarMesa(3)!.Datos.NrFactura), Espera);
         Assert.Contains(e.Estado.Impresiones, r => r.Contains("FACTURA-1-3"));
         lista.WaitForAssertion(() => Assert.Contains("🧾", lista.Find("#mesa-3 .factura-icon").TextContent), Espera);
@@ -150,9 +145,9 @@ public class MesasTests
         Preferences.Set("MacImpresora", Mac);
         Preferences.Set("NombreImpresora", "Impresora BT");
         var lista = Lista(e);
-        lista.Find("#mesa-3").Click();
-        Boton(lista, "Factura").Click();
-        lista.WaitForElement(".modal-content .btn-app-primary", Espera).Click();
+        await lista.PulsarAsync("#mesa-3");
+        await lista.PulsarAsync("button", "Factura");
+        await lista.PulsarAsync(".modal-content .btn-app-primary");
 
         var mesa = e.Estado.BuscarMesa(3)!;
         lista.WaitForAssertion(() => Assert.Equal(1, mesa.Impresa), TimeSpan.FromSeconds(15));
@@ -170,8 +165,8 @@ public class MesasTests
         await using var __ = e;
         e.Estado.BuscarMesa(3)!.Terminal = 2;
         var lista = Lista(e);
-        lista.Find("#mesa-3").Click();
-        Boton(lista, "Factura").Click();
+        await lista.PulsarAsync("#mesa-3");
+        await lista.PulsarAsync("button", "Factura");
         lista.WaitForAssertion(() => Assert.Contains(avisos, a => a.Contains("Mesa abierta por el terminal 2")), Espera);
         Assert.Empty(lista.FindAll(".modal-content"));
         Assert.Equal(0, e.Estado.BuscarMesa(3)!.Datos.NrFactura);
@@ -184,9 +179,9 @@ public class MesasTests
         await using var __ = e;
         e.Estado.BuscarMesa(1)!.Datos.Cliente = 2;
         var lista = Lista(e);
-        lista.Find("#mesa-1 .cliente-icon").Click();
+        await lista.PulsarAsync("#mesa-1 .cliente-icon");
         Assert.Contains("María López", lista.Find(".modal-content").TextContent);
-        Boton(lista, "Quitar cliente").Click();
+        await lista.PulsarAsync("button", "Quitar cliente");
 
         lista.WaitForAssertion(() => Assert.Contains("Cliente eliminado correctamente", avisos), Espera);
         Assert.Equal<double?>(0, e.Estado.BuscarMesa(1)!.Datos.Cliente);
@@ -199,8 +194,8 @@ public class MesasTests
         var (e, _) = await ArrancarAsync();
         await using var __ = e;
         var lista = Lista(e);
-        lista.Find("#mesa-5 .icon-pyc").Click();
-        Boton(lista, "Sí, cancelar QR").Click();
+        await lista.PulsarAsync("#mesa-5 .icon-pyc");
+        await lista.PulsarAsync("button", "Sí, cancelar QR");
 
         lista.WaitForAssertion(() => Assert.Equal("", e.Estado.BuscarMesa(5)!.Datos.ClavePYC), Espera);
         Assert.Empty(e.Estado.BuscarMesa(5)!.PedidosQR);
@@ -213,12 +208,12 @@ public class MesasTests
         var (e, avisos) = await ArrancarAsync();
         await using var __ = e;
         var lista = Lista(e);
-        Menu(e, "Mensaje a cocina");
-        Boton(lista, "Enviar").Click();
+        await Menu(e, "Mensaje a cocina");
+        await lista.PulsarAsync("button", "Enviar");
         Assert.Empty(e.Estado.MensajesCocina);
 
-        lista.Find("textarea").Input("Sin gluten en la mesa 3");
-        Boton(lista, "Enviar").Click();
+        await lista.PulsarAsync("textarea", valor: "Sin gluten en la mesa 3");
+        await lista.PulsarAsync("button", "Enviar");
         lista.WaitForAssertion(() => Assert.Contains("📢 Mensaje enviado correctamente a cocina.", avisos), Espera);
         var mensaje = Assert.Single(e.Estado.MensajesCocina);
         Assert.Equal("Sin gluten en la mesa 3", mensaje.Mensaje);
@@ -231,13 +226,13 @@ public class MesasTests
         var (e, _) = await ArrancarAsync();
         await using var __ = e;
         var lista = Lista(e);
-        Menu(e, "Impresora factura");
+        await Menu(e, "Impresora factura");
         Assert.Equal(2, Preferences.Get("IMPRESORA_FACTURA", 1));
         Assert.Contains("Factura  2", lista.Find(".btn-app-info").TextContent);
 
-        Menu(e, "Impresoras cocina");
-        lista.Find(".impresora-item input").Change(false);
-        Boton(lista, "Aceptar").Click();
+        await Menu(e, "Impresoras cocina");
+        await lista.PulsarAsync(".impresora-item input", valor: false);
+        await lista.PulsarAsync("button", "Aceptar");
         lista.WaitForAssertion(() => Assert.Equal('0', e.Estado.BuscarTerminal(1, 1)!.Parametro.EmpImpresionCocina[11]), Espera);
         Assert.Equal("0000000000001100000100000000000000000", e.EstadoGlobal.Configuracion.EmpImpresionCocina);
     }
@@ -249,15 +244,15 @@ public class MesasTests
         await using var __ = e;
         var pagina = e.Bunit.Render<Configuracion>();
         pagina.WaitForAssertion(() => Assert.Equal(2, pagina.FindAll("select").Count), Espera);
-        pagina.FindAll("select")[0].Change("17");
-        Boton(pagina, "Guardar tamaño").Click();
+        await pagina.PulsarAsync("select", " px", valor: "17");
+        await pagina.PulsarAsync("button", "Guardar tamaño");
         pagina.WaitForAssertion(() => Assert.EndsWith("/camareros", Uri(e)), Espera);
         Assert.Equal(17, e.Estado.BuscarTerminal(1, 1)!.Parametro.TamanoLetra);
         Assert.Equal(17, Preferences.Get("TamanoLetra", 0));
         Assert.Equal(17, e.EstadoGlobal.Configuracion.TamanoLetra);
 
-        pagina.FindAll("select")[1].Change("2");
-        Boton(pagina, "Cambiar terminal").Click();
+        await pagina.PulsarAsync("select", "Tablet", valor: "2");
+        await pagina.PulsarAsync("button", "Cambiar terminal");
         pagina.WaitForAssertion(() => Assert.Contains("Reinicio necesario", pagina.Markup), Espera);
         Assert.Equal(2, Preferences.Get("CODIGOCOMANDERO_NRTPV", 0));
         Assert.Equal(await SecureStorage.GetAsync("IdentificadorDispositivo"), e.Estado.BuscarTerminal(1, 2)!.Identificador);
@@ -270,11 +265,11 @@ public class MesasTests
         await using var __ = e;
         var pagina = e.Bunit.Render<ConfiguracionImpBT>();
         pagina.WaitForAssertion(() => Assert.Contains("Impresora BT — " + Mac, pagina.Markup), Espera);
-        pagina.FindAll("select")[1].Change("58");
-        Boton(pagina, "Probar impresión").Click();
+        await pagina.PulsarAsync("select", "58 mm", valor: "58");
+        await pagina.PulsarAsync("button", "Probar impresión");
         pagina.WaitForAssertion(() => Assert.True(File.Exists(Path.Combine(e.Carpeta, "Bluetooth", "AA-BB-CC-DD-EE-01.bin"))), Espera);
 
-        Boton(pagina, "Guardar impresora").Click();
+        await pagina.PulsarAsync("button", "Guardar impresora");
         Assert.Equal(Mac, Preferences.Get("MacImpresora", ""));
         Assert.Equal("Impresora BT", Preferences.Get("NombreImpresora", ""));
         Assert.Equal("58", Preferences.Get("FormatoImpresion", ""));
@@ -287,7 +282,7 @@ public class MesasTests
         await using var __ = e;
         e.Bunit.Services.GetRequiredService<ILogger<EnviarLogs>>().LogInformation("Prueba de log");
         var pagina = e.Bunit.Render<EnviarLogs>();
-        Boton(pagina, "Compartir logs").Click();
+        await pagina.PulsarAsync("button", "Compartir logs");
 
         pagina.WaitForAssertion(() => Assert.Contains("Selecciona la app para enviar el ZIP.", avisos), Espera);
         var zip = Assert.Single(Directory.GetFiles(Path.Combine(e.Carpeta, "Compartido"), "logs-*-1-1.zip"));

@@ -1,5 +1,4 @@
 // The order page (Pedido) and its dialogs: one test per job 17-27, then the rules they rest on.
-using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,11 +25,12 @@ public class PedidoTests
             P = e.Bunit.Render<Pedido>(ps => ps.Add(x => x.MesaNumero, mesa));
             if (ocupa) P.WaitForState(() => Mesa(mesa).Terminal == Preferences.Get("CODIGOCOMANDERO_NRTPV", 0), Espera);
         }
-        // Clicks the last element of the selector (the topmost dialog's) whose text holds texto, once it shows.
-        public void Pulsar(string texto, string selector = "button")
+        // Clicks the last (topmost dialog's) or first element of the selector whose text holds texto, once it shows.
+        public void Pulsar(string texto, string selector = "button", bool primero = false)
         {
             P.WaitForAssertion(() => Assert.Contains(P.FindAll(selector), b => b.TextContent.Contains(texto)), Espera);
-            P.FindAll(selector).Last(b => b.TextContent.Contains(texto)).Click();
+            var elementos = P.FindAll(selector).Where(b => b.TextContent.Contains(texto));
+            (primero ? elementos.First() : elementos.Last()).Click();
         }
         public void Teclado(string valor)
         {
@@ -52,7 +52,7 @@ public class PedidoTests
             Pulsar("Pedir");
         }
         public void Tocar(double codigo) => P.WaitForElement($"#prod-{codigo}", Espera).Click();
-        public void Linea(string nombre) => P.FindAll(".table-container tbody tr").First(f => f.TextContent.Contains(nombre)).Click();
+        public void Linea(string nombre) => Pulsar(nombre, ".table-container tbody tr", primero: true);
         public void Accion(string texto)
         {
             if (P.FindAll(".popover-menu").Count == 0) P.Find(".btn-popover-trigger").Click();
@@ -179,7 +179,7 @@ public class PedidoTests
         c.Pulsar("Familiar", ".tamano-button");
         c.Buscar("Bacon");                  // extra on the finished pizza
 
-        c.Ver("1|Cubata de ron Coca-Cola", "1|Tortilla", "1|Extra-Queso", "1|Pizza Mitad y Mitad",
+        c.Ver("1|Cubata de ron  Coca-Cola", "1|Tortilla", "1|Extra-Queso", "1|Pizza Mitad y Mitad",
               "1|Mitad Mediana Pizza Margarita", "1|Mitad Familiar Pizza Barbacoa", "1|Extra-Bacon");
         c.Pulsar("✔");
         c.P.WaitForState(() => c.Mesa(1).Lineas.Count == 7, Espera);

@@ -176,6 +176,24 @@ public class TotalTests
     }
 
     [Fact]
+    public async Task ComponenteDeMenu_SeReemplazaPorOtroDelMenu()
+    {
+        await using var e = await EntornoAsync();
+        var mesa = e.Estado.BuscarMesa(4)!;
+        e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 500, Nombre = "Menú del día", Tipo = "M", Cantidad = 1, PrecioUnitario = 12.5, ImporteLinea = 12.5, TipoIVA = 2 });
+        e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 203, Nombre = ">Ensalada mixta", Tipo = "A", Cantidad = 1, CodigoMenuPadre = 500, TipMenu = 1, TipoIVA = 2 });
+        var p = AbrirTotal(e, 4);
+
+        Linea(p, "Ensalada mixta", "Reemplazar");
+        Pulsar(p, "Sopa del día", ".producto-card");
+        p.WaitForState(() => p.FindAll(".table-container tr").Any(f => f.TextContent.Contains(">Sopa del día")), Espera);
+        Guardar(p);
+
+        p.WaitForState(() => mesa.Lineas.Any(l => l.CodigoProducto == 204), Espera);
+        Assert.Equal([500d, 204d], mesa.Lineas.Select(l => l.CodigoProducto));
+    }
+
+    [Fact]
     public async Task Salir_DescartandoNoCambiaNadaYGuardandoEnviaLosCambios()
     {
         await using var e = await EntornoAsync();
