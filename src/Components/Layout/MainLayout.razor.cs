@@ -64,6 +64,9 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
 
         EstadoGlobalService.OnCerrarMenu -= CloseDrawer;
         EstadoGlobalService.OnCerrarMenu += CloseDrawer;
+        // Each page sets its own side menu; the layout redraws to show it.
+        EstadoGlobalService.OnMenuCambiado -= RefrescarMenu;
+        EstadoGlobalService.OnMenuCambiado += RefrescarMenu;
 
         if (!_prefsCargadas)
         {
@@ -400,6 +403,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         AppCloser.CloseApp();
         return Task.CompletedTask;
     }
+
+    private void RefrescarMenu() => InvokeAsync(StateHasChanged);
 
     private void CloseDrawer()
     {
