@@ -1,10 +1,10 @@
 namespace Maitre7Shared.Models.DTOs
 {
     /// <summary>
-    /// The terminal's configuration, set from the first ParametroDTO by
+    /// The terminal's configuration: the fields of the first ParametroDTO, set by
     /// EstadoGlobalService.EstablecerConfiguracionTPV.
     /// </summary>
-    public class ConfiguracionTPV
+    public class ConfiguracionTPV : ParametroDTO
     {
         /// <summary>
         /// Position of each option in EmpOpciones, a string where '1' marks the option as active.
@@ -20,23 +20,6 @@ namespace Maitre7Shared.Models.DTOs
             ["ConfirmarPrecioCero"] = 6,
             ["ImprimirEtiquetaEnLugarDeNroMesaCuandoExista"] = 7,
         };
-
-        public string EmpOpciones { get; set; } = "";
-        public int EmpTarifa { get; set; }
-        public int MaximoMesas { get; set; }
-        public int MesasSalones { get; set; }
-        public int BotonEnvia { get; set; }
-        public int TamanoLetra { get; set; }
-        public int TipoCobroAceptado { get; set; }
-        public int Usuario { get; set; }
-        public string EmpImpresionCocina { get; set; } = "";
-        public List<string> ImpresorasPedidos { get; set; } = new();
-        public List<short> ImpresorasControl { get; set; } = new();
-        public string TipoDesglose { get; set; } = "";
-        public string DescripcionImpuesto { get; set; } = "";
-        public bool TieneVerifactu { get; set; }
-        public bool EsTbai { get; set; }
-        public int MotivoAnulacion { get; set; }
 
         public bool EstaActivo(string opcion)
         {
