@@ -130,12 +130,19 @@ public class EstadoServidor
         }
     }
 
+    // Discount or surcharge lines left with no product to apply to go, and an empty table is freed.
+    static void LiberarSiVacia(Mesa m)
+    {
+        if (m.Lineas.All(l => l.Tipo is "S" or "D" or "I")) m.Lineas.Clear();
+        if (m.Lineas.Count == 0 && m.Factura == null) Liberar(m);
+    }
+
     public void AnularUltimoPedido(Mesa m)
     {
         foreach (var u in m.UltimoPedido)
             if (m.Lineas.FirstOrDefault(l => l.Linea == u.Linea && l.CodigoProducto == u.CodigoProducto) is { } l) Restar(m, l, u.Cantidad);
         m.UltimoPedido = [];
-        if (m.Lineas.Count == 0 && m.Factura == null) Liberar(m);
+        LiberarSiVacia(m);
     }
 
     // A plain product line with no lines hanging from it (menu parts, halves, notes): lines like it merge.
@@ -175,7 +182,8 @@ public class EstadoServidor
             }
             if (l.Tipo is "S" or "D" or "I" && !ajustes)
             {
-                m.Lineas.RemoveAll(x => x.Tipo is "S" or "D" or "I");
+                // A new subtotal replaces the old one; a discount or surcharge only its own kind.
+                m.Lineas.RemoveAll(x => x.Tipo == "S" || x.Tipo is "D" or "I" && lote.Any(n => n.Tipo == x.Tipo && n.Cantidad > 0));
                 ajustes = true;
             }
             var igual = agrupa && Suelta(lote, l)
@@ -196,7 +204,7 @@ public class EstadoServidor
         }
         if (nuevos.Count > 0 || lote.Any(l => l.Cantidad < 0)) m.UltimoPedido = nuevos;
         if (comensales > 0) m.Datos.Cubiertos = comensales;
-        if (m.Lineas.Count == 0 && m.Factura == null) Liberar(m);
+        LiberarSiVacia(m);
     }
 
     // The ticket the server's printer prints, written to a file in CarpetaImpresion.

@@ -69,6 +69,7 @@ public class CobrosTests
 
         Pulsar(p, "Tarjeta");
         Pulsar(p, "MASTERCARD", ".tarjeta-card");
+        Teclear(p, "5"); // below the total: the keypad asks again
         Teclear(p, "20");
 
         p.WaitForState(() => e.Estado.Cobros.Count == 1, Espera);

@@ -397,7 +397,9 @@ public class PedidoTests
     {
         await using var c = await AbrirAsync(9, tpv: 2);
         c.Pulsar("✖", ".keyboard-grid button");  // diners prompt
-        c.Buscar("Tortilla");
+        c.Buscar("Varios");                 // zero price (ConfirmarPrecioCero), then PVPManual: the same keypad twice
+        c.Teclado("2");
+        c.Teclado("4.5");
         c.Pulsar("✔");
         Assert.Empty(c.Mesa(9).Lineas);
         c.Pulsar("Enviar");

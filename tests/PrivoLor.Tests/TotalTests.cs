@@ -208,8 +208,7 @@ public class TotalTests
         Linea(p, "Caña", "Incrementar");
         Guardar(p);
 
-        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Lineas.Single(l => l.Nombre == "Caña").Cantidad == 3, Espera);
-        Assert.Equal(0, e.Estado.BuscarMesa(3)!.Terminal);
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Lineas.Single(l => l.Nombre == "Caña").Cantidad == 3 && e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);
     }
 
     [Fact]
@@ -224,6 +223,7 @@ public class TotalTests
         p.WaitForState(() => e.Estado.Impresiones.Count == 1, Espera);
         Assert.Contains("FACTURA A/121", File.ReadAllText(e.Estado.Impresiones[0]));
         Assert.Equal((1, 121), (e.Estado.BuscarMesa(3)!.Impresa, e.Estado.BuscarMesa(3)!.Datos.NrFactura));
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);
     }
 
     [Fact]

@@ -30,16 +30,20 @@ namespace PrivoLor.Components.Pages
         private async Task AceptarTecladoNumerico(double? valor)
         {
             mostrarTecladoNumerico = false;
+            // Render and yield first, as with the sizes, so a keypad the caller opens next is a
+            // fresh one and not this closed one.
+            await InvokeAsync(StateHasChanged);
+            await Task.Yield();
             // TrySetResult lets a repeated tap complete nothing instead of throwing.
             tcsTeclado?.TrySetResult(valor);
-            await InvokeAsync(StateHasChanged);
         }
 
         private async Task CancelarTecladoNumerico()
         {
             mostrarTecladoNumerico = false;
-            tcsTeclado?.TrySetResult(null);
             await InvokeAsync(StateHasChanged);
+            await Task.Yield();
+            tcsTeclado?.TrySetResult(null);
         }
 
         /// <summary>

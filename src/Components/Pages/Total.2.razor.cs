@@ -148,6 +148,8 @@ namespace PrivoLor.Components.Pages
                         : (printedOk ? "🧾 Factura impresa por Bluetooth" : "❌ No se pudo imprimir por Bluetooth"),
                         printedOk ? "success" : "error");
                 }
+                await EjecutarConReintento(() => MesaServicio.DesocuparMesaAsync(MesaNumero, localyTpv),
+                    operacionNombre: "ConfirmarImprimirFactura");
                 if (EstadoGlobalService.SalonActivo == 0)
                     NavigationManager.NavigateTo($"/listamesas/{MesaNumero}");
                 else

@@ -9,11 +9,14 @@ window.setFocus = (el) => { if (el) el.focus(); };
 // A tap opens the table's order; holding it for 600 ms opens its bill.
 window.setupLongPress = (id, dotNetRef, mesa) => {
     const el = document.getElementById(id);
-    if (!el || el.dataset.longPress) return;
+    if (!el) return;
+    // Blazor reuses the element for another table when the room changes: the handlers read its current table.
+    el.dataset.mesa = mesa;
+    if (el.dataset.longPress) return;
     el.dataset.longPress = "1";
     let timer = null, largo = false;
-    const empezar = () => { largo = false; timer = setTimeout(() => { largo = true; dotNetRef.invokeMethodAsync("IrATotalDesdeJS", mesa); }, 600); };
-    const soltar = () => { clearTimeout(timer); if (!largo) dotNetRef.invokeMethodAsync("IrAComandaDesdeJS", mesa); };
+    const empezar = () => { largo = false; timer = setTimeout(() => { largo = true; dotNetRef.invokeMethodAsync("IrATotalDesdeJS", +el.dataset.mesa); }, 600); };
+    const soltar = () => { clearTimeout(timer); if (!largo) dotNetRef.invokeMethodAsync("IrAComandaDesdeJS", +el.dataset.mesa); };
     el.addEventListener("pointerdown", empezar);
     el.addEventListener("pointerup", soltar);
     el.addEventListener("pointerleave", () => clearTimeout(timer));
