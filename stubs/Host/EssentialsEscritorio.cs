@@ -27,7 +27,9 @@ public static class EssentialsEscritorio
         Fijar(typeof(Share), "SetDefault", new Compartir(Path.Combine(carpeta, "Compartido")));
         Fijar(typeof(Vibration), "SetDefault", new Vibracion());
         Fijar(typeof(HapticFeedback), "SetDefault", new Haptica());
-        Fijar(typeof(MainThread), "SetCustomImplementation", () => true, (Action<Action>)(a => a()));
+        // The device's main thread is the web view's dispatcher: here, the open circuit's (HiloPrincipal).
+        Fijar(typeof(MainThread), "SetCustomImplementation", () => SynchronizationContext.Current == HiloPrincipal.Contexto,
+            (Action<Action>)(a => { if (HiloPrincipal.Contexto is { } c && SynchronizationContext.Current != c) c.Post(_ => a(), null); else a(); }));
     }
 
     private static void Fijar(Type tipo, string metodo, params object[] valores) =>
@@ -123,5 +125,17 @@ public static class EssentialsEscritorio
     {
         public bool IsSupported => false;
         public void Perform(HapticFeedbackType type) { }
+    }
+}
+
+/// <summary>Keeps the synchronisation context of the last opened circuit (its handlers run on it).</summary>
+public sealed class HiloPrincipal : Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler
+{
+    public static SynchronizationContext? Contexto { get; private set; }
+
+    public override Task OnCircuitOpenedAsync(Microsoft.AspNetCore.Components.Server.Circuits.Circuit circuit, CancellationToken cancellationToken)
+    {
+        Contexto = SynchronizationContext.Current;
+        return Task.CompletedTask;
     }
 }

@@ -182,8 +182,12 @@ public class InicioTests
         Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", "Casa;-60;192.168.1.20;72;5180");
         try
         {
-            await using var e = await Entorno.CrearAsync();
+            // Terminal 2 has no kitchen monitor, whose polling would redraw the layout anyway.
+            await using var e = await Entorno.CrearAsync(tpv: 2);
             var layout = e.Arrancar();
+            // The page's own side menu shows in the layout.
+            e.Bunit.Render<Total>(ps => ps.Add(x => x.MesaNumero, 3));
+            layout.WaitForAssertion(() => Assert.Contains("Cobrar mesa", layout.Find("nav.sidebar").TextContent), Espera);
             await layout.PulsarAsync(".menu-toggle");
             layout.Find("nav.sidebar.open");
             await layout.PulsarAsync(".menu-overlay");
