@@ -29,8 +29,13 @@ public class PedidoTests
         public void Pulsar(string texto, string selector = "button", bool primero = false)
         {
             P.WaitForAssertion(() => Assert.Contains(P.FindAll(selector), b => b.TextContent.Contains(texto)), Espera);
-            var elementos = P.FindAll(selector).Where(b => b.TextContent.Contains(texto));
-            (primero ? elementos.First() : elementos.Last()).Click();
+            void Clic()
+            {
+                var elementos = P.FindAll(selector).Where(b => b.TextContent.Contains(texto));
+                (primero ? elementos.First() : elementos.Last()).Click();
+            }
+            // A render of the app's own between finding and clicking: find it again.
+            try { Clic(); } catch (Bunit.Rendering.UnknownEventHandlerIdException) { Clic(); }
         }
         public void Teclado(string valor)
         {
