@@ -64,3 +64,16 @@ public sealed class Entorno : IAsyncDisposable
         await Servidor.DisposeAsync();
     }
 }
+
+public static class Clic
+{
+    /// <summary>
+    /// Clicks the element buscar finds; when a render of the app's own replaced it between finding
+    /// and clicking, finds it again.
+    /// </summary>
+    public static void Pulsar(Func<AngleSharp.Dom.IElement> buscar)
+    {
+        try { buscar().Click(); }
+        catch (Bunit.Rendering.UnknownEventHandlerIdException) { buscar().Click(); }
+    }
+}

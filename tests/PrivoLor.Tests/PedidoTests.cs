@@ -29,13 +29,11 @@ public class PedidoTests
         public void Pulsar(string texto, string selector = "button", bool primero = false)
         {
             P.WaitForAssertion(() => Assert.Contains(P.FindAll(selector), b => b.TextContent.Contains(texto)), Espera);
-            void Clic()
+            Clic.Pulsar(() =>
             {
                 var elementos = P.FindAll(selector).Where(b => b.TextContent.Contains(texto));
-                (primero ? elementos.First() : elementos.Last()).Click();
-            }
-            // A render of the app's own between finding and clicking: find it again.
-            try { Clic(); } catch (Bunit.Rendering.UnknownEventHandlerIdException) { Clic(); }
+                return primero ? elementos.First() : elementos.Last();
+            });
         }
         public void Teclado(string valor)
         {

@@ -33,9 +33,7 @@ public class TotalTests
     internal static void Pulsar<T>(IRenderedComponent<T> c, string texto, string selector = "button") where T : IComponent
     {
         c.WaitForState(() => c.FindAll(selector).Any(b => b.TextContent.Contains(texto)), Espera);
-        void Clic() => c.FindAll(selector).First(b => b.TextContent.Contains(texto)).Click();
-        // A render of the app's own between finding and clicking: find it again.
-        try { Clic(); } catch (Bunit.Rendering.UnknownEventHandlerIdException) { Clic(); }
+        Clic.Pulsar(() => c.FindAll(selector).First(b => b.TextContent.Contains(texto)));
     }
 
     /// <summary>Types a value on the numeric keypad and accepts it.</summary>
