@@ -68,12 +68,10 @@ public sealed class Entorno : IAsyncDisposable
 public static class Clic
 {
     /// <summary>
-    /// Clicks the element buscar finds; when a render of the app's own replaced it between finding
-    /// and clicking, finds it again.
+    /// Finds the element and clicks it (or raises evento) on the renderer's thread, so no render of
+    /// the app's own comes between finding it and raising the event.
     /// </summary>
-    public static void Pulsar(Func<AngleSharp.Dom.IElement> buscar)
-    {
-        try { buscar().Click(); }
-        catch (Bunit.Rendering.UnknownEventHandlerIdException) { buscar().Click(); }
-    }
+    public static void Pulsar<T>(IRenderedComponent<T> c, Func<AngleSharp.Dom.IElement> buscar, Action<AngleSharp.Dom.IElement>? evento = null)
+        where T : Microsoft.AspNetCore.Components.IComponent =>
+        c.InvokeAsync(() => (evento ?? (e => e.Click()))(buscar())).GetAwaiter().GetResult();
 }

@@ -233,8 +233,8 @@ public class MesasTests
         await Menu(e, "Impresoras cocina");
         await lista.PulsarAsync(".impresora-item input", valor: false);
         await lista.PulsarAsync("button", "Aceptar");
-        lista.WaitForAssertion(() => Assert.Equal('0', e.Estado.BuscarTerminal(1, 1)!.Parametro.EmpImpresionCocina[11]), Espera);
-        Assert.Equal("0000000000001100000100000000000000000", e.EstadoGlobal.Configuracion.EmpImpresionCocina);
+        lista.WaitForAssertion(() => Assert.Equal("0000000000001100000100000000000000000", e.EstadoGlobal.Configuracion.EmpImpresionCocina), Espera);
+        Assert.Equal('0', e.Estado.BuscarTerminal(1, 1)!.Parametro.EmpImpresionCocina[11]);
     }
 
     [Fact]

@@ -29,7 +29,7 @@ public class PedidoTests
         public void Pulsar(string texto, string selector = "button", bool primero = false)
         {
             P.WaitForAssertion(() => Assert.Contains(P.FindAll(selector), b => b.TextContent.Contains(texto)), Espera);
-            Clic.Pulsar(() =>
+            Clic.Pulsar(P, () =>
             {
                 var elementos = P.FindAll(selector).Where(b => b.TextContent.Contains(texto));
                 return primero ? elementos.First() : elementos.Last();
@@ -44,21 +44,27 @@ public class PedidoTests
             e.Bunit.Render(e.EstadoGlobal.MenuLateral!).FindAll(".mud-nav-link").First(l => l.TextContent.Contains(texto)).Click();
         public void Texto(string texto)
         {
-            P.WaitForElement(".input-teclado", Espera).Input(texto);
+            P.WaitForElement(".input-teclado", Espera);
+            Clic.Pulsar(P, () => P.Find(".input-teclado"), x => x.Input(texto));
             Pulsar("Aceptar", ".teclado-texto-modal button");
         }
         public void Buscar(string nombre)
         {
             Menu("Buscar producto");
-            P.WaitForElement(".input-busqueda", Espera).Input(nombre);
-            P.FindAll(".cliente-scrollable tbody tr").First(f => f.TextContent.Contains(nombre)).Click();
+            P.WaitForElement(".input-busqueda", Espera);
+            Clic.Pulsar(P, () => P.Find(".input-busqueda"), x => x.Input(nombre));
+            Clic.Pulsar(P, () => P.FindAll(".cliente-scrollable tbody tr").First(f => f.TextContent.Contains(nombre)));
             Pulsar("Pedir");
         }
-        public void Tocar(double codigo) => P.WaitForElement($"#prod-{codigo}", Espera).Click();
+        public void Tocar(double codigo)
+        {
+            P.WaitForElement($"#prod-{codigo}", Espera);
+            Clic.Pulsar(P, () => P.Find($"#prod-{codigo}"));
+        }
         public void Linea(string nombre) => Pulsar(nombre, ".table-container tbody tr", primero: true);
         public void Accion(string texto)
         {
-            if (P.FindAll(".popover-menu").Count == 0) P.Find(".btn-popover-trigger").Click();
+            if (P.FindAll(".popover-menu").Count == 0) Clic.Pulsar(P, () => P.Find(".btn-popover-trigger"));
             Pulsar(texto, ".menu-item");
         }
         // Quantity and name of each order line.
@@ -193,7 +199,7 @@ public class PedidoTests
     public async Task NotasEtiquetaComensalesNivelAgrupaEsperaMoverYPrecio()
     {
         await using var c = await AbrirAsync(1);
-        c.P.Find(".nivel-select").Change("2");
+        Clic.Pulsar(c.P, () => c.P.Find(".nivel-select"), x => x.Change("2"));
         c.Buscar("Tortilla");
         c.Menu("Notas");
         c.Tocar(901);
@@ -299,9 +305,9 @@ public class PedidoTests
         await using var c = await AbrirAsync(1);
         c.Buscar("Tortilla");
         c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas.Count == 1, Espera);
+        c.P.WaitForState(() => c.Url.EndsWith("/listamesas/1"), Espera);
+        Assert.Single(c.Mesa(1).Lineas);
         Assert.Equal(0, c.Mesa(1).Terminal);
-        Assert.EndsWith("/listamesas/1", c.Url);
 
         c.Abrir(2);
         c.Buscar("Tortilla");
@@ -341,7 +347,7 @@ public class PedidoTests
         c.Buscar("Tortilla");
         Assert.True(c.P.Find(".nivel-select").HasAttribute("disabled"));
         c.Linea("Tortilla");
-        c.P.Find(".btn-popover-trigger").Click();
+        Clic.Pulsar(c.P, () => c.P.Find(".btn-popover-trigger"));
         Assert.DoesNotContain(c.P.FindAll(".menu-item"), b => b.TextContent.Contains("Cambiar PVP"));
         c.Pulsar("Eliminar", ".menu-item");
         Assert.Contains("No tienes permiso para eliminar productos.", c.Avisos);

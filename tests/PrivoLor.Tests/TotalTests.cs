@@ -33,7 +33,7 @@ public class TotalTests
     internal static void Pulsar<T>(IRenderedComponent<T> c, string texto, string selector = "button") where T : IComponent
     {
         c.WaitForState(() => c.FindAll(selector).Any(b => b.TextContent.Contains(texto)), Espera);
-        Clic.Pulsar(() => c.FindAll(selector).First(b => b.TextContent.Contains(texto)));
+        Clic.Pulsar(c, () => c.FindAll(selector).First(b => b.TextContent.Contains(texto)));
     }
 
     /// <summary>Types a value on the numeric keypad and accepts it.</summary>
@@ -142,7 +142,7 @@ public class TotalTests
         Linea(p, "Croquetas", "Incrementar");
         Linea(p, "Tortilla", "Eliminar");
         p.WaitForState(() => p.FindAll(".motivo-item").Count > 0, Espera);
-        p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!.Change("3");
+        Clic.Pulsar(p, () => p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!, x => x.Change("3"));
         Pulsar(p, "Aceptar", ".modal-overlay button");
         p.WaitForState(() => !p.Markup.Contains("Tortilla"), Espera);
         Guardar(p);
