@@ -69,9 +69,13 @@ public static class Clic
 {
     /// <summary>
     /// Finds the element and clicks it (or raises evento) on the renderer's thread, so no render of
-    /// the app's own comes between finding it and raising the event.
+    /// the app's own comes between finding it and raising the event; returns the handler's task.
     /// </summary>
-    public static void Pulsar<T>(IRenderedComponent<T> c, Func<AngleSharp.Dom.IElement> buscar, Action<AngleSharp.Dom.IElement>? evento = null)
-        where T : Microsoft.AspNetCore.Components.IComponent =>
-        c.InvokeAsync(() => (evento ?? (e => e.Click()))(buscar())).GetAwaiter().GetResult();
+    public static Task Pulsar<T>(IRenderedComponent<T> c, Func<AngleSharp.Dom.IElement> buscar, Func<AngleSharp.Dom.IElement, Task>? evento = null)
+        where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        Task? tarea = null;
+        c.InvokeAsync(() => { tarea = (evento ?? (e => e.ClickAsync(new())))(buscar()); }).GetAwaiter().GetResult();
+        return tarea!;
+    }
 }

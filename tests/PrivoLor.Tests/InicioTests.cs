@@ -4,7 +4,6 @@ using Android.App;
 using Android.Content;
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.Storage;
 using PrivoLor.Components.Layout;
 using PrivoLor.Components.Pages;
@@ -16,19 +15,12 @@ static class Interaccion
 {
     /// <summary>
     /// Clicks the element (the first whose text holds texto), or changes it to valor, on the renderer's
-    /// thread, so no render of the app's own comes between finding it and raising the event; then
-    /// waits for the element's handler.
+    /// thread, so no render of the app's own comes between finding it and raising the event; the
+    /// task is the element's handler.
     /// </summary>
-    public static async Task PulsarAsync<T>(this IRenderedComponent<T> c, string selector, string? texto = null, object? valor = null) where T : IComponent
-    {
-        Task? evento = null;
-        await c.InvokeAsync(() =>
-        {
-            var elemento = c.FindAll(selector).First(x => texto == null || x.TextContent.Contains(texto));
-            evento = valor == null ? elemento.ClickAsync(new MouseEventArgs()) : elemento.ChangeAsync(new ChangeEventArgs { Value = valor });
-        });
-        await evento!;
-    }
+    public static Task PulsarAsync<T>(this IRenderedComponent<T> c, string selector, string? texto = null, object? valor = null) where T : IComponent =>
+        Clic.Pulsar(c, () => c.FindAll(selector).First(x => texto == null || x.TextContent.Contains(texto)),
+            valor == null ? null : x => x.ChangeAsync(new ChangeEventArgs { Value = valor }));
 }
 
 public class InicioTests

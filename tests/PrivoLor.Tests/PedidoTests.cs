@@ -45,14 +45,14 @@ public class PedidoTests
         public void Texto(string texto)
         {
             P.WaitForElement(".input-teclado", Espera);
-            Clic.Pulsar(P, () => P.Find(".input-teclado"), x => x.Input(texto));
+            Clic.Pulsar(P, () => P.Find(".input-teclado"), x => x.InputAsync(new ChangeEventArgs { Value = texto }));
             Pulsar("Aceptar", ".teclado-texto-modal button");
         }
         public void Buscar(string nombre)
         {
             Menu("Buscar producto");
             P.WaitForElement(".input-busqueda", Espera);
-            Clic.Pulsar(P, () => P.Find(".input-busqueda"), x => x.Input(nombre));
+            Clic.Pulsar(P, () => P.Find(".input-busqueda"), x => x.InputAsync(new ChangeEventArgs { Value = nombre }));
             Clic.Pulsar(P, () => P.FindAll(".cliente-scrollable tbody tr").First(f => f.TextContent.Contains(nombre)));
             Pulsar("Pedir");
         }
@@ -60,6 +60,17 @@ public class PedidoTests
         {
             P.WaitForElement($"#prod-{codigo}", Espera);
             Clic.Pulsar(P, () => P.Find($"#prod-{codigo}"));
+        }
+        // A "Pizza Mitad y Mitad" of Margarita (401) and Barbacoa (402), each half of its size.
+        public void Mitades(string tamano1, string tamano2)
+        {
+            Buscar("Pizza Mitad y Mitad");
+            Pulsar("Grupos");
+            Pulsar("Pizzas", ".grupo-card");
+            Tocar(401);
+            Pulsar(tamano1, ".tamano-button");
+            Tocar(402);
+            Pulsar(tamano2, ".tamano-button");
         }
         public void Linea(string nombre) => Pulsar(nombre, ".table-container tbody tr", primero: true);
         public void Accion(string texto)
@@ -179,13 +190,7 @@ public class PedidoTests
         c.Tocar(101);
         c.Buscar("Tortilla");
         c.Buscar("Queso");                  // extra: charged on the line above
-        c.Buscar("Pizza Mitad y Mitad");
-        c.Pulsar("Grupos");
-        c.Pulsar("Pizzas", ".grupo-card");
-        c.Tocar(401);
-        c.Pulsar("Mediana", ".tamano-button");
-        c.Tocar(402);
-        c.Pulsar("Familiar", ".tamano-button");
+        c.Mitades("Mediana", "Familiar");
         c.Buscar("Bacon");                  // extra on the finished pizza
 
         c.Ver("1|Cubata de ron  Coca-Cola", "1|Tortilla", "1|Extra-Queso", "1|Pizza Mitad y Mitad",
@@ -199,7 +204,7 @@ public class PedidoTests
     public async Task NotasEtiquetaComensalesNivelAgrupaEsperaMoverYPrecio()
     {
         await using var c = await AbrirAsync(1);
-        Clic.Pulsar(c.P, () => c.P.Find(".nivel-select"), x => x.Change("2"));
+        await Clic.Pulsar(c.P, () => c.P.Find(".nivel-select"), x => x.ChangeAsync(new ChangeEventArgs { Value = "2" }));
         c.Buscar("Tortilla");
         c.Menu("Notas");
         c.Tocar(901);
@@ -347,7 +352,7 @@ public class PedidoTests
         c.Buscar("Tortilla");
         Assert.True(c.P.Find(".nivel-select").HasAttribute("disabled"));
         c.Linea("Tortilla");
-        Clic.Pulsar(c.P, () => c.P.Find(".btn-popover-trigger"));
+        await Clic.Pulsar(c.P, () => c.P.Find(".btn-popover-trigger"));
         Assert.DoesNotContain(c.P.FindAll(".menu-item"), b => b.TextContent.Contains("Cambiar PVP"));
         c.Pulsar("Eliminar", ".menu-item");
         Assert.Contains("No tienes permiso para eliminar productos.", c.Avisos);
@@ -373,13 +378,7 @@ public class PedidoTests
     {
         await using var c = await AbrirAsync(1);
         c.Buscar("Tortilla");
-        c.Buscar("Pizza Mitad y Mitad");
-        c.Pulsar("Grupos");
-        c.Pulsar("Pizzas", ".grupo-card");
-        c.Tocar(401);
-        c.Pulsar("Mediana", ".tamano-button");
-        c.Tocar(402);
-        c.Pulsar("Mediana", ".tamano-button");
+        c.Mitades("Mediana", "Mediana");
         c.Linea("Mitad Mediana Pizza Barbacoa");
         c.Accion("Eliminar");
         c.Ver("1|Tortilla");

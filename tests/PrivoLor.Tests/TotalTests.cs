@@ -142,7 +142,7 @@ public class TotalTests
         Linea(p, "Croquetas", "Incrementar");
         Linea(p, "Tortilla", "Eliminar");
         p.WaitForState(() => p.FindAll(".motivo-item").Count > 0, Espera);
-        Clic.Pulsar(p, () => p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!, x => x.Change("3"));
+        await Clic.Pulsar(p, () => p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!, x => x.ChangeAsync(new ChangeEventArgs { Value = "3" }));
         Pulsar(p, "Aceptar", ".modal-overlay button");
         p.WaitForState(() => !p.Markup.Contains("Tortilla"), Espera);
         Guardar(p);
