@@ -37,8 +37,8 @@ public class CobrosTests
         p.WaitForState(() => p.Markup.Contains("2.90 €"), Espera);
         Pulsar(p, "Efectivo");
 
-        p.WaitForState(() => e.Estado.Cobros.Count == 1, Espera);
-        var cobro = e.Estado.Cobros[0];
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);   // charged, then freed
+        var cobro = Assert.Single(e.Estado.Cobros);
         Assert.Equal((12, "CAJA", 17.1, 20d, 121), (cobro.TipoCobro, cobro.NombreCobro, cobro.ImporteFactura, cobro.Entregado, cobro.NrFactura));
         Assert.Equal(2.9, cobro.CambioFactura, 2);
         Assert.Empty(e.Estado.BuscarMesa(3)!.Lineas);
@@ -72,11 +72,10 @@ public class CobrosTests
         Teclear(p, "5"); // below the total: the keypad asks again
         Teclear(p, "20");
 
-        p.WaitForState(() => e.Estado.Cobros.Count == 1, Espera);
-        var cobro = e.Estado.Cobros[0];
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);   // charged, then freed
+        var cobro = Assert.Single(e.Estado.Cobros);
         Assert.Equal((23, 2, 17.1), (cobro.TipoCobro, cobro.ClaveTarjeta, cobro.ImporteFactura));
         Assert.Equal(2.9, cobro.Propina!.Value, 2);
-        Assert.Equal(0, e.Estado.BuscarMesa(3)!.Terminal);
     }
 
     [Fact]

@@ -132,8 +132,8 @@ public class MesasTests
         await lista.PulsarAsync("#mesa-3");
         await lista.PulsarAsync("button", "Factura");
         await lista.PulsarAsync(".modal-content .btn-app-primary");
-        lista.WaitForAssertion(() => Assert.Equal(121, e.Estado.BuscarMesa(3)!.Datos.NrFactura), Espera);
-        Assert.Contains(e.Estado.Impresiones, r => r.Contains("FACTURA-1-3"));
+        lista.WaitForAssertion(() => Assert.Contains(e.Estado.Impresiones, r => r.Contains("FACTURA-1-3")), Espera);
+        Assert.Equal(121, e.Estado.BuscarMesa(3)!.Datos.NrFactura);
         lista.WaitForAssertion(() => Assert.Contains("🧾", lista.Find("#mesa-3 .factura-icon").TextContent), Espera);
     }
 

@@ -35,6 +35,12 @@ public class PedidoTests
                 return primero ? elementos.First() : elementos.Last();
             });
         }
+        // Sends the order and waits for its last step, the table freed.
+        public void Enviar()
+        {
+            Pulsar("✔");
+            P.WaitForState(() => Mesa(P.Instance.MesaNumero).Terminal == 0, Espera);
+        }
         public void Teclado(string valor)
         {
             foreach (var tecla in valor + "✔") Pulsar(tecla.ToString(), ".keyboard-grid button");
@@ -115,7 +121,8 @@ public class PedidoTests
     {
         await using var c = await AbrirAsync(7, ocupa: false);
         c.Pulsar("Sí, con reserva");
-        c.P.WaitForState(() => c.Mesa(7).Terminal == 1, Espera);
+        c.P.WaitForState(() => c.Mesa(7).Reserva == null, Espera);   // the reservation is taken last
+        Assert.Equal(1, c.Mesa(7).Terminal);
         Assert.Equal(4, c.Mesa(7).Datos.Cubiertos);
         Assert.Equal(2, c.Mesa(7).Datos.Cliente);
         Assert.Null(c.Mesa(7).Reserva);
@@ -157,8 +164,7 @@ public class PedidoTests
         c.Teclado("0.5");
 
         c.Ver("1|Doble Cerveza", "1|Agua", "1|Varios", "0.500|Chuletón (kg)");
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas.Count == 4, Espera);
+        c.Enviar();
         Assert.Equal([2.5, 1.5, 4.5, 45], c.Mesa(1).Lineas.Select(l => l.PrecioUnitario));
     }
 
@@ -195,8 +201,7 @@ public class PedidoTests
 
         c.Ver("1|Cubata de ron  Coca-Cola", "1|Tortilla", "1|Extra-Queso", "1|Pizza Mitad y Mitad",
               "1|Mitad Mediana Pizza Margarita", "1|Mitad Familiar Pizza Barbacoa", "1|Extra-Bacon");
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas.Count == 7, Espera);
+        c.Enviar();
         Assert.Equal([7.5, 7.5, 0, 17.5, 0, 0, 0], c.Mesa(1).Lineas.Select(l => l.PrecioUnitario));
     }
 
@@ -225,9 +230,9 @@ public class PedidoTests
         c.Teclado("3");
         c.Ver("2|⏸️ Cubierto", "1|Tortilla", "|Sin sal");
 
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas.Count == 3, Espera);
+        c.Enviar();
         var l = c.Mesa(1).Lineas;
+        Assert.Equal(3, l.Count);
         Assert.Equal((3.0, (short)1, 2), (l[0].PrecioUnitario, l[0].EsperaCocina, l[0].PrecioNivel));
         Assert.Equal((7.0, "1"), (l[1].PrecioUnitario, l[2].Cocina));
         Assert.Equal(2, c.Mesa(1).Datos.Cubiertos);
@@ -243,8 +248,8 @@ public class PedidoTests
         c.Linea("Tortilla");
         c.Accion("Postres");
         Assert.DoesNotContain(c.P.FindAll(".menu-item"), b => b.TextContent.Contains("Subir"));
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas.Count == 2, Espera);
+        c.Enviar();
+        Assert.Equal(2, c.Mesa(1).Lineas.Count);
         Assert.All(c.Mesa(1).Lineas, l => Assert.Equal(6, l.GrupoCocina));
     }
 
@@ -261,8 +266,9 @@ public class PedidoTests
 
         c.Accion("Eliminar");
         c.Ver("1|Paella");
-        c.P.WaitForState(() => paella.UndLimite == 2, Espera);
-        var dev = Assert.Single(c.E.Estado.Devoluciones);
+        c.P.WaitForState(() => c.E.Estado.Devoluciones.Count == 1, Espera);   // stock first, then the record
+        Assert.Equal(2, paella.UndLimite);
+        var dev = c.E.Estado.Devoluciones[0];
         Assert.Equal((205.0, -1.0, "Comanda"), (dev.CodigoProducto, dev.Cantidad, dev.TipoDevolucion));
     }
 
@@ -274,11 +280,13 @@ public class PedidoTests
         c.Menu("Asignar cliente");
         c.Pulsar("Construcciones Pérez", ".cliente-scrollable tbody tr");
         c.Pulsar("Aceptar", ".modal-footer-fixed button");
-        c.P.WaitForState(() => c.Mesa(1).Datos.Cliente == 1, Espera);
-        c.Buscar("Agua");
+        // The client's discount is the last step of assigning it; the next product is priced at its level.
         c.P.WaitForAssertion(() => Assert.Contains(c.Filas(), f => f.Contains("10.00 %Dto sobre")), Espera);
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas.Any(l => l.Tipo == "D"), Espera);
+        c.Buscar("Agua");
+        c.P.WaitForAssertion(() => Assert.Matches(@"^1\|Tortilla 1\|Agua 0\|Subtotal 0\|10\.00 %Dto sobre [\d.]+$", string.Join(" ", c.Filas())), Espera);
+        c.Enviar();
+        Assert.Equal(1, c.Mesa(1).Datos.Cliente);
+        Assert.Contains(c.Mesa(1).Lineas, l => l.Tipo == "D");
         Assert.Equal(1.8, c.Mesa(1).Lineas.First(l => l.CodigoProducto == 102).PrecioUnitario); // level 2
     }
 
@@ -287,21 +295,20 @@ public class PedidoTests
     {
         await using var c = await AbrirAsync(1);
         c.Buscar("Tortilla");
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Terminal == 0, Espera);
+        c.Enviar();
 
         c.Abrir(1);
         c.Menu("Repetir último pedido");
         c.Pulsar("Aceptar");
         c.Ver("1|Tortilla");
-        c.Pulsar("✔");
-        c.P.WaitForState(() => c.Mesa(1).Lineas[0].Cantidad == 2, Espera);
+        c.Enviar();
+        Assert.Equal(2, c.Mesa(1).Lineas[0].Cantidad);
 
         c.Abrir(1);
         c.Menu("Anular último pedido");
         c.Pulsar("Aceptar");                // the void is sent at once
-        c.P.WaitForState(() => c.Mesa(1).Lineas[0].Cantidad == 1, Espera);
-        Assert.Equal(0, c.Mesa(1).Terminal);
+        c.P.WaitForState(() => c.Mesa(1).Terminal == 0, Espera);
+        Assert.Equal(1, c.Mesa(1).Lineas[0].Cantidad);
     }
 
     [Fact] // 25

@@ -220,10 +220,9 @@ public class TotalTests
         MenuLateral(e, "Imprimir factura");
         Pulsar(p, "Imprimir", ".modal-overlay button");
 
-        p.WaitForState(() => e.Estado.Impresiones.Count == 1, Espera);
-        Assert.Contains("FACTURA A/121", File.ReadAllText(e.Estado.Impresiones[0]));
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);   // printed, then freed
+        Assert.Contains("FACTURA A/121", File.ReadAllText(Assert.Single(e.Estado.Impresiones)));
         Assert.Equal((1, 121), (e.Estado.BuscarMesa(3)!.Impresa, e.Estado.BuscarMesa(3)!.Datos.NrFactura));
-        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);
     }
 
     [Fact]
@@ -257,7 +256,7 @@ public class TotalTests
         MenuLateral(e, "Cambiar mesa");
         Teclear(p, "4");
 
-        p.WaitForState(() => e.Estado.BuscarMesa(4)!.Lineas.Count == 3, Espera);
+        p.WaitForState(() => e.Estado.BuscarMesa(4)!.Lineas.Count == 3 && e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);
         Assert.Empty(e.Estado.BuscarMesa(3)!.Lineas);
         Assert.Equal(17.1, EstadoServidor.Importe(e.Estado.BuscarMesa(4)!.Lineas));
     }
