@@ -191,6 +191,11 @@ public class InicioTests
 
             await layout.InvokeAsync(() => e.EstadoGlobal.Notificar("Hola", "Success"));
             Assert.Equal("Hola", layout.Find(".snackbar.success").TextContent);
+            // Each notice stays its own five seconds: the first one's timer does not hide the next.
+            await Task.Delay(2500);
+            await layout.InvokeAsync(() => e.EstadoGlobal.Notificar("Adiós", "Info"));
+            await Task.Delay(3000);
+            Assert.Equal("Adiós", layout.Find(".snackbar.info").TextContent);
 
             layout.WaitForElement(".wifi-circle.wifi-level-3", Espera);
             await layout.PulsarAsync(".wifi-circle");

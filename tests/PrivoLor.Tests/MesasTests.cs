@@ -159,6 +159,26 @@ public class MesasTests
     }
 
     [Fact]
+    public async Task Factura_por_bluetooth_sin_verifactu_recarga_la_lista()
+    {
+        var (e, avisos) = await ArrancarAsync();
+        await using var __ = e;
+        e.EstadoGlobal.Configuracion.TieneVerifactu = false;
+        Preferences.Set("MacImpresora", Mac);
+        Preferences.Set("NombreImpresora", "Impresora BT");
+        var lista = Lista(e);
+        await lista.PulsarAsync("#mesa-3");
+        Assert.Contains("Proforma", lista.Find(".mesa-botones").TextContent);
+        await lista.PulsarAsync("button", "Factura");
+        await lista.PulsarAsync(".modal-content .btn-app-primary");
+
+        lista.WaitForAssertion(() => Assert.Contains("🧾 Proceso de factura completado", avisos), Espera);
+        Assert.Contains("🧾 Factura impresa por Bluetooth", avisos);
+        lista.WaitForAssertion(() => Assert.Contains("Cobro", lista.Find(".mesa-botones").TextContent), Espera);
+        Assert.NotNull(lista.Find("#mesa-3 .factura-icon"));
+    }
+
+    [Fact]
     public async Task Factura_de_mesa_abierta_en_otro_terminal_no_se_imprime()
     {
         var (e, avisos) = await ArrancarAsync();
@@ -178,14 +198,23 @@ public class MesasTests
         var (e, avisos) = await ArrancarAsync();
         await using var __ = e;
         e.Estado.BuscarMesa(1)!.Datos.Cliente = 2;
+        e.Estado.BuscarMesa(4)!.Datos.Cliente = 99;   // not in the catalogue
         var lista = Lista(e);
+        await lista.PulsarAsync("#mesa-4 .cliente-icon");
+        await lista.PulsarAsync("#mesa-1");
+        Assert.Empty(lista.FindAll(".modal-content"));
+
+        await lista.PulsarAsync("#mesa-3");
         await lista.PulsarAsync("#mesa-1 .cliente-icon");
+        Assert.Contains("Cliente de la mesa 1", lista.Find(".modal-content").TextContent);
         Assert.Contains("María López", lista.Find(".modal-content").TextContent);
         await lista.PulsarAsync("button", "Quitar cliente");
 
         lista.WaitForAssertion(() => Assert.Contains("Cliente eliminado correctamente", avisos), Espera);
         Assert.Equal<double?>(0, e.Estado.BuscarMesa(1)!.Datos.Cliente);
         lista.WaitForAssertion(() => Assert.Empty(lista.Find("#mesa-1").QuerySelectorAll(".cliente-icon")), Espera);
+        // The dialog's table is not the selection: table 3 stays selected.
+        Assert.Contains("mesa-seleccionada", lista.Find("#mesa-3").ClassName);
     }
 
     [Fact]

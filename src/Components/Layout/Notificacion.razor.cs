@@ -14,6 +14,7 @@ namespace PrivoLor.Components.Layout
         private string Mensaje = "";
         private string TipoClase = "info";
         private readonly int Duracion = 5000; // 5 segundos
+        private int Ultima;
 
         [Inject] private IEstadoGlobalService EstadoGlobalService { get; set; }
 
@@ -32,10 +33,12 @@ namespace PrivoLor.Components.Layout
             Visible = true;
             // Closes the menu so it does not cover the message.
             EstadoGlobalService.CerrarMenu();
+            var esta = ++Ultima;
             StateHasChanged();
 
-            // A second notice within five seconds is hidden by the first one's timer.
+            // Only the latest notice's timer hides it, so each one stays its Duracion.
             await Task.Delay(Duracion);
+            if (esta != Ultima) return;
             Visible = false;
             StateHasChanged();
         }

@@ -58,6 +58,10 @@ namespace PrivoLor.Components.Pages
 
         private ClienteDTO? clienteSeleccionado;
 
+        private ClienteDTO? clienteDatosCliente;
+
+        private int mesaDatosCliente;
+
         private bool _mostrarDatosCliente = false;
 
         private bool _mostrarConfirmacion = false;
@@ -583,16 +587,15 @@ namespace PrivoLor.Components.Pages
         // Abrir el dialog
         private void MostrarDatosCliente(double codCliente, int nrMesa)
         {
-            // Client codes are doubles and matched with exact equality. When no match exists
-            // clienteSeleccionado stays null, and the client dialog is not rendered even though
-            // the flag is set.
-            clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Cliente == codCliente); // Buscar cliente por código
-            MesaSeleccionada = nrMesa;
+            // Client codes are doubles and matched with exact equality. When no match exists the
+            // dialog is not opened. Its client and table are kept apart from the selection.
+            clienteDatosCliente = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Cliente == codCliente); // Buscar cliente por código
+            mesaDatosCliente = nrMesa;
             var mesa = ObtenerMesasFiltradas().FirstOrDefault(m => m.NrMesa == nrMesa);
             // The icon passes ClienteFijo whenever it is above 0, so this is true for every table
             // with a fixed client. It is false only when the code came from Cliente.
             this.esClienteFijo = mesa?.ClienteFijo == codCliente;
-            _mostrarDatosCliente = true;
+            _mostrarDatosCliente = clienteDatosCliente != null;
 
             StateHasChanged();
         }
@@ -705,7 +708,7 @@ namespace PrivoLor.Components.Pages
             if (MesaSeleccionada > 0)
             {
 
-                // Uses the client set by the last row click or client dialog; with none, 0 goes
+                // Uses the client set by the last row click; with none, 0 goes
                 // into the route.
                 double cliente = clienteSeleccionado?.Cliente ?? 0;
 
@@ -999,6 +1002,7 @@ namespace PrivoLor.Components.Pages
                                 bytes, macImpresora, nombreImpresora,
                                 ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaSeleccionada
                             );
+                            exito = ok;
 
                             // 👇 Si se imprimió por BT correctamente → marca la mesa como impresa
                             if (ok)
@@ -1648,11 +1652,11 @@ namespace PrivoLor.Components.Pages
             }
 
             // The client dialog needs both the flag and a client found in the global list.
-            if (_mostrarDatosCliente && clienteSeleccionado != null)
+            if (_mostrarDatosCliente && clienteDatosCliente != null)
             {
                 __builder.OpenComponent<DialogDatosCliente>(106);
-                __builder.AddComponentParameter(107, "Cliente", clienteSeleccionado);
-                __builder.AddComponentParameter(108, "NrMesa", MesaSeleccionada);
+                __builder.AddComponentParameter(107, "Cliente", clienteDatosCliente);
+                __builder.AddComponentParameter(108, "NrMesa", mesaDatosCliente);
                 __builder.AddComponentParameter(109, "ClienteFijo", esClienteFijo);
                 __builder.AddComponentParameter(110, "Visible", true);
                 __builder.AddComponentParameter(111, "OnCerrarModal", EventCallback.Factory.Create(this, CerrarDialogCliente));

@@ -75,7 +75,7 @@ namespace PrivoLor.Components.Pages
         align-items: center;
         justify-content: center;
         text-align: center;
-        overflow: hidden;
+        overflow: visible;
         flex-direction: column;
         position: absolute;
     }
