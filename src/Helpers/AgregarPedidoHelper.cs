@@ -895,9 +895,10 @@ namespace PrivoLor.Helpers
                 ? nombrePedido
                 : $"{tamanoSeleccionado} {nombrePedido}";
 
-            // Repeated items merge into the first line that matches on code, level, unit price and
-            // displayed name, including the size prefix. Prices are compared exactly as doubles.
+            // Repeated items merge into the first line not held from the kitchen that matches on code,
+            // level, unit price and displayed name, including the size prefix. Prices are compared exactly as doubles.
             var productoExistente = pedido.FirstOrDefault(p =>
+                p.EsperaCocina != 1 &&
                 p.CodigoProducto == producto.Codigo &&
                 p.PrecioNivel == nivelSeleccionado &&
                 p.PrecioUnitario == precioSeleccionado &&

@@ -78,6 +78,15 @@ public class PedidoTests
             Tocar(402);
             Pulsar(tamano2, ".tamano-button");
         }
+        // Construcciones Pérez: price level 2, 10 % discount.
+        public void Cliente()
+        {
+            Menu("Asignar cliente");
+            Pulsar("Construcciones Pérez", ".cliente-scrollable tbody tr");
+            Pulsar("Aceptar", ".modal-footer-fixed button");
+            // The client's discount is the last step of assigning it; the next product is priced at its level.
+            P.WaitForAssertion(() => Assert.Contains(Filas(), f => f.Contains("10.00 %Dto sobre")), Espera);
+        }
         public void Linea(string nombre) => Pulsar(nombre, ".table-container tbody tr", primero: true);
         public void Accion(string texto)
         {
@@ -277,11 +286,7 @@ public class PedidoTests
     {
         await using var c = await AbrirAsync(1);
         c.Buscar("Tortilla");
-        c.Menu("Asignar cliente");
-        c.Pulsar("Construcciones Pérez", ".cliente-scrollable tbody tr");
-        c.Pulsar("Aceptar", ".modal-footer-fixed button");
-        // The client's discount is the last step of assigning it; the next product is priced at its level.
-        c.P.WaitForAssertion(() => Assert.Contains(c.Filas(), f => f.Contains("10.00 %Dto sobre")), Espera);
+        c.Cliente();
         c.Buscar("Agua");
         c.P.WaitForAssertion(() => Assert.Matches(@"^1\|Tortilla 1\|Agua 0\|Subtotal 0\|10\.00 %Dto sobre [\d.]+$", string.Join(" ", c.Filas())), Espera);
         c.Enviar();
@@ -367,7 +372,7 @@ public class PedidoTests
     }
 
     [Fact]
-    public async Task Stock_AgotadoNoSeAñadeYEsperaEnCocinaNoSeIncrementa()
+    public async Task Stock_AgotadoNoSeAñadeYEsperaEnCocinaNoSeIncrementaNiSeAgrupa()
     {
         await using var c = await AbrirAsync(1, preparar: e => e.Estado.Productos.First(p => p.Codigo == 205).UndLimite = 0);
         c.Buscar("Paella");
@@ -377,7 +382,8 @@ public class PedidoTests
         c.Accion("No Enviar");
         c.Accion("Incrementar");
         Assert.Contains(c.Avisos, a => a.Contains("tiene espera en cocina"));
-        c.Ver("1|⏸️ Tortilla");
+        c.Buscar("Tortilla");               // Agrupa: a new line, not the held one
+        c.Ver("1|⏸️ Tortilla", "1|Tortilla");
     }
 
     [Fact]
@@ -389,6 +395,37 @@ public class PedidoTests
         c.Linea("Mitad Mediana Pizza Barbacoa");
         c.Accion("Eliminar");
         c.Ver("1|Tortilla");
+    }
+
+    [Fact]
+    public async Task Extras_EliminarUnoLoRestaDelProductoQueLoLleva()
+    {
+        await using var c = await AbrirAsync(1);
+        c.Buscar("Tortilla");
+        c.Buscar("Queso");
+        c.Buscar("Bacon");
+        c.Linea("Extra-Bacon");
+        c.Accion("Eliminar");
+        c.Ver("1|Tortilla", "1|Extra-Queso");
+        c.Enviar();
+        Assert.Equal([7.5, 0], c.Mesa(1).Lineas.Select(l => l.PrecioUnitario));
+    }
+
+    [Fact]
+    public async Task MoverLinea_SaltaHuecosYLasMitadesSiguenASuPizza()
+    {
+        await using var c = await AbrirAsync(1);
+        c.Buscar("Tortilla");
+        c.Cliente();
+        c.Mitades("Mediana", "Mediana");
+        c.Buscar("Agua");                   // the discount again: lines 1, 4-7, 8, 9
+        c.P.WaitForAssertion(() => Assert.Contains("1|Agua 0|Subtotal", string.Join(" ", c.Filas())), Espera);
+        c.Linea("Tortilla");
+        c.Accion("Bajar");
+        c.Enviar();
+        var l = c.Mesa(1).Lineas;
+        Assert.Equal(["Pizza Mitad y Mitad", "Tortilla"], l.Take(2).Select(x => x.Nombre));
+        Assert.Equal([1.0, 1.0], l.Where(x => x.CodigoMenuPadre != 0).Select(x => x.CodigoMenuPadre));
     }
 
     [Fact]

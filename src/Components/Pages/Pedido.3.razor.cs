@@ -105,44 +105,47 @@ namespace PrivoLor.Components.Pages
 
         private void MoverLineaArriba()
         {
-            // Linea numbers are 1-based and contiguous, so moving a line up swaps its number with
-            // the previous one and then re-sorts.
+            // Moving a line up swaps its number with the line above it in the list (numbers may
+            // have gaps), carries the lines that name either number as their parent, and re-sorts.
             if (LineaSeleccionada > 1)
             {
                 var actual = pedido.FirstOrDefault(p => p.Linea == LineaSeleccionada);
-                var anterior = pedido.FirstOrDefault(p => p.Linea == LineaSeleccionada - 1);
+                var anterior = pedido.ElementAtOrDefault(pedido.IndexOf(actual!) - 1);
 
                 if (actual != null && anterior != null)
                 {
-                    actual.Linea -= 1;
-                    anterior.Linea += 1;
+                    (actual.Linea, anterior.Linea) = (anterior.Linea, actual.Linea);
+                    foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == actual.Linea || p.CodigoMenuPadre == anterior.Linea))
+                        hijo.CodigoMenuPadre = hijo.CodigoMenuPadre == actual.Linea ? anterior.Linea : actual.Linea;
 
                     // Notes may now sit under a different parent, so their Cocina is recomputed
                     // after sorting.
                     pedido = pedido.OrderBy(p => p.Linea).ToList(); // Reordena la lista
                                                                     // 🔒 Importante — recalcular cocina para líneas de nota tras el movimiento
                     ActualizarCocinaParaNotas();
-                    LineaSeleccionada = LineaSeleccionada - 1;
+                    LineaSeleccionada = actual.Linea;
                 }
             }
         }
         private void MoverLineaAbajo()
         {
-            // This bound assumes Linea runs from 1 to pedido.Count with no gaps.
+            // As moving up, with the line below it in the list. The bound compares the number with
+            // the count of lines, as the Bajar button does.
             if (LineaSeleccionada < pedido.Count)
             {
                 var actual = pedido.FirstOrDefault(p => p.Linea == LineaSeleccionada);
-                var siguiente = pedido.FirstOrDefault(p => p.Linea == LineaSeleccionada + 1);
+                var siguiente = pedido.ElementAtOrDefault(pedido.IndexOf(actual!) + 1);
 
                 if (actual != null && siguiente != null)
                 {
-                    actual.Linea += 1;
-                    siguiente.Linea -= 1;
+                    (actual.Linea, siguiente.Linea) = (siguiente.Linea, actual.Linea);
+                    foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == actual.Linea || p.CodigoMenuPadre == siguiente.Linea))
+                        hijo.CodigoMenuPadre = hijo.CodigoMenuPadre == actual.Linea ? siguiente.Linea : actual.Linea;
 
                     pedido = pedido.OrderBy(p => p.Linea).ToList(); // Reordena la lista
                                                                     // 🔒 Importante — recalcular cocina para líneas de nota tras el movimiento
                     ActualizarCocinaParaNotas();
-                    LineaSeleccionada = LineaSeleccionada + 1;
+                    LineaSeleccionada = actual.Linea;
                 }
             }
         }

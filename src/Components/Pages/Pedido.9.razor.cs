@@ -293,21 +293,21 @@ namespace PrivoLor.Components.Pages
                             await EjecutarConReintento(() => StockService.DevolverStock(productoSeleccionado.Codigo), null, "ConfirmarEliminacionProducto");
                         }
 
-                        // Si el producto eliminado es un extra (Tipo "Ex"), su precio ya está sumado al producto
-                        // anterior: hay que restarlo de éste.
+                        // Si el producto eliminado es un extra (Tipo "Ex"), su precio ya está sumado al último producto
+                        // anterior que no es extra, nota, subtotal, descuento ni incremento: hay que restarlo de éste.
                         if (productoSeleccionado.Tipo == "Ex")
                         {
                             var anterior = pedido
                                 .OrderByDescending(p => p.Linea)
-                                .FirstOrDefault(p => p.Linea < productoSeleccionado.Linea);
+                                .FirstOrDefault(p => p.Linea < productoSeleccionado.Linea && (p.Tipo ?? "").Trim().ToUpperInvariant() is not ("EX" or "N" or "D" or "I" or "S"));
                             if (anterior != null)
                             {
                                 var preciAntesEx = anterior.PrecioUnitario;
                                 var importeAntesEx = anterior.ImporteLinea;
                                 // Both values are floored at 0, so an extra worth more than the
                                 // line never makes it negative. For example, PU 10.00 with an
-                                // extra of 1.50 becomes 8.50. The previous line is found by line
-                                // number before the extra is removed or renumbered.
+                                // extra of 1.50 becomes 8.50. That line is found by line number
+                                // before the extra is removed or renumbered.
                                 anterior.PrecioUnitario = Math.Max(0, anterior.PrecioUnitario - productoSeleccionado.PrecioReal);
                                 anterior.ImporteLinea = Math.Max(0, anterior.ImporteLinea - productoSeleccionado.PrecioReal);
                                 Logger.LogInformation("➖(Extra→Restado) Mesa:{Mesa} L{LineaPrev} [{CodPrev}] \"{NomPrev}\" -{Extra:0.00} PU:{PU0:0.00}->{PU1:0.00} Importe:{Imp0:0.00}->{Imp1:0.00}",
