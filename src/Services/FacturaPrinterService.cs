@@ -196,7 +196,7 @@ namespace PrivoLor.Services
 					primera = false;
 				}
 				// Each line amount is rounded to cents before it is summed, so the printed total
-				// equals the sum of the printed lines.
+				// equals the sum of the printed lines, the subtotal line ("S") left out.
 				double imp = Math.Round(p.ImporteLinea, 2);
 				if (usar80mm)
 				{
@@ -214,7 +214,7 @@ namespace PrivoLor.Services
 				{
 					AppendLineaProducto58mm(sb, ancho, p.Cantidad, p.Nombre, imp);
 				}
-				total += imp;
+				if (p.Tipo != "S") total += imp;
 				bruto += Math.Round(p.PrecioUnitario * p.Cantidad, 2);
 				descuentoTotal += Math.Round(p.Descuento, 2);
 				// bruto, descuentoTotal, baseTotal and sumaCuotasIva are accumulated here, but the
@@ -488,7 +488,7 @@ namespace PrivoLor.Services
 				{
 					AppendLineaProducto58mm(sb, ancho, p.Cantidad, p.Nombre, imp);
 				}
-				total += imp;
+				if (p.Tipo != "S") total += imp;
 				bruto += Math.Round(p.PrecioUnitario * p.Cantidad, 2);
 				descuentoTotal += Math.Round(p.Descuento, 2);
 				double baseLinea = PrivoLor.Helpers.FuncionesComunesHelper.CalcularImporteIVA(imp, p.TipoIVA, [.. impuestos], tipoDesglose);

@@ -183,7 +183,7 @@ public class EstadoServidor
             if (l.Tipo is "S" or "D" or "I" && !ajustes)
             {
                 // A new subtotal replaces the old one; a discount or surcharge only its own kind.
-                m.Lineas.RemoveAll(x => x.Tipo == "S" || x.Tipo is "D" or "I" && lote.Any(n => n.Tipo == x.Tipo && n.Cantidad > 0));
+                m.Lineas.RemoveAll(x => x.Tipo == "S" || x.Tipo is "D" or "I" && lote.Any(n => n.Tipo == x.Tipo));
                 ajustes = true;
             }
             var igual = agrupa && Suelta(lote, l)

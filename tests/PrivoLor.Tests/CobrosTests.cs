@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Bunit;
+using Microsoft.Maui.Storage;
 using PrivoLor.Components.Pages;
 using Servidor;
 using static PrivoLor.Tests.TotalTests;
@@ -94,6 +95,27 @@ public class CobrosTests
     }
 
     [Fact]
+    public async Task Efectivo_TicketBaiPorBluetooth_ImprimeLaFacturaCobrada()
+    {
+        await using var e = await Entorno.CrearAsync();
+        e.Estado.BuscarTerminal(1, 1)!.Parametro.EsTbai = true;
+        e.Arrancar();
+        e.EstadoGlobal.EstablecerCamareroActual(e.EstadoGlobal.Camareros.First());
+        Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
+        var p = AbrirCobros(e, 3);
+
+        Pulsar(p, "Efectivo");
+
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        var ticket = File.ReadAllText(Path.Combine(e.Carpeta, "Bluetooth", "AA-BB-CC-DD-EE-01.bin"));
+        Assert.Contains("numserie=A121", ticket);
+        Assert.Contains("A/121", ticket);
+        Assert.Contains("Croquetas", ticket);
+        Assert.Matches(@"CAJA +17\.10", ticket);
+        Assert.Equal((0, 0, 121), (e.Estado.BuscarMesa(3)!.Impresa, e.Estado.BuscarMesa(3)!.Datos.NrFactura, e.Estado.UltimaFactura));
+    }
+
+    [Fact]
     public async Task Cancelar_LiberaLaMesaSinCobrar()
     {
         await using var e = await EntornoAsync();
@@ -132,7 +154,8 @@ public class CobrosTests
         Teclear(p, "4");
 
         p.WaitForState(() => e.Estado.BuscarMesa(4)!.Lineas.Count == 1, Espera);
-        Assert.Equal("Croquetas", e.Estado.BuscarMesa(4)!.Lineas[0].Nombre);
+        var croquetas = e.Estado.BuscarMesa(4)!.Lineas[0];   // the moved line keeps the original's data
+        Assert.Equal(("Croquetas", "A", "1", 1, 7d), (croquetas.Nombre, croquetas.Tipo, croquetas.Cocina, croquetas.PrecioNivel, croquetas.PrecioReal));
         Assert.Equal(10.1, e.Estado.BuscarMesa(3)!.Lineas.Sum(l => l.ImporteLinea), 2);
     }
 

@@ -53,6 +53,15 @@ public class TotalTests
         Pulsar(p, accion, ".menu-item");
     }
 
+    /// <summary>Deletes the line with the reason "Mal Estado".</summary>
+    static async Task Anular(IRenderedComponent<Total> p, string nombre)
+    {
+        Linea(p, nombre, "Eliminar");
+        p.WaitForState(() => p.FindAll(".motivo-item").Count > 0, Espera);
+        await Clic.Pulsar(p, () => p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!, x => x.ChangeAsync(new ChangeEventArgs { Value = "3" }));
+        Pulsar(p, "Aceptar", ".modal-overlay button");
+    }
+
     static void Guardar(IRenderedComponent<Total> p)
     {
         Pulsar(p, "✔", ".buttons-container button");
@@ -109,13 +118,42 @@ public class TotalTests
         Guardar(p);
         p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
         Assert.Equal(15.39, EstadoServidor.Importe(e.Estado.BuscarMesa(3)!.Lineas));
+
+        p = AbrirTotal(e, 3);   // a new discount replaces the saved one on the server too
+        MenuLateral(e, "Descuento %");
+        Teclear(p, "20");
+        Guardar(p);
+        p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal == 0, Espera);
+        Assert.Equal(13.68, EstadoServidor.Importe(e.Estado.BuscarMesa(3)!.Lineas));
+    }
+
+    [Fact]
+    public async Task DescuentoEIncremento_AmbosSiguenLaNuevaBase()
+    {
+        await using var e = await EntornoAsync();
+        var p = AbrirTotal(e, 3);
+        MenuLateral(e, "Descuento %");
+        Teclear(p, "20");
+        p.WaitForState(() => p.Markup.Contains("20.00 %Dto sobre 17.10"), Espera);
+        MenuLateral(e, "Incremento %");
+        Teclear(p, "10");
+        p.WaitForState(() => p.Markup.Contains("10.00 %Inc. sobre 17.10"), Espera);
+
+        Linea(p, "Tortilla", "Incrementar");
+
+        p.WaitForState(() => p.Markup.Contains("10.00 %Inc. sobre 23.60"), Espera);
+        Assert.Contains("20.00 %Dto sobre 23.60", p.Markup);
+        Assert.Equal(2, p.FindAll("tbody tr").Count(f => f.TextContent.Contains("Subtotal")));
+        Assert.Contains("21.24", p.Find(".total-importe").TextContent);
+        await Anular(p, "Croquetas");
+        p.WaitForState(() => p.Markup.Contains("10.00 %Inc. sobre 16.60") && p.Markup.Contains("20.00 %Dto sobre 16.60"), Espera);
     }
 
     [Fact]
     public async Task SinPermisoDeDescuentos_SoloSeAplicaElIncremento()
     {
         await using var e = await EntornoAsync();
-        e.EstadoGlobal.EstablecerCamareroActual(new CamareroDTO { Cajero = 9, Nombre = "Sin descuentos", Permisos = "000000000011000010" });
+        e.EstadoGlobal.EstablecerCamareroActual(e.EstadoGlobal.Camareros.Single(c => c.Nombre == "Marta"));
         var avisos = new List<string>();
         e.EstadoGlobal.OnNotificar += (m, _) => avisos.Add(m);
         var p = AbrirTotal(e, 3);
@@ -140,10 +178,7 @@ public class TotalTests
         Pulsar(p, "Invita", ".buttons-container button");
         Pulsar(p, "Aceptar", ".modal-overlay button");
         Linea(p, "Croquetas", "Incrementar");
-        Linea(p, "Tortilla", "Eliminar");
-        p.WaitForState(() => p.FindAll(".motivo-item").Count > 0, Espera);
-        await Clic.Pulsar(p, () => p.FindAll(".motivo-item").First(m => m.TextContent.Contains("Mal Estado")).QuerySelector("input")!, x => x.ChangeAsync(new ChangeEventArgs { Value = "3" }));
-        Pulsar(p, "Aceptar", ".modal-overlay button");
+        await Anular(p, "Tortilla");
         p.WaitForState(() => !p.Markup.Contains("Tortilla"), Espera);
         Guardar(p);
 
@@ -180,17 +215,22 @@ public class TotalTests
     {
         await using var e = await EntornoAsync();
         var mesa = e.Estado.BuscarMesa(4)!;
+        e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 111, Nombre = "Caña", Cantidad = 1 });
         e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 500, Nombre = "Menú del día", Tipo = "M", Cantidad = 1, PrecioUnitario = 12.5, ImporteLinea = 12.5, TipoIVA = 2 });
         e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 203, Nombre = ">Ensalada mixta", Tipo = "A", Cantidad = 1, CodigoMenuPadre = 500, TipMenu = 1, TipoIVA = 2 });
+        e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 301, Nombre = ">Filete de ternera", Tipo = "A", Cantidad = 1, CodigoMenuPadre = 500, TipMenu = 1, TipoIVA = 2 });
+        mesa.Lineas.RemoveAt(0);   // a line deleted before: the numbers start at 2
         var p = AbrirTotal(e, 4);
 
         Linea(p, "Ensalada mixta", "Reemplazar");
         Pulsar(p, "Sopa del día", ".producto-card");
         p.WaitForState(() => p.FindAll(".table-container tr").Any(f => f.TextContent.Contains(">Sopa del día")), Espera);
+        Linea(p, "Filete", "Marcar como servido");
         Guardar(p);
 
-        p.WaitForState(() => mesa.Lineas.Any(l => l.CodigoProducto == 204), Espera);
-        Assert.Equal([500d, 204d], mesa.Lineas.Select(l => l.CodigoProducto));
+        p.WaitForState(() => mesa.Terminal == 0, Espera);
+        Assert.Equal([500d, 301d, 204d], mesa.Lineas.Select(l => l.CodigoProducto));
+        Assert.True(mesa.Lineas[1].Servido);
     }
 
     [Fact]
@@ -231,6 +271,7 @@ public class TotalTests
         await using var e = await EntornoAsync();
         Preferences.Set("NombreImpresora", "Impresora BT");
         Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
+        DescuentoDel10(e);
         var p = AbrirTotal(e, 3);
 
         MenuLateral(e, "Imprimir factura");
@@ -244,7 +285,45 @@ public class TotalTests
         Assert.Contains("Cana", texto);
         Assert.Contains("\u001D(k", texto);
         Assert.Contains("numserie=A121", texto);
+        Assert.Matches(@"TOTAL +15\.39", texto);
         Assert.Empty(e.Estado.Impresiones);
+    }
+
+    [Fact]
+    public async Task ProformaPorBluetooth_ElTotalDejaFueraElSubtotal()
+    {
+        await using var e = await EntornoAsync();
+        Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
+        DescuentoDel10(e);
+        var lista = e.Bunit.Render<ListaMesas>();
+        Pulsar(lista, "", "#mesa-3");
+        Pulsar(lista, "Proforma");
+        Pulsar(lista, "", ".modal-content .btn-app-primary");
+
+        var fichero = Path.Combine(e.Carpeta, "Bluetooth", "AA-BB-CC-DD-EE-01.bin");
+        lista.WaitForAssertion(() => Assert.Matches(@"TOTAL +15\.39", File.ReadAllText(fichero)), Espera);
+    }
+
+    static void DescuentoDel10(Entorno e)
+    {
+        e.Estado.Añadir(e.Estado.BuscarMesa(3)!, new PedidoDTO { CodigoProducto = 999990, Nombre = "Subtotal", Tipo = "S", ImporteLinea = 17.1 });
+        e.Estado.Añadir(e.Estado.BuscarMesa(3)!, new PedidoDTO { Nombre = "10.00 %Dto sobre 17.10", Tipo = "D", PrecioUnitario = 1.71, ImporteLinea = -1.71, Descuento = 10 });
+    }
+
+    [Fact]
+    public async Task ImprimirFactura_ConCambiosSinAceptar_AvisaYCierraElDialogo()
+    {
+        await using var e = await EntornoAsync();
+        var avisos = new List<string>();
+        e.EstadoGlobal.OnNotificar += (m, _) => avisos.Add(m);
+        var p = AbrirTotal(e, 3);
+        Linea(p, "Caña", "Incrementar");
+
+        MenuLateral(e, "Imprimir factura");
+        Pulsar(p, "Imprimir", ".modal-overlay button");
+
+        p.WaitForState(() => !p.FindAll(".modal-overlay button").Any(b => b.TextContent.Contains("Imprimir")), Espera);
+        Assert.Contains(avisos, a => a.StartsWith("Antes de imprimir la factura debe Aceptar o Cancelar"));
     }
 
     [Fact]

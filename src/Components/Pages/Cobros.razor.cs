@@ -618,6 +618,7 @@ namespace PrivoLor.Components.Pages
                     esDojo
                 );
                 // 🔹 Enviar a Optimax
+                if (hayBT && esTbai) await LeerFacturaParaTicketTrasCobroAsync(facturaDTO);
                 var resultado = await MesaServicio.CobrarFacturaAsync(facturaDTO);
 
 
@@ -865,6 +866,7 @@ namespace PrivoLor.Components.Pages
                     await ImprimirFacturaBtDesdeCobroAsync(facturaCobro, null);
                 }
 
+                if (esBT && esTbai && repetirFactura) await LeerFacturaParaTicketTrasCobroAsync(facturaCobro);
                 resultado = await MesaServicio.CobrarFacturaAsync(facturaCobro);
 
 
@@ -940,7 +942,7 @@ namespace PrivoLor.Components.Pages
                 // Ancho de impresión (58/80) elegido por el usuario en Ajustes.
                 var es80 = Preferences.Get("FormatoImpresion", "80") == "80";
 
-                var textoProforma = await FacturaPrinterService.GenerarFacturaAsync(factura.NrMesa, factura.LocalyTpv, es80, factura, null, qrVF);
+                var textoProforma = await FacturaPrinterService.GenerarFacturaAsync(factura.NrMesa, factura.LocalyTpv, es80, factura, factura.Lineas, qrVF);
 
                 var macBT = Preferences.Get("MacImpresora", "");
                 var nombreBT = Preferences.Get("NombreImpresora", "");
@@ -950,8 +952,9 @@ namespace PrivoLor.Components.Pages
                     ImpresoraBluetoothService, EstadoGlobalService, Logger,
                     mesaSeleccionada: factura.NrMesa);
 
-                // The table is marked as printed only when the Bluetooth print succeeded.
-                if (ok)
+                // The table is marked as printed only when the Bluetooth print succeeded, before
+                // the charge (after it, the ticket carries the charged invoice's lines).
+                if (ok && factura.Lineas == null)
                     await FuncionesComunesHelper.MarcarMesaBtComoImpresaAsync(factura.NrMesa, factura.LocalyTpv, MesaServicio, Logger);
 
                 EstadoGlobalService.Notificar(ok ? (qrVF == null ? "🧾 Factura impresa por Bluetooth" : "🧾 Factura Verifactu impresa por Bluetooth") : "❌ No se pudo imprimir por Bluetooth.",
@@ -962,6 +965,17 @@ namespace PrivoLor.Components.Pages
                 Logger.LogError(ex, "🖨️ Error imprimiendo por BT tras cobro. Mesa:{Mesa}", factura.NrMesa);
                 EstadoGlobalService.Notificar("❌ Error al imprimir por Bluetooth.", "error");
             }
+        }
+
+        /// <summary>
+        /// The charge takes the table's lines and frees it, so a ticket printed after it (TicketBAI)
+        /// keeps them, and the number the charge will take, pre-assigned as for a Bluetooth ticket.
+        /// </summary>
+        private async Task LeerFacturaParaTicketTrasCobroAsync(FacturaDTO factura)
+        {
+            factura.Lineas = (await PedidoServicio.ObtenerPedidosPorMesaAsync(MesaNumero, localyTpv.Local)).Valor;
+            var serieNr = await MesaServicio.ObtenerFacturaBTAsync(new FacturaDTO { NrMesa = MesaNumero, LocalyTpv = localyTpv });
+            factura.NrFacturaPreasignada = int.TryParse(serieNr.Valor?.Trim('"').Split('/').Last(), out var nr) ? nr : null;
         }
 
         /// <summary>
@@ -1150,6 +1164,7 @@ namespace PrivoLor.Components.Pages
                     await ImprimirFacturaBtDesdeCobroAsync(facturaDTO, null);
                 }
 
+                if (facturaDTO.RepetirFactura && usarImpresoraBT && esTbai) await LeerFacturaParaTicketTrasCobroAsync(facturaDTO);
                 var resultado = await MesaServicio.CobrarFacturaAsync(facturaDTO);
                 
                 

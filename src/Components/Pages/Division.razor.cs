@@ -5,6 +5,7 @@ using PrivoLor.Helpers;
 using PrivoLor.Services;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
+using Newtonsoft.Json;
 
 namespace PrivoLor.Components.Pages
 {
@@ -207,20 +208,7 @@ namespace PrivoLor.Components.Pages
                     }
                     else
                     {
-                        var nuevo = new PedidoDTO
-                        {
-                            Linea = GenerarNuevaLinea(),
-                            CodigoProducto = productoOriginal.CodigoProducto,
-                            Grupo = productoOriginal.Grupo,
-                            Cantidad = 1,
-                            Nombre = productoOriginal.Nombre,
-                            PrecioUnitario = productoOriginal.PrecioUnitario,
-                            ImporteLinea = productoOriginal.PrecioUnitario,
-                            TipoIVA = productoOriginal.TipoIVA,
-                            Camarero = EstadoGlobalService.CamareroActual.Cajero,
-                            Peso = productoOriginal.Peso
-                        };
-                        productosSeleccionados.Add(nuevo);
+                        productosSeleccionados.Add(CopiarLinea(productoOriginal, 1));
                     }
                 }
                 else
@@ -242,20 +230,7 @@ namespace PrivoLor.Components.Pages
                     }
                     else
                     {
-                        var nuevo = new PedidoDTO
-                        {
-                            Linea = GenerarNuevaLinea(),
-                            CodigoProducto = productoOriginal.CodigoProducto,
-                            Grupo = productoOriginal.Grupo,
-                            Cantidad = productoOriginal.Cantidad,
-                            Nombre = productoOriginal.Nombre,
-                            PrecioUnitario = productoOriginal.PrecioUnitario,
-                            ImporteLinea = productoOriginal.Cantidad * productoOriginal.PrecioUnitario,
-                            TipoIVA = productoOriginal.TipoIVA,
-                            Camarero = EstadoGlobalService.CamareroActual.Cajero,
-                            Peso = productoOriginal.Peso
-                        };
-                        productosSeleccionados.Add(nuevo);
+                        productosSeleccionados.Add(CopiarLinea(productoOriginal, productoOriginal.Cantidad));
                         productosDisponibles.Remove(productoOriginal);
                     }
                 }
@@ -290,20 +265,7 @@ namespace PrivoLor.Components.Pages
                     }
                     else
                     {
-                        var nuevo = new PedidoDTO
-                        {
-                            Linea = GenerarNuevaLinea(),
-                            CodigoProducto = productoOriginal.CodigoProducto,
-                            Cantidad = 1,
-                            Grupo = productoOriginal.Grupo,
-                            Nombre = productoOriginal.Nombre,
-                            PrecioUnitario = productoOriginal.PrecioUnitario,
-                            ImporteLinea = productoOriginal.PrecioUnitario,
-                            TipoIVA = productoOriginal.TipoIVA,
-                            Camarero = EstadoGlobalService.CamareroActual.Cajero,
-                            Peso = productoOriginal.Peso
-                        };
-                        productosDisponibles.Add(nuevo);
+                        productosDisponibles.Add(CopiarLinea(productoOriginal, 1));
                     }
                 }
                 else
@@ -322,20 +284,7 @@ namespace PrivoLor.Components.Pages
                     }
                     else
                     {
-                        var nuevo = new PedidoDTO
-                        {
-                            Linea = GenerarNuevaLinea(),
-                            CodigoProducto = productoOriginal.CodigoProducto,
-                            Cantidad = 1,
-                            Grupo = productoOriginal.Grupo,
-                            Nombre = productoOriginal.Nombre,
-                            PrecioUnitario = productoOriginal.PrecioUnitario,
-                            ImporteLinea = productoOriginal.PrecioUnitario,
-                            TipoIVA = productoOriginal.TipoIVA,
-                            Camarero = EstadoGlobalService.CamareroActual.Cajero,
-                            Peso = productoOriginal.Peso
-                        };
-                        productosDisponibles.Add(nuevo);
+                        productosDisponibles.Add(CopiarLinea(productoOriginal, 1));
                     }
 
                     productosSeleccionados.Remove(productoOriginal);
@@ -346,6 +295,20 @@ namespace PrivoLor.Components.Pages
             StateHasChanged();
         }
 
+
+        /// <summary>
+        /// A moved line keeps the original line's data; only its number, quantity, amount and
+        /// waiter change.
+        /// </summary>
+        private PedidoDTO CopiarLinea(PedidoDTO original, double cantidad)
+        {
+            var nuevo = JsonConvert.DeserializeObject<PedidoDTO>(JsonConvert.SerializeObject(original));
+            nuevo.Linea = GenerarNuevaLinea();
+            nuevo.Cantidad = cantidad;
+            nuevo.ImporteLinea = cantidad * original.PrecioUnitario;
+            nuevo.Camarero = EstadoGlobalService.CamareroActual.Cajero;
+            return nuevo;
+        }
 
         /// <summary>
         /// New line numbers are one above the highest number in either list, so they never collide

@@ -19,6 +19,7 @@ namespace PrivoLor.Components.Pages
             {
                 EstadoGlobalService.Notificar("Antes de imprimir la factura debe Aceptar o Cancelar los cambios realizados en la cuenta", "info");
                 cargando = false;
+                mostrarDialogoConfirmacionFactura = false;
                 return;
             }
             // 🔒 Protección terminal: rechazar si la mesa está abierta en otro TPV
@@ -418,7 +419,7 @@ namespace PrivoLor.Components.Pages
                     "🔁(Inc_Qtty_RecalcDescuento) Mesa:{Mesa}", MesaNumero);
                 AplicarRecalculoPorcentaje("D");
             }
-            else if (pedido.Any(p => p.Tipo == "I"))
+            if (pedido.Any(p => p.Tipo == "I"))
             {
                 Logger.LogInformation(
                     "🔁(Inc_Qtty_RecalcIncremento) Mesa:{Mesa}", MesaNumero);

@@ -471,7 +471,7 @@ namespace PrivoLor.Components.Pages
                 Logger.LogInformation("🔁(Del_RecalcDescuento) Mesa:{Mesa}", MesaNumero);
                 AplicarRecalculoPorcentaje("D");
             }
-            else if (pedido.Any(p => p.Tipo == "I"))
+            if (pedido.Any(p => p.Tipo == "I"))
             {
                 Logger.LogInformation("🔁(Del_RecalcIncremento) Mesa:{Mesa}", MesaNumero);
                 AplicarRecalculoPorcentaje("I");

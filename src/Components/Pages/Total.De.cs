@@ -219,7 +219,7 @@ namespace PrivoLor.Components.Pages
             // 4. PREPARAR inserción
             int insertarEn = (cantidadOriginal == 1) ? indiceInsercion : indiceInsercion + 1;
             // Only set when components are appended at the end (original quantity other than 1).
-            // It lets the selection jump to the new component after renumbering.
+            // It lets the selection jump to the new component after numbering.
             PedidoDTO ultimaLineaReemplazo = null;
             int cantidadInsertada = 0;
 
@@ -275,7 +275,7 @@ namespace PrivoLor.Components.Pages
                     Cantidad = unidadesRestantes,
                     PrecioUnitario = lineaOriginal.PrecioUnitario,
                     ImporteLinea = unidadesRestantes * lineaOriginal.PrecioUnitario,
-                    Linea = 0,
+                    Linea = lineaOriginal.Linea,
                     Tipo = lineaOriginal.Tipo,
                     TipMenu = lineaOriginal.TipMenu,
                     CodigoMenuPadre = lineaOriginal.CodigoMenuPadre,
@@ -293,14 +293,16 @@ namespace PrivoLor.Components.Pages
                 pedido.Insert(indiceInsercion, lineaRestante);
             }
 
-            // 6. RENUMERAR líneas
-            int si = 1;
-            foreach (var p in pedido)
+            // 6. NUMERAR las líneas nuevas
+            // Only the new lines are numbered, after the highest; the others keep the numbers the
+            // server knows them by (the leftover units keep the original's).
+            int si = pedido.Max(p => p.Linea) + 1;
+            foreach (var p in pedido.Where(p => p.Linea == 0))
                 p.Linea = si++;
 
             // 7. Seleccionar línea reemplazada
             if (cantidadOriginal == 1)
-                LineaSeleccionada = lineaOriginal.Linea;
+                LineaSeleccionada = pedido[indiceInsercion].Linea;
             else if (ultimaLineaReemplazo != null)
                 LineaSeleccionada = pedido.FirstOrDefault(p =>
                         p.CodigoProducto == ultimaLineaReemplazo.CodigoProducto &&
@@ -544,11 +546,11 @@ namespace PrivoLor.Components.Pages
 
             double porcentaje = lineaPorcentaje.Descuento;
 
-            // The existing subtotal and percentage line are removed from both the order and the
-            // pending changes before they are rebuilt, so only one pair exists. All "S" lines are
-            // removed, even when a discount and a surcharge both exist.
-            pedido.RemoveAll(p => p.Tipo == tipoAjuste || p.Tipo == "S");
-            productosAgregados.RemoveAll(p => p.Tipo == tipoAjuste || p.Tipo == "S");
+            // The existing percentage line and its subtotal (the line just before it) are removed
+            // from both the order and the pending changes before they are rebuilt, so only one pair
+            // exists; the other kind's pair stays.
+            pedido.RemoveAll(p => p.Tipo == tipoAjuste || p.Tipo == "S" && p.Linea == lineaPorcentaje.Linea - 1);
+            productosAgregados.RemoveAll(p => p.Tipo == tipoAjuste || p.Tipo == "S" && p.Linea == lineaPorcentaje.Linea - 1);
 
             double baseImponible = pedido.Where(p => p.Tipo != "S" && p.Tipo != "D" && p.Tipo != "I").Sum(p => p.ImporteLinea);
             // If there is no positive base, the method returns after removing the old lines and
