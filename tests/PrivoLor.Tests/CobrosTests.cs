@@ -94,24 +94,27 @@ public class CobrosTests
         Assert.Equal(1, e.Estado.Facturas.Single(f => f.Numero == 121).Cliente);
     }
 
-    [Fact]
-    public async Task Efectivo_TicketBaiPorBluetooth_ImprimeLaFacturaCobrada()
+    [Theory]
+    [InlineData("Efectivo", "CAJA")]
+    [InlineData("Tarjeta", "VISA")]
+    [InlineData("Crédito", "CREDITO")]
+    public async Task TicketBaiPorBluetooth_ElTicketTrasElCobroEsElDeLaFacturaCobrada(string cobro, string etiqueta)
     {
-        await using var e = await Entorno.CrearAsync();
-        e.Estado.BuscarTerminal(1, 1)!.Parametro.EsTbai = true;
-        e.Arrancar();
-        e.EstadoGlobal.EstablecerCamareroActual(e.EstadoGlobal.Camareros.First());
+        await using var e = await EntornoAsync(antes: s => s.BuscarTerminal(1, 1)!.Parametro.EsTbai = true);
         Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
         var p = AbrirCobros(e, 3);
 
-        Pulsar(p, "Efectivo");
+        Pulsar(p, cobro);
+        if (cobro == "Tarjeta") Pulsar(p, "VISA", ".tarjeta-card");
+        if (cobro == "Crédito") Pulsar(p, "Construcciones Pérez", ".cliente-scrollable tr");
+        if (cobro == "Crédito") Pulsar(p, "Aceptar", ".modal-footer-fixed button");
 
         p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
         var ticket = File.ReadAllText(Path.Combine(e.Carpeta, "Bluetooth", "AA-BB-CC-DD-EE-01.bin"));
         Assert.Contains("numserie=A121", ticket);
         Assert.Contains("A/121", ticket);
         Assert.Contains("Croquetas", ticket);
-        Assert.Matches(@"CAJA +17\.10", ticket);
+        Assert.Matches(etiqueta + @" +17\.10", ticket);
         Assert.Equal((0, 0, 121), (e.Estado.BuscarMesa(3)!.Impresa, e.Estado.BuscarMesa(3)!.Datos.NrFactura, e.Estado.UltimaFactura));
     }
 

@@ -14,10 +14,12 @@ public class TotalTests
 {
     internal static readonly TimeSpan Espera = TimeSpan.FromSeconds(15);
 
-    internal static async Task<Entorno> EntornoAsync(int tpv = 1)
+    /// <summary>The started app, with the first waiter set once the start-up has set its own; antes changes the server first.</summary>
+    internal static async Task<Entorno> EntornoAsync(int tpv = 1, Action<EstadoServidor>? antes = null)
     {
         var e = await Entorno.CrearAsync(tpv);
-        e.Arrancar();
+        antes?.Invoke(e.Estado);
+        e.Arrancar().WaitForState(() => e.EstadoGlobal.CamareroActual != null, Espera);
         e.EstadoGlobal.EstablecerCamareroActual(e.EstadoGlobal.Camareros.First());
         return e;
     }
