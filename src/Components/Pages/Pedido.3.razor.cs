@@ -114,9 +114,7 @@ namespace PrivoLor.Components.Pages
 
                 if (actual != null && anterior != null)
                 {
-                    (actual.Linea, anterior.Linea) = (anterior.Linea, actual.Linea);
-                    foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == actual.Linea || p.CodigoMenuPadre == anterior.Linea))
-                        hijo.CodigoMenuPadre = hijo.CodigoMenuPadre == actual.Linea ? anterior.Linea : actual.Linea;
+                    IntercambiarLineas(actual, anterior);
 
                     // Notes may now sit under a different parent, so their Cocina is recomputed
                     // after sorting.
@@ -138,9 +136,7 @@ namespace PrivoLor.Components.Pages
 
                 if (actual != null && siguiente != null)
                 {
-                    (actual.Linea, siguiente.Linea) = (siguiente.Linea, actual.Linea);
-                    foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == actual.Linea || p.CodigoMenuPadre == siguiente.Linea))
-                        hijo.CodigoMenuPadre = hijo.CodigoMenuPadre == actual.Linea ? siguiente.Linea : actual.Linea;
+                    IntercambiarLineas(actual, siguiente);
 
                     pedido = pedido.OrderBy(p => p.Linea).ToList(); // Reordena la lista
                                                                     // 🔒 Importante — recalcular cocina para líneas de nota tras el movimiento
@@ -148,6 +144,13 @@ namespace PrivoLor.Components.Pages
                     LineaSeleccionada = actual.Linea;
                 }
             }
+        }
+        /// <summary>Swaps the two lines' numbers; the lines that name either as their parent follow it.</summary>
+        private void IntercambiarLineas(PedidoDTO a, PedidoDTO b)
+        {
+            (a.Linea, b.Linea) = (b.Linea, a.Linea);
+            foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == a.Linea || p.CodigoMenuPadre == b.Linea))
+                hijo.CodigoMenuPadre = hijo.CodigoMenuPadre == a.Linea ? b.Linea : a.Linea;
         }
         /// <summary>
         /// Each note line (Tipo "N") takes its Cocina from the nearest earlier non-note line. A
