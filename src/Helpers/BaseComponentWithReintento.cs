@@ -19,7 +19,7 @@ namespace PrivoLor.Helpers
 
         /// <summary>
         /// Until a dialog instance is registered here, failures are only logged and the retry loops
-        /// call the operation again immediately with no pause.
+        /// call the operation again after a one-second pause.
         /// </summary>
         public void EstablecerDialogReintento(DialogReintento instancia)
         {
@@ -28,10 +28,10 @@ namespace PrivoLor.Helpers
 
         private Task MostrarDialogoReintentoAsync(string mensaje)
         {
-            // With no dialog registered there is nothing to await, so the calling loop retries
-            // straight away.
+            // With no dialog registered there is nothing to await, so the calling loop pauses a
+            // second before it retries.
             if (DialogReintentoRef is null)
-                return Task.CompletedTask;
+                return Task.Delay(1000);
 
             var texto = string.IsNullOrWhiteSpace(mensaje)
                 ? "⚠️ Error inesperado de conexión."
@@ -142,8 +142,8 @@ namespace PrivoLor.Helpers
                         intentos,
                         mensajeAmigable);
 
-                    // The retry pauses only while the dialog is awaited; the next attempt starts
-                    // once it completes.
+                    // The retry pauses while the dialog is awaited (a second with no dialog); the
+                    // next attempt starts once it completes.
                     await MostrarDialogoReintentoAsync(mensajeAmigable);
                 }
             }

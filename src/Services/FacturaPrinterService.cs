@@ -172,6 +172,7 @@ namespace PrivoLor.Services
 				string l1 = ("Mesa: " + mesaParaImprimir).PadRight(ancho / 3) + (cA ?? "").PadRight(ancho / 3) + h;
 				if (l1.Length > ancho) l1 = l1.Substring(0, ancho);
 				sb.AppendLine(l1);
+				sb.AppendLine(f);
 				string l2 = (prefijo ?? "").PadRight(ancho / 2) + $"Cubiertos: {mesa?.Cubiertos ?? 1}";
 				if (l2.Length > ancho) l2 = l2.Substring(0, ancho);
 				sb.AppendLine(l2);
@@ -454,7 +455,7 @@ namespace PrivoLor.Services
 				string l1 = ("Mesa: " + mesaParaImprimir).PadRight(ancho / 3) + (cA ?? "").PadRight(ancho / 3) + h;
 				if (l1.Length > ancho) l1 = l1.Substring(0, ancho);
 				sb.AppendLine(l1);
-				string l2 = $"Cubiertos: {mesa?.Cubiertos ?? 1}";
+				string l2 = f.PadRight(ancho / 2) + $"Cubiertos: {mesa?.Cubiertos ?? 1}";
 				if (l2.Length > ancho) l2 = l2.Substring(0, ancho);
 				sb.AppendLine(l2);
 			}

@@ -457,7 +457,7 @@ namespace PrivoLor.Services
             try
             {
                 var response = await _httpClient.GetAsync(
-                    $"api/mesa/{localyTpv.nrLocal}/{localyTpv.nrTpv}/Actualizar-Etiqueta-Mesa/{nrMesa}/{nuevaEtiqueta}");
+                    $"api/mesa/{localyTpv.nrLocal}/{localyTpv.nrTpv}/Actualizar-Etiqueta-Mesa/{nrMesa}/{Uri.EscapeDataString(nuevaEtiqueta)}");
 
                 if (response.IsSuccessStatusCode)
                     return OperacionResultado.Ok();

@@ -114,7 +114,8 @@ namespace Servidor
             {
                 if (estado.BuscarMesa((int)nrMesa, local) is not { } m) return SinMesa((int)nrMesa);
                 if (m.Datos.FijaEtiqueta == 1) return Results.Text("La etiqueta de esta mesa es fija.", statusCode: 400);
-                m.Datos.Etiqueta = etiqueta ?? "";
+                // The web server decodes a path segment except its "/" (%2F).
+                m.Datos.Etiqueta = etiqueta?.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase) ?? "";
                 return Results.Ok();
             });
             mesa.MapGet("terminal-ocupacion/{nrMesa:int}/{local:int}/{tpv:int}", (int nrMesa, int local) =>

@@ -207,4 +207,22 @@ public class InicioTests
             Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", null);
         }
     }
+
+    [Fact]
+    public async Task Wifi_sin_conexion_con_rssi_invalido_no_da_datos()
+    {
+        // A device with no Wi-Fi network may report RSSI -127 and no IP address.
+        Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", "Casa;-127;0.0.0.0");
+        try
+        {
+            await using var e = await Entorno.CrearAsync(tpv: 2);
+            var layout = e.Arrancar();
+            await layout.PulsarAsync(".wifi-circle.wifi-level-0");
+            Assert.Contains("No se ha podido obtener información de la red WiFi.", layout.Markup);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", null);
+        }
+    }
 }

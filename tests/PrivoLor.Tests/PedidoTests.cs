@@ -225,8 +225,8 @@ public class PedidoTests
         c.Menu("Comensales");
         c.Teclado("2");
         c.Menu("Etiqueta de mesa");
-        c.Texto("Ventana");
-        c.P.WaitForState(() => c.Mesa(1).Datos.Etiqueta == "Ventana", Espera);
+        c.Texto("V 1/2 #3?");
+        c.P.WaitForState(() => c.Mesa(1).Datos.Etiqueta == "V 1/2 #3?", Espera);
 
         c.Pulsar("Agrupa", ".mesa-detail");
         Assert.Equal("No Agrupa", Preferences.Get("AGRUPACION_PEDIDO", ""));

@@ -273,6 +273,7 @@ public class TotalTests
         await using var e = await EntornoAsync();
         Preferences.Set("NombreImpresora", "Impresora BT");
         Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
+        Preferences.Set("FormatoImpresion", "58");
         DescuentoDel10(e);
         var p = AbrirTotal(e, 3);
 
@@ -288,6 +289,7 @@ public class TotalTests
         Assert.Contains("\u001D(k", texto);
         Assert.Contains("numserie=A121", texto);
         Assert.Matches(@"TOTAL +15\.39", texto);
+        Assert.Contains("\n" + DateTime.Now.ToString("dd-MM-yyyy"), texto);   // 58 mm prints the date too
         Assert.Empty(e.Estado.Impresiones);
     }
 
@@ -296,6 +298,7 @@ public class TotalTests
     {
         await using var e = await EntornoAsync();
         Preferences.Set("MacImpresora", "AA:BB:CC:DD:EE:01");
+        Preferences.Set("FormatoImpresion", "58");
         DescuentoDel10(e);
         var lista = e.Bunit.Render<ListaMesas>();
         Pulsar(lista, "", "#mesa-3");
@@ -304,6 +307,7 @@ public class TotalTests
 
         var fichero = Path.Combine(e.Carpeta, "Bluetooth", "AA-BB-CC-DD-EE-01.bin");
         lista.WaitForAssertion(() => Assert.Matches(@"TOTAL +15\.39", File.ReadAllText(fichero)), Espera);
+        Assert.Contains("\n" + DateTime.Now.ToString("dd-MM-yyyy"), File.ReadAllText(fichero));
     }
 
     static void DescuentoDel10(Entorno e)

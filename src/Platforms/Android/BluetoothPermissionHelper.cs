@@ -59,10 +59,10 @@ namespace PrivoLor.Platforms.Android
         public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
             // Results with another request code, or with no pending request, are ignored. An empty
-            // grantResults array counts as granted, because All returns true on an empty sequence.
+            // grantResults array (an interrupted request) counts as not granted.
             if (requestCode == RequestCode && permisoTcs != null)
             {
-                bool concedido = grantResults.All(p => p == Permission.Granted);
+                bool concedido = grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted);
                 permisoTcs.TrySetResult(concedido);
                 permisoTcs = null;
             }

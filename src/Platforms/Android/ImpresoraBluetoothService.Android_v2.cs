@@ -107,26 +107,28 @@ namespace PrivoLor.Platforms.Android
         // Intenta conexión segura y luego insegura
         static async Task<BluetoothSocket?> TryConnectAsync(BluetoothDevice device, int timeoutMs = 8000)
         {
+            BluetoothSocket? sock = null;
             // Segura
             try
             {
-                // The authenticated socket is tried first; if it fails for any reason, the
-                // insecure one is tried.
-                var sock = device.CreateRfcommSocketToServiceRecord(SPP_UUID);
+                // The authenticated socket is tried first; if it fails for any reason, it is
+                // closed and the insecure one is tried.
+                sock = device.CreateRfcommSocketToServiceRecord(SPP_UUID);
                 await sock.ConnectAsync(); // <- sin CancellationTokenSource
                 return sock;
             }
-            catch { /* intenta insegura */ }
+            catch { sock?.Dispose(); /* intenta insegura */ }
 
             // Insegura
             try
             {
-                var sock = device.CreateInsecureRfcommSocketToServiceRecord(SPP_UUID);
+                sock = device.CreateInsecureRfcommSocketToServiceRecord(SPP_UUID);
                 await sock.ConnectAsync();
                 return sock;
             }
             catch (Exception)
             {
+                sock?.Dispose();
                 return null;
             }
         }

@@ -36,8 +36,8 @@ namespace PrivoLor.Platforms.Android
                 }
 
                 // Detectar situación "no hay red WiFi real":
-                // - Rssi == 0 y IpAddress == 0.0.0.0
-                if (wifiInfo.Rssi == 0 && wifiInfo.IpAddress == 0)
+                // - Rssi == 0 (o -127, inválido) y IpAddress == 0.0.0.0
+                if ((wifiInfo.Rssi == 0 || wifiInfo.Rssi == -127) && wifiInfo.IpAddress == 0)
                 {
                     _logger.LogWarning(
                         "📶(WifiInfo) No parece haber WiFi conectada (NetworkId={NetworkId}, RSSI={Rssi}, IpInt={IpInt}).",
