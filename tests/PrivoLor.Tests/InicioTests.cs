@@ -209,9 +209,10 @@ public class InicioTests
     }
 
     [Fact]
-    public async Task Wifi_sin_conexion_con_rssi_invalido_no_da_datos()
+    public async Task Wifi_sin_conexion_no_da_datos_y_quitado_el_layout_deja_de_leer_la_red()
     {
-        // A device with no Wi-Fi network may report RSSI -127 and no IP address.
+        // A device with no Wi-Fi network may report RSSI -127 and no IP address; each reading then
+        // writes a warning to the log. Terminal 2 has no kitchen polling.
         Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", "Casa;-127;0.0.0.0");
         try
         {
@@ -219,10 +220,22 @@ public class InicioTests
             var layout = e.Arrancar();
             await layout.PulsarAsync(".wifi-circle.wifi-level-0");
             Assert.Contains("No se ha podido obtener información de la red WiFi.", layout.Markup);
+
+            await e.Bunit.DisposeComponentsAsync();
+            var lecturas = LecturasWifi(e);
+            await Task.Delay(TimeSpan.FromSeconds(11));   // the indicator reads every 10 s
+            Assert.True(lecturas > 0);
+            Assert.Equal(lecturas, LecturasWifi(e));
         }
         finally
         {
             Environment.SetEnvironmentVariable("PRIVOLOR_WIFI", null);
         }
     }
+
+    static int LecturasWifi(Entorno e) => Directory.GetFiles(Path.Combine(e.Carpeta, "Logs")).Sum(f =>
+    {
+        using var lector = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return lector.ReadToEnd().Split("No parece haber WiFi").Length - 1;
+    });
 }

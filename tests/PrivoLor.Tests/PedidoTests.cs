@@ -457,4 +457,45 @@ public class PedidoTests
         c.Pulsar("Enviar");
         c.P.WaitForState(() => c.Mesa(9).Lineas.Count == 1, Espera);
     }
+
+    [Fact] // 24: the page redrawn while repeating or voiding keeps the quantities set in the dialog
+    public async Task UltimoPedido_UnRepintadoDeLaPaginaConservaLasCantidades()
+    {
+        await using var c = await AbrirAsync(1);
+        c.Buscar("Tortilla");
+        c.Buscar("Tortilla");
+        c.Enviar();
+
+        c.Abrir(1);
+        c.Menu("Repetir último pedido");
+        c.Pulsar("➖", ".modal-fullscreen tbody button");   // repeat 1 of the 2
+        c.P.Render(ps => ps.Add(x => x.MesaNumero, 1));
+        c.Pulsar("Aceptar");
+        c.Ver("1|Tortilla");
+        c.Pulsar("✖");
+        c.Pulsar("Cancelar pedido");
+        c.P.WaitForState(() => c.Mesa(1).Terminal == 0, Espera);
+
+        c.Abrir(1);
+        c.Menu("Anular último pedido");
+        c.Pulsar("➕", ".modal-fullscreen tbody button");   // void 1 of the 2
+        c.P.Render(ps => ps.Add(x => x.MesaNumero, 1));
+        c.Pulsar("Aceptar", ".modal-fullscreen button");
+        c.P.WaitForState(() => c.Mesa(1).Terminal == 0, Espera);
+        Assert.Equal([1.0], c.Mesa(1).Lineas.Select(l => l.Cantidad));
+    }
+
+    [Fact] // 19: deleting one row of a dish leaves its other rows
+    public async Task Menu_BorrarUnaFilaDejaLasOtrasDelMismoPlato()
+    {
+        await using var c = await AbrirAsync(1, preparar: _ => Preferences.Set("AGRUPACION_PEDIDO", "No Agrupa"));
+        c.Buscar("Menú del día");
+        c.Pulsar("Ensalada mixta", ".producto-card");
+        c.Pulsar("Ensalada mixta", ".producto-card");
+        c.Pulsar("Sopa del día", ".producto-card");
+        Clic.Pulsar(c.P, () => c.P.FindAll(".productos-table .btn-delete")[1]);
+        c.Pulsar("Aceptar", ".dialog-actions-fixed button");
+        c.Pulsar("Continuar");
+        c.Ver("1|Menú del día", "1|>Ensalada mixta", "1|>Sopa del día", "1|>Plato Pendiente");
+    }
 }

@@ -33,6 +33,11 @@ namespace PrivoLor.Components.Layout
         /// </summary>
         private Dictionary<int, double> CantidadesOriginales = new();
 
+        /// <summary>
+        /// The UltimoPedido that PedidoEditable was built from.
+        /// </summary>
+        private List<PedidoDTO> pedidoCargado;
+
         private const string Estilos = @"<style>
     .modal-fullscreen {
         width: 100vw;
@@ -303,10 +308,11 @@ namespace PrivoLor.Components.Layout
 
         protected override async Task OnParametersSetAsync()
         {
+            // The editable list is rebuilt only for a new UltimoPedido, so a re-render of the
+            // parent with the same order keeps the pending +/- edits.
+            if (ReferenceEquals(UltimoPedido, pedidoCargado)) return;
+            pedidoCargado = UltimoPedido;
             CantidadesOriginales.Clear();
-            // Every parameter set rebuilds the editable list from UltimoPedido, so any pending +/-
-            // edits are discarded whenever the parent re-renders the dialog with new or equal
-            // parameters.
             PedidoEditable = UltimoPedido.Select(p =>
             {
                 // Creamos una copia con cantidad negativa

@@ -442,6 +442,8 @@ namespace PrivoLor.Components.Layout
 
         private void MostrarConfirmacionDemo()
         {
+            // Not while Guardar is checking a server: both would save and go on.
+            if (comprobandoConexion) return;
             mostrarDialogoDemo = true;
         }
 

@@ -108,15 +108,16 @@ namespace PrivoLor.Components.Layout
             }
 
             // Posiciones de control
-            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 0 && cadena.Length > 19)
+            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 0 && EstadoGlobalService.Configuracion.ImpresorasControl[0] == 1 && cadena.Length > 19)
                 cadena[19] = estadosControles[0] ? '1' : '0';
             // Control printer 2 maps to index 20; indices 19, 20, 35 and 36 belong to control
-            // printers 1 to 4, in that order.
-            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 1 && cadena.Length > 20)
+            // printers 1 to 4, in that order. Only the printers the dialog shows (entry 1) are
+            // written; the others keep their stored flag.
+            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 1 && EstadoGlobalService.Configuracion.ImpresorasControl[1] == 1 && cadena.Length > 20)
                 cadena[20] = estadosControles[1] ? '1' : '0';
-            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 2 && cadena.Length > 35)
+            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 2 && EstadoGlobalService.Configuracion.ImpresorasControl[2] == 1 && cadena.Length > 35)
                 cadena[35] = estadosControles[2] ? '1' : '0';
-            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 3 && cadena.Length > 36)
+            if (EstadoGlobalService.Configuracion.ImpresorasControl.Count > 3 && EstadoGlobalService.Configuracion.ImpresorasControl[3] == 1 && cadena.Length > 36)
                 cadena[36] = estadosControles[3] ? '1' : '0';
 
             var cadenaFinal = new string(cadena);

@@ -165,7 +165,7 @@ namespace PrivoLor.Components.Layout
                 // Minus is disabled at 1 so a row never reaches zero. Deleting uses the trash
                 // button.
                 builder.AddAttribute(34, "disabled", producto.Cantidad <= 1);
-                builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DecrementarCantidadProducto(producto.CodigoProductoMenu)));
+                builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DecrementarCantidadProducto(producto)));
                 builder.AddMarkupContent(36, "➖");
                 builder.CloseElement();
 
@@ -178,7 +178,7 @@ namespace PrivoLor.Components.Layout
                 // Plus is disabled once the counted total reaches the limit. With no limit,
                 // MaximoPermitido is int.MaxValue and this never triggers.
                 builder.AddAttribute(41, "disabled", TotalProductosSeleccionados >= MaximoPermitido);
-                builder.AddAttribute(42, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => IncrementarCantidadProducto(producto.CodigoProductoMenu)));
+                builder.AddAttribute(42, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => IncrementarCantidadProducto(producto)));
                 builder.AddMarkupContent(43, "➕");
                 builder.CloseElement();
 
@@ -192,7 +192,7 @@ namespace PrivoLor.Components.Layout
                 builder.OpenElement(46, "td");
                 builder.OpenElement(47, "button");
                 builder.AddAttribute(48, "class", "btn-delete");
-                builder.AddAttribute(49, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoverProductoSeleccionado(producto.CodigoProductoMenu)));
+                builder.AddAttribute(49, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoverProductoSeleccionado(producto)));
                 builder.AddMarkupContent(50, "🗑");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -553,11 +553,10 @@ namespace PrivoLor.Components.Layout
             }
         }
 
-        private void IncrementarCantidadProducto(int codigoProducto)
+        private void IncrementarCantidadProducto(MenuDTO producto)
         {
-            // The lookup uses the product code only, across all groups. When the same dish appears
-            // in several groups or rows, the first match is the one changed.
-            var producto = ProductosSeleccionados.FirstOrDefault(p => p.CodigoProductoMenu == codigoProducto);
+            // The row pressed is the one changed, so the same dish in other rows or groups keeps
+            // its count.
             if (producto != null)
             {
                 // Si hay límite y ya se alcanzó, no sumar más
@@ -569,21 +568,20 @@ namespace PrivoLor.Components.Layout
             }
         }
 
-        private void DecrementarCantidadProducto(int codigo)
+        private void DecrementarCantidadProducto(MenuDTO producto)
         {
             // Quantity never drops below 1 here. Removing a row is left to the delete button.
-            var producto = ProductosSeleccionados.FirstOrDefault(p => p.CodigoProductoMenu == codigo);
             if (producto != null && producto.Cantidad > 1)
             {
                 producto.Cantidad--;
             }
         }
 
-        private void RemoverProductoSeleccionado(int codigo)
+        private void RemoverProductoSeleccionado(MenuDTO producto)
         {
-            // This removes every row with this code, including rows in other groups and duplicate
-            // rows from individual mode.
-            ProductosSeleccionados.RemoveAll(p => p.CodigoProductoMenu == codigo);
+            // Only the row pressed goes; other rows of the same dish, from another group or from
+            // individual mode, stay.
+            ProductosSeleccionados.Remove(producto);
         }
 
         /// <summary>

@@ -16,13 +16,15 @@ public partial class DialogReintento : ComponentBase
 
 
         // Continuations run asynchronously so the awaiting caller does not resume inside Aceptar
-        // while it completes the task.
-        _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // while it completes the task. A second call while one is pending waits on the same
+        // source, so one press on retry releases both callers.
+        if (_tcs is null || _tcs.Task.IsCompleted)
+            _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var tcs = _tcs;
 
         await InvokeAsync(StateHasChanged);
-        // The caller stays blocked here until the user presses retry; a second call replaces the
-        // pending source.
-        await _tcs.Task; // Espera hasta que el usuario pulse Reintentar
+        // The caller stays blocked here until the user presses retry.
+        await tcs.Task; // Espera hasta que el usuario pulse Reintentar
     }
 
     private async Task Aceptar()

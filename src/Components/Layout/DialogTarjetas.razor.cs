@@ -17,18 +17,18 @@ namespace PrivoLor.Components.Layout
         [Parameter]
         public EventCallback OnCancelar { get; set; }
 
-        private void SeleccionarTarjeta(int claveTarjeta)
+        private async Task SeleccionarTarjeta(int claveTarjeta)
         {
-            OnAceptar.InvokeAsync(claveTarjeta);
+            await OnAceptar.InvokeAsync(claveTarjeta);
         }
 
         /// <summary>
         /// Runs on a tap on the darkened backdrop. The card panel stops propagation, so taps inside
         /// it never reach here.
         /// </summary>
-        private void CerrarPorFondo()
+        private async Task CerrarPorFondo()
         {
-            OnCancelar.InvokeAsync();
+            await OnCancelar.InvokeAsync();
         }
     }
 }

@@ -20,12 +20,19 @@ namespace PrivoLor.Components.Layout
         private List<PedidoDTO> PedidoEditable = new();
 
         /// <summary>
-        /// Rebuilds the editable copy from UltimoPedido on every parameter set. Quantity edits live
-        /// only in the copy, so a parent re-render discards them, and the caller's list is never
-        /// changed.
+        /// The UltimoPedido that PedidoEditable was built from.
+        /// </summary>
+        private List<PedidoDTO> pedidoCargado;
+
+        /// <summary>
+        /// Rebuilds the editable copy when UltimoPedido is a new list. Quantity edits live only in
+        /// the copy, so a parent re-render with the same list keeps them, and the caller's list is
+        /// never changed.
         /// </summary>
         protected override void OnParametersSet()
         {
+            if (ReferenceEquals(UltimoPedido, pedidoCargado)) return;
+            pedidoCargado = UltimoPedido;
             // Crear copia para edición local
             PedidoEditable = UltimoPedido.Select(p => new PedidoDTO
             {

@@ -100,6 +100,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         {
             // The client is built from the stored server URL. A malformed URL throws from the Uri
             // constructor, which is caught below and sends the user back to server configuration.
+            _httpClient?.Dispose();
             _httpClient = new HttpClient
             {
                 BaseAddress = new Uri(ConfiguracionService.UrlServidor)
@@ -315,6 +316,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             }
 
             // 2) si no, necesitamos crear _httpClient y _inicioService
+            _httpClient?.Dispose();
             _httpClient = new HttpClient
             {
                 BaseAddress = new Uri(ConfiguracionService.UrlServidor)
@@ -574,6 +576,9 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
 
         _pollCts = new CancellationTokenSource();
         _pollTimer = new PeriodicTimer(TimeSpan.FromSeconds(10));
+        // The loop keeps its own timer and token, so a later start does not hand it the new ones.
+        var timer = _pollTimer;
+        var token = _pollCts.Token;
 
         // The loop runs on a thread-pool thread. UpdateAlert therefore renders through InvokeAsync
         // rather than calling StateHasChanged directly.
@@ -586,7 +591,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
 
                 // The first refresh above runs at once. After that, refreshes come every 10
                 // seconds until the token is cancelled.
-                while (await _pollTimer!.WaitForNextTickAsync(_pollCts!.Token))
+                while (await timer.WaitForNextTickAsync(token))
                 {
                     await RefrescarIndicadorElaborados();
                 }
@@ -595,7 +600,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             catch (Exception ex)
             {
                 await InvokeAsync(() => EstadoGlobalService.Notificar($"⚠️ Error en el polling de elaborados: {ex.Message}", "warning"));
-                StopPollingElaborados();
+                // Only this loop's own polling stops; a newer one started meanwhile goes on.
+                if (_pollTimer == timer) StopPollingElaborados();
             }
         });
     }
@@ -666,6 +672,9 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     public ValueTask DisposeAsync()
     {
         StopPollingElaborados();
+        // The service outlives the layout, so its handlers go with it.
+        EstadoGlobalService.OnCerrarMenu -= CloseDrawer;
+        EstadoGlobalService.OnMenuCambiado -= RefrescarMenu;
         return ValueTask.CompletedTask;
     }
 

@@ -8,7 +8,7 @@ namespace PrivoLor.Components.Layout
     /// <summary>
     /// Pop-up that shows while Visible is true and draws nothing at all otherwise.
     /// </summary>
-    public class Notificacion : ComponentBase
+    public class Notificacion : ComponentBase, IDisposable
     {
         private bool Visible;
         private string Mensaje = "";
@@ -42,6 +42,11 @@ namespace PrivoLor.Components.Layout
             Visible = false;
             StateHasChanged();
         }
+
+        /// <summary>
+        /// The service outlives the component, so the handler goes with it.
+        /// </summary>
+        public void Dispose() => EstadoGlobalService.OnNotificar -= Mostrar;
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {

@@ -22,6 +22,7 @@ namespace PrivoLor.Components.Layout
         private bool MostrarPassword = false;
         private bool DialogAlreadyClosed = false;
         private bool valorInicialPendienteDeSobrescribir = false;
+        private bool visorPreparado = false;
 
         private string LabelText => Titulo; 
         /// <summary>
@@ -34,11 +35,13 @@ namespace PrivoLor.Components.Layout
 
         protected override void OnParametersSet()
         {
+            // The visor is prepared when the keypad first shows, or shows again after ✔ or ✖;
+            // a parameter update while it is open keeps what the user has typed.
+            if (visorPreparado && !DialogAlreadyClosed) return;
+            visorPreparado = true;
             DialogAlreadyClosed = false;
             MostrarPassword = false;
 
-            // Runs on every parameter update, so a re-render from the parent re-applies the
-            // initial value and reopens a closed dialog.
             if (ValorInicial.HasValue)
             {
                 // "0.###" rounds to at most three decimals and drops trailing zeros, e.g. 12.5
@@ -62,7 +65,7 @@ namespace PrivoLor.Components.Layout
 
 
 
-        private void OnKeyPressed(string key)
+        private async Task OnKeyPressed(string key)
         {
             if (DialogAlreadyClosed) return;
 
@@ -79,7 +82,7 @@ namespace PrivoLor.Components.Layout
                     break;
 
                 case "✖":
-                    CerrarYNotificarCancelar();
+                    await CerrarYNotificarCancelar();
                     break;
 
                 case "✔":
@@ -90,13 +93,13 @@ namespace PrivoLor.Components.Layout
                     // Commas become dots so either separator parses under the invariant culture.
                     if (double.TryParse(InputValue.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double result))
                     {
-                        OnAceptar.InvokeAsync(result);
+                        await OnAceptar.InvokeAsync(result);
                     }
                     else
                     {
                         // Text that does not parse, such as "-" or "1.2.3", still accepts and
                         // reports null rather than cancelling.
-                        OnAceptar.InvokeAsync(null);
+                        await OnAceptar.InvokeAsync(null);
                     }
 
                     InputValue = "";
@@ -121,13 +124,13 @@ namespace PrivoLor.Components.Layout
 
 
 
-        private void CerrarYNotificarCancelar()
+        private async Task CerrarYNotificarCancelar()
         {
             DialogAlreadyClosed = true;
             InputValue = "";
             valorInicialPendienteDeSobrescribir = false;
             MostrarPassword = false;
-            OnCancelar.InvokeAsync();
+            await OnCancelar.InvokeAsync();
         }
 
         private string GetButtonClass(string key)

@@ -8,9 +8,9 @@ namespace PrivoLor.Components.Layout
 {
     /// <summary>
     /// Draws the Wi-Fi signal as a coloured circle whose CSS class is wifi-level-0 to wifi-level-4,
-    /// and refreshes it every ten seconds.
+    /// and refreshes it every ten seconds until it is removed from the page.
     /// </summary>
-    public class WifiStatusIndicator : ComponentBase
+    public class WifiStatusIndicator : ComponentBase, IDisposable
     {
         [Inject] private ILogger<WifiStatusIndicator> Logger { get; set; }
         [Inject] private IWifiInfoService WifiInfo { get; set; } = null!;
@@ -152,6 +152,10 @@ namespace PrivoLor.Components.Layout
                 $"📡 Frecuencia: {info.FrequencyMHz} MHz\n";
         }
 
+        /// <summary>
+        /// Disposing the timer ends LoopAsync, so a removed indicator stops reading the Wi-Fi.
+        /// </summary>
+        public void Dispose() => _timer?.Dispose();
 
     }
 }
