@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Bunit;
+using Bunit.Extensions.WaitForHelpers;
 using Microsoft.Maui.Storage;
 using PrivoLor.Components.Pages;
 using Servidor;
@@ -225,5 +226,17 @@ public class CobrosTests
         Assert.Equal((999999999970d, "A cuenta en tarjeta", -11d, 1d), (aCuenta.CodigoProducto, aCuenta.Nombre, aCuenta.ImporteLinea, aCuenta.Propina));
         Assert.Equal(6.1, EstadoServidor.Importe(mesa.Lineas), 2);
         Assert.Empty(e.Estado.Cobros);
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        Assert.Equal(0, mesa.Terminal);   // left free for whoever charges the rest
+    }
+
+    [Fact]
+    public async Task SinFacturaImpresa_VuelveSinOcuparLaMesa()
+    {
+        await using var e = await EntornoAsync(tpv: 2);   // terminal 2 does not print the invoice when charging
+        var p = e.Bunit.Render<Cobros>(ps => ps.Add(x => x.MesaNumero, 3));
+
+        p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
+        Assert.Throws<WaitForFailedException>(() => p.WaitForState(() => e.Estado.BuscarMesa(3)!.Terminal != 0, TimeSpan.FromSeconds(3)));
     }
 }

@@ -119,6 +119,29 @@ public class MesasTests
     }
 
     [Fact]
+    public async Task Lista_y_plano_dejados_mientras_cargan_no_siguen_consultando_las_mesas()
+    {
+        var (e, _) = await ArrancarAsync();
+        await using var __ = e;
+        // Opened and left in one turn of the renderer, so before their tables arrive.
+        var paginas = await e.Bunit.Renderer.Dispatcher.InvokeAsync(async () =>
+        {
+            var abiertas = (e.Bunit.Render<ListaMesas>(), e.Bunit.Render<Salones>());
+            await e.Bunit.DisposeComponentsAsync();
+            return abiertas;
+        });
+        await Task.Delay(2000);                   // their loads end
+        await e.Servidor.StopAsync();             // a poll of the tables now fails, and is logged
+
+        await Task.Delay(TimeSpan.FromSeconds(12));
+        using var log = new StreamReader(File.Open(Directory.GetFiles(Path.Combine(e.Carpeta, "Logs")).Single(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var texto = log.ReadToEnd();
+        Assert.DoesNotContain("ListaMesas_Timer", texto);
+        Assert.DoesNotContain("Salones_Timer", texto);
+        GC.KeepAlive(paginas);   // held, as the app's side menu holds a page, so no collection hides a timer
+    }
+
+    [Fact]
     public async Task Proforma_y_factura_impresas_por_el_servidor()
     {
         var (e, _) = await ArrancarAsync();

@@ -154,7 +154,7 @@ namespace PrivoLor.Components.Pages
                     NavigationManager.NavigateTo($"/listamesas/{MesaNumero}");
                 else
                     NavigationManager.NavigateTo("/salones");
-
+                return;
             }
             
 
@@ -184,8 +184,8 @@ namespace PrivoLor.Components.Pages
             if (!sesionValida)
                 return;
 
-            // The table is marked as occupied by this terminal. DesocuparMesaAsync in the card and
-            // credit flows and in Cancel releases it.
+            // The table is marked as occupied by this terminal. DesocuparMesaAsync in the cash, card
+            // and credit flows, in the card terminal's partial payment and in Cancel releases it.
             await EjecutarConReintento(() => MesaServicio.OcuparMesaAsync(MesaNumero, localyTpv), null, nameof(OnInitializedAsync));
 
             cargando = false;
@@ -476,6 +476,9 @@ namespace PrivoLor.Components.Pages
 
                             // 🔹 Insertar línea especial en la cuenta
                             await InsertarLineaACuentaAsync(resultadoDojo.TotalCobrado, resultadoDojo.Propina);
+
+                            // 🔹 Desocupar mesa (sigue abierta con lo que falta por cobrar)
+                            await EjecutarConReintento(() => MesaServicio.DesocuparMesaAsync(MesaNumero, localyTpv), null, nameof(ProcesarCobroTarjeta));
 
                             // 🔹 Navegar de vuelta a la mesa o salones según el modo
                             if (EstadoGlobalService.SalonActivo == 0)
@@ -902,6 +905,9 @@ namespace PrivoLor.Components.Pages
                         await ImprimirFacturaBtDesdeCobroAsync(facturaCobro, qrTbai);
                     }
                 }
+
+                // 🔹 Desocupar mesa y redirigir
+                await EjecutarConReintento(() => MesaServicio.DesocuparMesaAsync(MesaNumero, localyTpv), null, nameof(CobrarEnEfectivo));
 
                 EstadoGlobalService.Notificar("✅ Pago en efectivo realizado con éxito.", "success");
                 if (EstadoGlobalService.SalonActivo == 0)

@@ -172,8 +172,9 @@ namespace PrivoLor.Components.Pages
 
             // This stops the last single unit from leaving the upper list, so the table always
             // keeps at least one item here. With two lines, or one line of quantity 2, moving is
-            // still allowed.
-            if (productosDisponibles.Count == 1 && productosDisponibles[0].Cantidad == 1)
+            // still allowed, unless every line left is a single unit and all are selected.
+            if ((productosDisponibles.Count == 1 && productosDisponibles[0].Cantidad == 1)
+                || productosDisponibles.All(p => p.Cantidad == 1 && lineasSeleccionadas.Contains(p.Linea)))
             {
                 EstadoGlobalService.Notificar("No puedes mover el único producto disponible. Vuelve a la mesa para operar con ella", "error");
                 return;

@@ -228,13 +228,19 @@ namespace PrivoLor.Components.Pages
                 // 🎯 Inicializar la lista anterior
                 _ultimaListaMesas = Mesas.ToList();
 
+                // A page disposed during the loads above gets no timer: Dispose has already run.
+                if (_destruido)
+                    return;
+
                 // Inicializar el timer
                 // ✅ CancellationToken para cortar el timer si el componente se destruye
                 _timerCts = new CancellationTokenSource();
+                // Read here once: Dispose nulls and disposes the source while a tick may be queued.
+                var ct = _timerCts.Token;
 
                 // Inicializar el timer con el ct concreto de este componente
                 _timer = new Timer(
-                    _ => _ = VerificarCambiosEnMesasSafeAsync(_timerCts.Token),
+                    _ => _ = VerificarCambiosEnMesasSafeAsync(ct),
                     null,
                     intervaloActualizacion,
                     intervaloActualizacion
@@ -1338,6 +1344,9 @@ namespace PrivoLor.Components.Pages
         // Evita reentradas del timer (si un tick tarda más que el intervalo)
         private int _timerRunning = 0;
 
+        // Set by Dispose, so a load still running then does not start the timer
+        private bool _destruido;
+
         // Intervalo de actualización automática de las mesas
         private readonly TimeSpan intervaloActualizacion = TimeSpan.FromSeconds(10);
 
@@ -1391,6 +1400,7 @@ namespace PrivoLor.Components.Pages
             {
                 // Cancelling first makes a tick already running stop at its next token check. The
                 // timer is disposed afterwards so no new tick starts.
+                _destruido = true;
                 _timerCts?.Cancel();
                 _timerCts?.Dispose();
                 _timerCts = null;

@@ -397,7 +397,7 @@ public partial class Pedido : BaseComponentWithReintento
         justify-content: space-evenly;
         align-items: center;
         padding: 8px 0; /* sin padding lateral para que ocupen todo el ancho */
-        box-shadow: 0 - 2px 5px rgba(0, 0, 0, 0.2);
+        box-shadow: 0 -2px 5px rgba(0, 0, 0, 0.2);
         z-index: 10;
         height: 70px;
         background-color: #f8f8f8;

@@ -34,6 +34,7 @@ namespace PrivoLor.Components.Pages
         private int _timerRunning = 0; // 0 = libre, 1 = ocupado
         private readonly TimeSpan intervaloActualizacion = TimeSpan.FromSeconds(10);
         private System.Threading.CancellationTokenSource? _timerCts;
+        private bool _destruido; // set by Dispose, so a load still running then starts no timer
         private List<MesaDTO> _ultimaListaMesas = new();
 
         private const string EstilosSalon = """
@@ -259,7 +260,13 @@ namespace PrivoLor.Components.Pages
             // Sorted by NrMesa to match the order that the timer path returns, so the first tick
             // does not see a false change from ordering alone.
             _ultimaListaMesas = Mesas.OrderBy(m => m.NrMesa).ToList();
+            // A page disposed while the tables loaded gets no timer: Dispose has already run.
+            if (_destruido)
+                return;
             _timerCts = new();
+            // The token is read here, while the source is alive: Dispose disposes it, and reading
+            // Token from a disposed source throws.
+            var ct = _timerCts.Token;
             _timer = new System.Threading.Timer(
                 _ => {
                     // Read once into a local because Dispose sets _timerCts to null from another
@@ -268,7 +275,7 @@ namespace PrivoLor.Components.Pages
                     if (cts == null) return;
                     // Fire and forget: the timer callback is synchronous, and the safe wrapper
                     // catches its own errors so nothing escapes onto the timer thread.
-                    _ = VerificarCambiosEnMesasSafeAsync(cts.Token);
+                    _ = VerificarCambiosEnMesasSafeAsync(ct);
                 },
                 null,
                 intervaloActualizacion,
@@ -430,6 +437,7 @@ namespace PrivoLor.Components.Pages
             {
                 // Cancel comes before disposing the timer so a tick already in flight stops at its
                 // next cancellation check instead of touching a torn-down page.
+                _destruido = true;
                 _timerCts?.Cancel();
                 _timerCts?.Dispose();
                 _timerCts = null;
