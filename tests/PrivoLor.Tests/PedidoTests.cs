@@ -270,15 +270,16 @@ public class PedidoTests
         c.Buscar("Paella");
         c.Linea("Paella");
         c.Accion("Incrementar");
-        c.Ver("2|Paella");
-        Assert.Equal(1, paella.UndLimite);
+        c.Accion("Incrementar");
+        c.Ver("3|Paella");
+        Assert.Equal(0, paella.UndLimite);
 
         c.Accion("Eliminar");
-        c.Ver("1|Paella");
+        c.Ver("2|Paella");
         c.P.WaitForState(() => c.E.Estado.Devoluciones.Count == 1, Espera);   // stock first, then the record
-        Assert.Equal(2, paella.UndLimite);
+        Assert.Equal(1, paella.UndLimite);
         var dev = c.E.Estado.Devoluciones[0];
-        Assert.Equal((205.0, -1.0, "Comanda"), (dev.CodigoProducto, dev.Cantidad, dev.TipoDevolucion));
+        Assert.Equal((205.0, -1.0, 12.0, "Comanda"), (dev.CodigoProducto, dev.Cantidad, dev.ImporteLinea, dev.TipoDevolucion));   // one unit's amount
     }
 
     [Fact] // 23
@@ -293,6 +294,19 @@ public class PedidoTests
         Assert.Equal(1, c.Mesa(1).Datos.Cliente);
         Assert.Contains(c.Mesa(1).Lineas, l => l.Tipo == "D");
         Assert.Equal(1.8, c.Mesa(1).Lineas.First(l => l.CodigoProducto == 102).PrecioUnitario); // level 2
+    }
+
+    [Fact] // 23: the table's customer is not in the list loaded at start-up
+    public async Task ClienteFueraDeLaLista_SeIncrementaYSeCambiaElPrecio()
+    {
+        await using var c = await AbrirAsync(1, preparar: e => e.Estado.BuscarMesa(1)!.Datos.Cliente = 9);
+        c.Buscar("Tortilla");
+        c.Linea("Tortilla");
+        c.Accion("Incrementar");
+        c.Accion("Cambiar PVP");
+        c.Teclado("3");
+        c.P.WaitForAssertion(() => Assert.Contains("Precio actualizado correctamente.", c.Avisos), Espera);
+        c.Ver("2|Tortilla");
     }
 
     [Fact] // 24
@@ -386,15 +400,30 @@ public class PedidoTests
         c.Ver("1|⏸️ Tortilla", "1|Tortilla");
     }
 
-    [Fact]
-    public async Task MitadYMitad_EliminarUnaMitadQuitaLaPizzaEntera()
+    [Theory]
+    [InlineData(201)]
+    [InlineData(2)]     // Tortilla's code is the pizza's line, which its halves name as their parent
+    public async Task MitadYMitad_EliminarUnaMitadQuitaLaPizzaEntera(int codigoTortilla)
     {
-        await using var c = await AbrirAsync(1);
+        await using var c = await AbrirAsync(1, preparar: e => e.Estado.Productos.First(p => p.Codigo == 201).Codigo = codigoTortilla);
         c.Buscar("Tortilla");
         c.Mitades("Mediana", "Mediana");
         c.Linea("Mitad Mediana Pizza Barbacoa");
         c.Accion("Eliminar");
         c.Ver("1|Tortilla");
+    }
+
+    [Fact]
+    public async Task MitadYMitad_TrasEliminarUnaLineaAnteriorSusMitadesSiguenALaPizza()
+    {
+        await using var c = await AbrirAsync(1);
+        c.Buscar("Tortilla");
+        c.Mitades("Mediana", "Mediana");
+        c.Linea("Tortilla");
+        c.Accion("Eliminar");               // the pizza and its halves move up one number
+        c.Linea("Mitad Mediana Pizza Barbacoa");
+        c.Accion("Eliminar");
+        c.Ver();
     }
 
     [Fact]

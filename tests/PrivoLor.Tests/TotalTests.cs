@@ -107,6 +107,32 @@ public class TotalTests
     }
 
     [Fact]
+    public async Task Abrir_ConReservaYLaSesionEnOtroDispositivo_CierraSinTomarLaReserva()
+    {
+        await using var e = await EntornoAsync();
+        e.Estado.BuscarTerminal(1, 1)!.Identificador = "otra-tablet";
+        var p = e.Bunit.Render<Total>(ps => ps.Add(x => x.MesaNumero, 7));
+
+        Pulsar(p, "Sí, con reserva");
+
+        p.WaitForState(() => e.Salidas.Contains(0), Espera);   // the notice stays 5 s, then the app closes
+        Assert.Equal(0, e.Estado.BuscarMesa(7)!.Terminal);
+        Assert.NotNull(e.Estado.BuscarMesa(7)!.Reserva);
+    }
+
+    [Fact]
+    public async Task Abrir_ConClienteFueraDeLaLista_CargaYVaACobrar()
+    {
+        await using var e = await EntornoAsync();
+        e.Estado.BuscarMesa(3)!.Datos.Cliente = 9;   // not in the list loaded at start-up
+        var p = e.Bunit.Render<Total>(ps => ps.Add(x => x.MesaNumero, 3).Add(x => x.clienteCodigo, 9));   // as the table list opens it
+
+        Pulsar(p, "Cobro", ".buttons-container button");
+
+        p.WaitForState(() => Uri(e).EndsWith("/cobros/3/0"), Espera);
+    }
+
+    [Fact]
     public async Task Descuento_AñadeSubtotalYDescuentoYSeGuarda()
     {
         await using var e = await EntornoAsync();
@@ -194,6 +220,24 @@ public class TotalTests
     }
 
     [Fact]
+    public async Task FacturaImpresa_NoSeAnulanMasUnidadesDeLasVendidas()
+    {
+        await using var e = await EntornoAsync();
+        var mesa = e.Estado.BuscarMesa(3)!;
+        (mesa.Datos.NrFactura, mesa.Impresa, mesa.Lineas[0].Cantidad) = (121, 1, 3);
+        for (var i = 0; i < 2; i++)   // 2 of the 3 Cañas already cancelled
+            e.Estado.Añadir(mesa, new PedidoDTO { CodigoProducto = 111, Nombre = "Caña", Tipo = "A", Cantidad = -1, PrecioUnitario = 1.8, ImporteLinea = -1.8, LineaNegativa = true, LineaOriginal = 1, TipoIVA = 2 });
+        var avisos = new List<string>();
+        e.EstadoGlobal.OnNotificar += (m, _) => avisos.Add(m);
+        var p = AbrirTotal(e, 3);
+
+        await Anular(p, "Caña");
+        Linea(p, "Caña", "Eliminar");
+
+        p.WaitForState(() => avisos.Contains("Este producto ya ha sido completamente eliminado."), Espera);
+    }
+
+    [Fact]
     public async Task LineaDePeso_PideElPesoYSeMarcaParaEnviar()
     {
         await using var e = await EntornoAsync();
@@ -210,6 +254,23 @@ public class TotalTests
         p.WaitForState(() => Uri(e).EndsWith("/listamesas/3"), Espera);
         var chuleton = e.Estado.BuscarMesa(3)!.Lineas.Single(l => l.CodigoProducto == 303);
         Assert.Equal((0.5, 22.5, 0), (chuleton.Cantidad, chuleton.ImporteLinea, chuleton.EsperaCocina));
+    }
+
+    [Fact]
+    public async Task MarcarParaEnviar_YLuegoIncrementar_EnviaLaUnidadNueva()
+    {
+        await using var e = await EntornoAsync();
+        var mesa = e.Estado.BuscarMesa(3)!;
+        mesa.Lineas.Single(l => l.Nombre == "Tortilla").EsperaCocina = 1;
+        var p = AbrirTotal(e, 3);
+
+        Linea(p, "Tortilla", "Marcar para Enviar");
+        Linea(p, "Tortilla", "Incrementar");
+        Guardar(p);
+
+        p.WaitForState(() => mesa.Terminal == 0, Espera);
+        var tortilla = mesa.Lineas.Where(l => l.Nombre == "Tortilla");
+        Assert.Equal((2d, 0), (tortilla.Sum(l => l.Cantidad), tortilla.Max(l => (int)l.EsperaCocina)));
     }
 
     [Fact]

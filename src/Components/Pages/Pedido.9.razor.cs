@@ -115,7 +115,12 @@ namespace PrivoLor.Components.Pages
                     // Lines are renumbered 1..N in list order so there are no gaps. The selection
                     // below depends on this numbering.
                     foreach (var item in pedido)
+                    {
+                        // Lines naming this one as their parent (half-pizza children) follow its new number.
+                        foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
+                            hijo.CodigoMenuPadre = numeroLinea;
                         item.Linea = numeroLinea++;
+                    }
                     // The selection compares renumbered lines with the old number, which picks the
                     // line just above the deleted one. For example, deleting line 3 of 5 selects
                     // 2. Deleting line 1 falls back to the new last line, and an empty order gives
@@ -155,7 +160,12 @@ namespace PrivoLor.Components.Pages
                     }
                     else if (productoSeleccionado.CodigoMenuPadre != 0)
                     {
-                        var padre = pedido.FirstOrDefault(p => p.Codigo == productoSeleccionado.CodigoMenuPadre);
+                        // The parent is the nearest earlier parent line (CodigoMenuPadre 0) that the
+                        // reference names: by its Linea (half-pizza children) or its code (menu children).
+                        var padre = pedido
+                            .Where(p => p.Linea < productoSeleccionado.Linea && p.CodigoMenuPadre == 0)
+                            .OrderByDescending(p => p.Linea)
+                            .FirstOrDefault(p => p.Linea == productoSeleccionado.CodigoMenuPadre || p.Codigo == productoSeleccionado.CodigoMenuPadre);
                         if (padre != null)
                         {
                             esMitadMitad = true;
@@ -205,7 +215,7 @@ namespace PrivoLor.Components.Pages
                         // Líneas de restar-mitad (Codigo=2001 + CodigoMenuPadre=2001).
                         var hijos2001 = pedido
                             .Where(p => p.Linea != lineaPadre && p.CodigoProducto != codigoProductoPadre)
-                            .Where(p => p.Codigo == 2001 && p.CodigoMenuPadre == 2001 && p.Linea < lineaFinBloque)
+                            .Where(p => p.Codigo == 2001 && p.CodigoMenuPadre == 2001 && p.Linea > lineaPadre && p.Linea < lineaFinBloque)
                             .ToList();
 
                         // Distinct keeps a line that matches both queries from being removed,
@@ -268,7 +278,12 @@ namespace PrivoLor.Components.Pages
                         // Renumeración de líneas para eliminar huecos
                         int numeroLinea = 1;
                         foreach (var item in pedido)
+                        {
+                            // Lines naming this one as their parent (half-pizza children) follow its new number.
+                            foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
+                                hijo.CodigoMenuPadre = numeroLinea;
                             item.Linea = numeroLinea++;
+                        }
 
                         // Selección de línea tras la eliminación: la última línea (mayor Linea) con Linea < primeraLineaEliminada.
                         var lineaTrasBorrado = pedido
@@ -360,7 +375,12 @@ namespace PrivoLor.Components.Pages
                             // Renumeración de líneas para eliminar huecos
                             int numeroLinea = 1;
                             foreach (var item in pedido)
+                            {
+                                // Lines naming this one as their parent (half-pizza children) follow its new number.
+                                foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
+                                    hijo.CodigoMenuPadre = numeroLinea;
                                 item.Linea = numeroLinea++;
+                            }
 
                             // Seleccionar la línea del producto anterior a la borrada.
                             var productoPreviaEliminacion = pedido
@@ -377,8 +397,8 @@ namespace PrivoLor.Components.Pages
                         if (DebeGrabarHistoricoTeclaC())
                         {
                             // Cantidad is always -1 here, whether the line was decremented or
-                            // removed. The prices are read from productoSeleccionado after the
-                            // decrement step above has already run.
+                            // removed, so the amount is that of one unit (PrecioUnitario), not the
+                            // line's amount left after the decrement step above.
                             var devolucion = new Maitre7Shared.Models.DTOs.PedidoDTO
                             {
                                 CodigoProducto = productoSeleccionado.CodigoProducto,
@@ -388,7 +408,7 @@ namespace PrivoLor.Components.Pages
                                 Tipo = productoSeleccionado.Tipo,
                                 PrecioUnitario = productoSeleccionado.PrecioUnitario,
                                 PrecioReal = productoSeleccionado.PrecioReal,
-                                ImporteLinea = productoSeleccionado.ImporteLinea,
+                                ImporteLinea = productoSeleccionado.PrecioUnitario,
                                 TipoIVA = productoSeleccionado.TipoIVA,
                                 NrMesa = productoSeleccionado.NrMesa,
                                 NrTienda = productoSeleccionado.NrTienda,

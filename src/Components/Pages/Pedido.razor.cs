@@ -212,10 +212,10 @@ namespace PrivoLor.Components.Pages
                 nameof(MesaServicio.ObtenerClienteMesaAsync));
 
             // A code of zero or less means the table has no customer, so clienteSeleccionado stays
-            // empty.
+            // empty; so does a customer missing from the cached list.
             if (clienteCodigo > 0)
             {
-                clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Codigo == clienteCodigo);
+                clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Codigo == clienteCodigo) ?? new ClienteDTO();
             }
 
             var mesaCargada = await CargarConReintento<MesaDTO>(

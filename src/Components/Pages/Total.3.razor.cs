@@ -102,7 +102,7 @@ namespace PrivoLor.Components.Pages
 
                 // On a printed invoice, lines are never deleted; they are cancelled with negative
                 // lines that point back through LineaOriginal. For example, an original quantity
-                // of 3 with 1 negative still pending in productosAgregados and 2 already in pedido
+                // of 3 with 2 negatives already sent and 1 still pending in productosAgregados
                 // gives 3 eliminated, so the check below blocks it.
                 var cantidadOriginal = pedido
                     .Where(p => !p.LineaNegativa && p.CodigoProducto == codigo && p.Linea == linea)
@@ -112,13 +112,12 @@ namespace PrivoLor.Components.Pages
                     .Where(p => p.LineaNegativa && p.CodigoProducto == codigo && p.LineaOriginal == linea)
                     .Sum(p => Math.Abs(p.Cantidad));
 
-                // Negatives already in pedido count only when no pending entry shares their
-                // LineaOriginal. This keeps a cancellation that sits in both lists from being
-                // counted twice.
+                // Each pending cancellation is also a negative line in pedido, so the pending
+                // quantity is taken off pedido's negatives. This keeps a cancellation that sits in
+                // both lists from being counted twice, while the sent ones still count.
                 var cantidadEliminadaOculta = pedido
-                    .Where(p => p.LineaNegativa && p.CodigoProducto == codigo && p.LineaOriginal == linea &&
-                                !productosAgregados.Any(pa => pa.LineaOriginal == p.LineaOriginal))
-                    .Sum(p => Math.Abs(p.Cantidad));
+                    .Where(p => p.LineaNegativa && p.CodigoProducto == codigo && p.LineaOriginal == linea)
+                    .Sum(p => Math.Abs(p.Cantidad)) - cantidadEliminadaVisible;
 
                 var cantidadEliminada = cantidadEliminadaVisible + cantidadEliminadaOculta;
 

@@ -213,8 +213,9 @@ namespace PrivoLor.Components.Pages
             
 
                 // The match is on both product code and line, so the same product on two lines
-                // keeps two separate entries.
-                var existing = productosAgregados.FirstOrDefault(p => p.CodigoProducto == productoSeleccionado.CodigoProducto && p.Linea == productoSeleccionado.Linea);
+                // keeps two separate entries. A kitchen marker (EsperaCocina 2) is left apart, so
+                // edits never accumulate on it.
+                var existing = productosAgregados.FirstOrDefault(p => p.CodigoProducto == productoSeleccionado.CodigoProducto && p.Linea == productoSeleccionado.Linea && p.EsperaCocina != 2);
 
             if (existing != null)
             {
@@ -361,8 +362,8 @@ namespace PrivoLor.Components.Pages
             // Drops any earlier zero-amount marker for this line, so at most one marker is queued.
             productosAgregados.RemoveAll(p => p.Linea == linea && p.Cantidad == 0 && p.ImporteLinea == 0 && p.CodigoProducto == productoSeleccionado.CodigoProducto);
 
-            // The marker has ImporteLinea 0 and EsperaCocina 2, so it flags the line for the
-            // kitchen without changing the bill total.
+            // The marker has Cantidad 0, ImporteLinea 0 and EsperaCocina 2, so it flags the line
+            // for the kitchen without changing the line's quantity or the bill total.
             var pedidoMarcado = new PedidoDTO
             {
                 Linea = productoSeleccionado.Linea,
@@ -378,7 +379,7 @@ namespace PrivoLor.Components.Pages
                 PrecioUnitario = productoSeleccionado.PrecioUnitario,
                 ImporteLinea = 0,
 
-                Cantidad = productoSeleccionado.Cantidad,
+                Cantidad = 0,
                 NrMesa = MesaNumero,
                 NrTienda = productoSeleccionado.NrTienda,
                 Camarero = EstadoGlobalService.CamareroActual?.Cajero ?? 0,
@@ -457,9 +458,9 @@ namespace PrivoLor.Components.Pages
                 // Si el cliente local es distinto del código leído en DB, lo buscamos
                 if (clienteSeleccionado.Cliente != clienteCodigoDB)
                 {
-                     // This can yield null when the client is not in the cached list. The
-                     // null-conditional check below then falls through to the table.
-                     clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Cliente == clienteCodigoDB)!;
+                     // A client missing from the cached list gives an empty one, whose level
+                     // 0 makes the check below fall through to the table.
+                     clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Cliente == clienteCodigoDB) ?? new();
                 }
 
                 // Si el cliente existe y tiene un nivel de precio entre 1..4, lo usamos

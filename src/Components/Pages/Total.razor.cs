@@ -222,16 +222,6 @@ namespace PrivoLor.Components.Pages
                     return;
                 }
             }
-            if (!await CargarConReintento(
-                    () => ValidacionDispositivoHelper.ValidarSesionActivaConResultadoAsync(
-                        IdentificadorService,
-                        InicioService,
-                        localyTpv,
-                        EstadoGlobalService)))
-            {
-                return;
-            }
-
             await ContinuarOcupandoMesaTotal(false);
         }
 
@@ -249,6 +239,16 @@ namespace PrivoLor.Components.Pages
 
         private async Task ContinuarOcupandoMesaTotal(bool confirmarReserva)
         {
+            if (!await CargarConReintento(
+                    () => ValidacionDispositivoHelper.ValidarSesionActivaConResultadoAsync(
+                        IdentificadorService,
+                        InicioService,
+                        localyTpv,
+                        EstadoGlobalService)))
+            {
+                return;
+            }
+
             // Only a confirmed booking for today takes the booking path. Rejecting it, or having
             // no booking, occupies the table in the normal way.
             if (confirmarReserva && mesaSeleccionada?.TieneReservaHoy == true)
@@ -295,7 +295,7 @@ namespace PrivoLor.Components.Pages
             // coming from the booking takes priority.
             if (clienteSeleccionado.Cliente == 0 && clienteCodigo > 0)
             {
-                clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Cliente == clienteCodigo);
+                clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Cliente == clienteCodigo) ?? new();
             }
 
             // Recargar el estado de la mesa
