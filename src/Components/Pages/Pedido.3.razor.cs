@@ -152,6 +152,13 @@ namespace PrivoLor.Components.Pages
             foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == a.Linea || p.CodigoMenuPadre == b.Linea))
                 hijo.CodigoMenuPadre = hijo.CodigoMenuPadre == a.Linea ? b.Linea : a.Linea;
         }
+        /// <summary>Gives the line a new number; the lines that name it as their parent (half-pizza children) follow it.</summary>
+        private void RenumerarLinea(PedidoDTO item, int nuevaLinea)
+        {
+            foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
+                hijo.CodigoMenuPadre = nuevaLinea;
+            item.Linea = nuevaLinea;
+        }
         /// <summary>
         /// Each note line (Tipo "N") takes its Cocina from the nearest earlier non-note line. A
         /// note with no such line falls back to its product's Cocina. If neither exists, Cocina is

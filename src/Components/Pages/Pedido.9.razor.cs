@@ -115,12 +115,7 @@ namespace PrivoLor.Components.Pages
                     // Lines are renumbered 1..N in list order so there are no gaps. The selection
                     // below depends on this numbering.
                     foreach (var item in pedido)
-                    {
-                        // Lines naming this one as their parent (half-pizza children) follow its new number.
-                        foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
-                            hijo.CodigoMenuPadre = numeroLinea;
-                        item.Linea = numeroLinea++;
-                    }
+                        RenumerarLinea(item, numeroLinea++);
                     // The selection compares renumbered lines with the old number, which picks the
                     // line just above the deleted one. For example, deleting line 3 of 5 selects
                     // 2. Deleting line 1 falls back to the new last line, and an empty order gives
@@ -278,12 +273,7 @@ namespace PrivoLor.Components.Pages
                         // Renumeración de líneas para eliminar huecos
                         int numeroLinea = 1;
                         foreach (var item in pedido)
-                        {
-                            // Lines naming this one as their parent (half-pizza children) follow its new number.
-                            foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
-                                hijo.CodigoMenuPadre = numeroLinea;
-                            item.Linea = numeroLinea++;
-                        }
+                            RenumerarLinea(item, numeroLinea++);
 
                         // Selección de línea tras la eliminación: la última línea (mayor Linea) con Linea < primeraLineaEliminada.
                         var lineaTrasBorrado = pedido
@@ -375,12 +365,7 @@ namespace PrivoLor.Components.Pages
                             // Renumeración de líneas para eliminar huecos
                             int numeroLinea = 1;
                             foreach (var item in pedido)
-                            {
-                                // Lines naming this one as their parent (half-pizza children) follow its new number.
-                                foreach (var hijo in pedido.Where(p => p.CodigoMenuPadre == item.Linea))
-                                    hijo.CodigoMenuPadre = numeroLinea;
-                                item.Linea = numeroLinea++;
-                            }
+                                RenumerarLinea(item, numeroLinea++);
 
                             // Seleccionar la línea del producto anterior a la borrada.
                             var productoPreviaEliminacion = pedido
