@@ -61,7 +61,7 @@ namespace PrivoLor.Platforms.Android
             {
                 // The result counts only when the activity returns Ok with data; a Cancel or a
                 // null Intent is reported as NoExiste.
-                if ((int)resultCode == (int)Result.Ok && data != null)
+                if (resultCode == Result.Ok && data != null)
                 {
                     bool inited = data.GetBooleanExtra(packageName + ".extra.INIT_RESULT", false);
                     string initResult = data.GetStringExtra(packageName + ".extra.INIT_RESULT_DETAIL") ?? "";
@@ -116,7 +116,7 @@ namespace PrivoLor.Platforms.Android
                 // branch below may each fill it in part.
                 var resultado = new DojoCobroResultado();
 
-                if ((int)resultCode == (int)Result.Ok && data != null)
+                if (resultCode == Result.Ok && data != null)
                 {
                     // Pago parcial múltiple
                     bool splitBill = data.GetBooleanExtra(packageName + ".extra.SPLIT_BILL", false);

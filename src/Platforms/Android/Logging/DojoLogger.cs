@@ -136,11 +136,11 @@ public static class DojoLogger
         sb.AppendLine($"AuthCode: {r.CodigoAutorizacion}");
         sb.AppendLine($"CardScheme: {r.IdentificadorRTS}");
         sb.AppendLine($"CardType: {r.TipoTarjeta} | Entrada: {r.ModoEntrada}");
-        sb.AppendLine($"PAN: {EnmascararPan(Convert.ToString(r.Pan))}");
-        sb.AppendLine($"Nombre Tarjeta: {EnmascararNombre(Convert.ToString(r.NombreTarjeta))}");
+        sb.AppendLine($"PAN: {EnmascararPan(r.Pan)}");
+        sb.AppendLine($"Nombre Tarjeta: {EnmascararNombre(r.NombreTarjeta)}");
         sb.AppendLine($"Método Verificación: {r.MetodoVerificacion}");
         sb.AppendLine($"Terminal ID: {r.TerminalId} | Merchant ID: {r.MerchantId}");
-        sb.AppendLine($"RawData: {(string.IsNullOrWhiteSpace(Convert.ToString(r.RawData)) ? "NO" : "SÍ")}");
+        sb.AppendLine($"RawData: {(string.IsNullOrWhiteSpace(r.RawData) ? "NO" : "SÍ")}");
         sb.AppendLine($"Mensaje de error: {r.MensajeError}");
         sb.AppendLine("════════════════════════════════════");
 
