@@ -30,7 +30,7 @@ namespace PrivoLor.Services
 
 		public async Task<string> GenerarFacturaAsync(int nrMesa, LocalyTpvDTO localyTpv, bool usar80mm = false, FacturaDTO? factura = null, List<PedidoDTO>? lineas = null, string? qrVF = null)
 		{
-			int ancho = usar80mm ? 48 : 32;
+			int ancho = usar80mm ? Ancho80mm : Ancho58mm;
 			var sb = new StringBuilder();
 			bool esDivision = factura?.EsDivisionMesa == true;
 			List<PedidoDTO> pedidos;
@@ -220,9 +220,9 @@ namespace PrivoLor.Services
 				descuentoTotal += Math.Round(p.Descuento, 2);
 				// bruto, descuentoTotal, baseTotal and sumaCuotasIva are accumulated here, but the
 				// text below is built only from total and the grouped breakdown.
-				double baseLinea = PrivoLor.Helpers.FuncionesComunesHelper.CalcularImporteIVA(imp, p.TipoIVA, [.. impuestos], tipoDesglose);
-				baseTotal += baseLinea;
-				sumaCuotasIva += imp - baseLinea;
+				double cuotaIvaLinea = PrivoLor.Helpers.FuncionesComunesHelper.CalcularImporteIVA(imp, p.TipoIVA, [.. impuestos], tipoDesglose);
+				baseTotal += imp - cuotaIvaLinea;
+				sumaCuotasIva += cuotaIvaLinea;
 			}
 			sb.AppendLine();
 
@@ -359,7 +359,7 @@ namespace PrivoLor.Services
 
 		public async Task<string> GenerarProformaAsync(int nrMesa, LocalyTpvDTO localyTpv, bool usar80mm = false)
 		{
-			int ancho = usar80mm ? 48 : 32;
+			int ancho = usar80mm ? Ancho80mm : Ancho58mm;
 			var sb = new StringBuilder();
 			var resPedidos = await _pedidoServicio.ObtenerPedidosPorMesaAsync(nrMesa, localyTpv.Local);
 			var pedidos = resPedidos.Valor ?? [];
@@ -492,9 +492,9 @@ namespace PrivoLor.Services
 				if (p.Tipo != "S") total += imp;
 				bruto += Math.Round(p.PrecioUnitario * p.Cantidad, 2);
 				descuentoTotal += Math.Round(p.Descuento, 2);
-				double baseLinea = PrivoLor.Helpers.FuncionesComunesHelper.CalcularImporteIVA(imp, p.TipoIVA, [.. impuestos], tipoDesglose);
-				baseTotal += baseLinea;
-				sumaCuotasIva += imp - baseLinea;
+				double cuotaIvaLinea = PrivoLor.Helpers.FuncionesComunesHelper.CalcularImporteIVA(imp, p.TipoIVA, [.. impuestos], tipoDesglose);
+				baseTotal += imp - cuotaIvaLinea;
+				sumaCuotasIva += cuotaIvaLinea;
 			}
 			sb.AppendLine();
 			var totalLabel = "TOTAL".PadRight(usar80mm ? 16 : 10);
@@ -629,9 +629,9 @@ namespace PrivoLor.Services
 				sb.Append("\x1B" + "a" + (char)0x00); // ESC a 0 = alineación izquierda (POS)
 				// ESC $ takes the low byte first, so passing 80 as the first argument sets an
 				// absolute position of 80 dots, which shifts the QR to the right on 58 mm.
-				char posHi = (char)(80);  // 80 dots (ancho útil 58mm)
-				char posLo = (char)(0);
-				sb.Append("\x1B" + "$" + posHi + posLo); // ESC $ establecer posición horizontal (POS, modo POS)
+				char posLo = (char)(80);  // 80 dots (ancho útil 58mm)
+				char posHi = (char)(0);
+				sb.Append("\x1B" + "$" + posLo + posHi); // ESC $ establecer posición horizontal (POS, modo POS)
 			}
 			// 2. Modelo 2
 			AppendBytes([0x1D, 0x28, 0x6B, 0x04, 0x00, 0x31, 0x41, 0x32, 0x00]); // 1D 28 6B 04 00 31 41 32 00
