@@ -530,8 +530,8 @@ namespace PrivoLor.Helpers
                 // Removing " con " joins the base, the size and the second item. For example,
                 // "Bocadillo con " with size "Grande" and item "Lomo" becomes "Bocadillo Grande
                 // Lomo". A 6.00 base plus a 2.50 second item gives a 8.50 price.
-                string nombret = lineaCombinada.Nombre.Replace(" con ", "");
-                string nombreFinal = $"{nombret} {state.TamanoSeleccionado} {producto.Nombre}".Trim();
+                string nombreBase = lineaCombinada.Nombre.Replace(" con ", "");
+                string nombreFinal = $"{nombreBase} {state.TamanoSeleccionado} {producto.Nombre}".Trim();
 
                 lineaCombinada.Nombre = nombreFinal;
                 lineaCombinada.PrecioUnitario += precioSegundo;

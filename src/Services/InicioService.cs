@@ -74,9 +74,7 @@ namespace PrivoLor.Services
 
                 if (versionApi < versionMinimaCliente)
                 {
-                    // The minimum is written again here as a literal. When raising it, change both
-                    // this message and the value above so the text matches the check.
-                    return OperacionResultado.Fail($"La versión de la API ({versionApiString}) es inferior a la requerida ({ "1.0.29" }). Debe actualizar la versión de Maitre 7 API en el servidor.");
+                    return OperacionResultado.Fail($"La versión de la API ({versionApiString}) es inferior a la requerida ({versionMinimaCliente}). Debe actualizar la versión de Maitre 7 API en el servidor.");
                 }
 
                 return OperacionResultado.Ok();

@@ -712,8 +712,7 @@ namespace PrivoLor.Services
                     return null;
                 }
 
-                var qr = await response.Content.ReadAsStringAsync();
-                return qr;
+                return await response.Content.ReadAsStringAsync();
             }
             catch
             {
