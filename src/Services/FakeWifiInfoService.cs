@@ -2,11 +2,11 @@ using Microsoft.Extensions.Logging;
 
 namespace PrivoLor.Services
 {
-    public class AndroidWifiInfoService : IWifiInfoService
+    public class FakeWifiInfoService : IWifiInfoService
     {
-        private readonly ILogger<AndroidWifiInfoService> _logger;
+        private readonly ILogger<FakeWifiInfoService> _logger;
 
-        public AndroidWifiInfoService(ILogger<AndroidWifiInfoService> logger)
+        public FakeWifiInfoService(ILogger<FakeWifiInfoService> logger)
         {
             _logger = logger;
         }
