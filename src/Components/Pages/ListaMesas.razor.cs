@@ -1001,11 +1001,11 @@ namespace PrivoLor.Components.Pages
                             // or after a successful Verifactu registration. The QR text goes into
                             // the document only in the Verifactu case.
                             bool es80mm = Preferences.Get("FormatoImpresion", "80") == "80";
-                            var bytes = await FacturaPrinterService.GenerarFacturaAsync(
+                            var textoFactura = await FacturaPrinterService.GenerarFacturaAsync(
                                 MesaSeleccionada, LocalyTpv, es80mm, factura: null, lineas: null, qrVF: flujoVerifactu ? qrVF : null
                             );
                             bool ok = await FuncionesComunesHelper.ImprimirBtAsync(
-                                bytes, macImpresora, nombreImpresora,
+                                textoFactura, macImpresora, nombreImpresora,
                                 ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaSeleccionada
                             );
                             exito = ok;
@@ -1032,9 +1032,9 @@ namespace PrivoLor.Components.Pages
                 else if (_tipoConfirmacion == "Proforma")
                 {
                     // Leer impresora BT (si hay) 
-                    var nombreImpresora = Preferences.Get("MacImpresora", "");
-                    var macImpresora = Preferences.Get("NombreImpresora", "");
-                    bool hayBT = !string.IsNullOrWhiteSpace(nombreImpresora) || !string.IsNullOrWhiteSpace(macImpresora);
+                    var macImpresora = Preferences.Get("MacImpresora", "");
+                    var nombreImpresora = Preferences.Get("NombreImpresora", "");
+                    bool hayBT = !string.IsNullOrWhiteSpace(macImpresora) || !string.IsNullOrWhiteSpace(nombreImpresora);
 
                     bool esTbai = EstadoGlobalService.Configuracion.EsTbai;
                     // Same Tbai and Verifactu precedence as in the invoice branch.
@@ -1079,9 +1079,9 @@ namespace PrivoLor.Components.Pages
 
                         // Imprime SIEMPRE por Bluetooth (80/58)
                         bool es80mm = Preferences.Get("FormatoImpresion", "80") == "80";
-                        var pdfBytes = await FacturaPrinterService.GenerarProformaAsync(MesaSeleccionada, LocalyTpv, es80mm);
+                        var textoProforma = await FacturaPrinterService.GenerarProformaAsync(MesaSeleccionada, LocalyTpv, es80mm);
                         bool ok = await FuncionesComunesHelper.ImprimirBtAsync(
-                            pdfBytes, nombreImpresora, macImpresora, ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaSeleccionada
+                            textoProforma, macImpresora, nombreImpresora, ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaSeleccionada
                         );
                         // With Bluetooth, success is the local print result, whatever the server
                         // step returned.
