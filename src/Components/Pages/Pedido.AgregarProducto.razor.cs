@@ -225,7 +225,7 @@ namespace PrivoLor.Components.Pages
                 }
             }
 
-            // (HELPER Paso 1) Intentar procesar como Pizza Mitad y Mitad
+            // Intentar procesar como Pizza Mitad y Mitad
             var mitadMitadInit = await AgregarPedidoHelper.TryIniciarPizzaMitadMitadAsync(
                 producto, tamanoSeleccionado, codigoTamanoSeleccionado, precioSeleccionado, NivelSeleccionado,
                 MesaNumero, EstadoGlobalService.CamareroActual?.Cajero ?? 0,
@@ -248,7 +248,7 @@ namespace PrivoLor.Components.Pages
                 return;
             }
 
-            // (HELPER Paso 2) Manejar secuenciación de mitades y extras
+            // Manejar secuenciación de mitades y extras
             if (_agregarState.EsperandoMitadMitad && 
                 !string.Equals(producto.Tipo, "Ex", StringComparison.OrdinalIgnoreCase) && 
                 !string.Equals(producto.Tipo, "N", StringComparison.OrdinalIgnoreCase))
@@ -340,7 +340,7 @@ namespace PrivoLor.Components.Pages
                 return;
             }
 
-            // (HELPER Paso 3) Seleccionar Tamaño normal (ya probado el GMPizza si aplicaba)
+            // Seleccionar Tamaño normal (ya probado el GMPizza si aplicaba)
             if (!string.Equals(producto.Tipo, "Ex", StringComparison.OrdinalIgnoreCase))
             {
                 var selTam = await AgregarPedidoHelper.SeleccionarTamanoSiProcedeAsync(
@@ -363,7 +363,7 @@ namespace PrivoLor.Components.Pages
                 }
             }
 
-            // (HELPER Paso 4) Intentar iniciar Combinado
+            // Intentar iniciar Combinado
             var combinadoInit = await AgregarPedidoHelper.TryIniciarCombinadoAsync(
                 producto, nombrePedido, precioSeleccionado, NivelSeleccionado,
                 MesaNumero, EstadoGlobalService.CamareroActual?.Cajero ?? 0,
@@ -378,7 +378,7 @@ namespace PrivoLor.Components.Pages
                 return;
             }
             
-            // (HELPER Paso 5) Completar Combinado o Procesar Extra centrales
+            // Completar Combinado o Procesar Extra centrales
             if (_agregarState.ProductoCombinado != null)
             {
                 // A combo in progress cannot take another combo as its second component.
@@ -443,7 +443,7 @@ namespace PrivoLor.Components.Pages
             // regular line.
             if (string.Equals(producto.Tipo, "Ex", StringComparison.OrdinalIgnoreCase)) return;
 
-            // (HELPER Paso 6) Verificar Stock Automático y Actualizar Precio
+            // Verificar Stock Automático y Actualizar Precio
             var stockRes = await AgregarPedidoHelper.VerificarStockYActualizarAsync(
                 producto,
                 () => CargarConReintento(() => StockService.ObtenerStockDisponible(producto.Codigo), operacionNombre: "AgregarProductoAlPedido"),
@@ -481,7 +481,7 @@ namespace PrivoLor.Components.Pages
                 return; // Cancelado
             }
 
-            // (HELPER Paso 7) Procesar Menú
+            // Procesar Menú
             var menuResult = AgregarPedidoHelper.ProcesarMenu(producto, tamanoSeleccionado, precioSeleccionado);
             if (menuResult.Procesado)
             {
@@ -508,7 +508,7 @@ namespace PrivoLor.Components.Pages
                 }
             }
 
-            // (HELPER Paso 8) Cambiar vista a Grupo 2
+            // Cambiar vista a Grupo 2
             var grupoDestino = AgregarPedidoHelper.IntentarCambiarVistaAGrupo2(producto, _agregarState.ProductoCombinado != null);
             // Switching to group 2 only changes the view, and the product is still added below.
             if (grupoDestino.Procesado)
@@ -518,7 +518,7 @@ namespace PrivoLor.Components.Pages
                 StateHasChanged();
             }
 
-            // (HELPER Paso 9) Agrupar producto idéntico
+            // Agrupar producto idéntico
             var agrupar = await AgregarPedidoHelper.IntentarAgruparProductoAsync(
                 pedido, producto, NivelSeleccionado, precioSeleccionado, nombrePedido, tamanoSeleccionado, AgrupaoNo,
                 clienteSeleccionado.Descuento != 0 ? () => AplicarDescuentoDesdeCodigoAsync(clienteSeleccionado.Descuento) : null,
@@ -532,7 +532,7 @@ namespace PrivoLor.Components.Pages
                 return;
             }
 
-            // (HELPER Paso 10) Agregar Nueva Línea de Pedido
+            // Agregar Nueva Línea de Pedido
             var nuevaLinea = await AgregarPedidoHelper.AgregarNuevaLineaAsync(
                 producto, nombrePedido, tamanoSeleccionado, codigoTamanoSeleccionado, precioSeleccionado,
                 precioPeso, pesoSeleccionado, NivelSeleccionado, MesaNumero, EstadoGlobalService.AppRegistrada,
