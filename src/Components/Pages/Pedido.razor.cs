@@ -218,12 +218,11 @@ namespace PrivoLor.Components.Pages
                 clienteSeleccionado = EstadoGlobalService.Clientes.FirstOrDefault(c => c.Codigo == clienteCodigo) ?? new ClienteDTO();
             }
 
-            var mesaCargada = await CargarConReintento<MesaDTO>(
+            mesaSeleccionada = await CargarConReintento<MesaDTO>(
                 async () => await MesaServicio.ObtenerInfoMesaAsync(MesaNumero, localyTpv),
                 null,
                 nameof(MesaServicio.ObtenerInfoMesaAsync));
 
-            mesaSeleccionada = mesaCargada;
             // A missing table or zero covers gives one diner; for example, 0 becomes 1, while 4
             // stays 4.
             comensales = (short)((mesaSeleccionada?.Cubiertos ?? 0) <= 0 ? 1 : mesaSeleccionada.Cubiertos);
@@ -367,10 +366,7 @@ namespace PrivoLor.Components.Pages
                     ConfirmarReserva = true,
                     NrLineaReserva = mesaSeleccionada.NrLineaReserva
                 };
-                 var ocuparResult = await CargarConReintento(() => MesaServicio.OcuparMesaConReservaAsync(dto));
-
-        
-                var resultadoReserva = ocuparResult;
+                var resultadoReserva = await CargarConReintento(() => MesaServicio.OcuparMesaConReservaAsync(dto));
 
                 // A null result leaves the table occupied but applies no reservation data, and the
                 // code still goes on to the QR import and auto-load steps.
