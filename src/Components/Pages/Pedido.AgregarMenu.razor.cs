@@ -92,7 +92,7 @@ namespace PrivoLor.Components.Pages
                         CodigoProducto = padre.Codigo,
                         Nombre = $"{menuSeleccionado.nombre1} {menuSeleccionado.nombre}",
                         Cantidad = menuSeleccionado.cantidad,
-                        Grupo = (int)padre.Grupo,
+                        Grupo = padre.Grupo,
                         PrecioUnitario = precioFinalPadre,
                         ImporteLinea = precioFinalPadre * menuSeleccionado.cantidad,
                         Linea = pedido.Count + 1,

@@ -197,10 +197,10 @@ namespace PrivoLor.Components.Pages
             // Determinar el precio inicial
             double precioSeleccionado = NivelSeleccionado switch
             {
-                1 => producto.Precio,
-                2 => producto.Precio1,
-                3 => producto.Precio2,
-                4 => producto.Precio3,
+                CABECERA.NivelPrecios.Uno => producto.Precio,
+                CABECERA.NivelPrecios.Dos => producto.Precio1,
+                CABECERA.NivelPrecios.Tres => producto.Precio2,
+                CABECERA.NivelPrecios.Cuatro => producto.Precio3,
                 _ => producto.Precio
             };
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using MudBlazor;
+using Maitre7.Shared.Models.Enums;
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Helpers;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -425,7 +426,7 @@ namespace PrivoLor.Components.Pages
 
                 // In kitchen print mode 2, lines are ordered by course. These buttons assign
                 // course 1 to 6, and the manual up/down buttons further down are hidden.
-                if (EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina() == 2)
+                if (EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina() == (int)ModoImpresionCocinaTablet.Mantenerlas_Aparte)
                 {
                     builder.OpenElement(182, "button");
                     builder.AddAttribute(183, "class", "menu-item");
@@ -499,7 +500,7 @@ namespace PrivoLor.Components.Pages
 
                 // Manual reordering is offered only when courses are not used, so the two ordering
                 // schemes never appear together.
-                if (EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina() != 2)
+                if (EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina() != (int)ModoImpresionCocinaTablet.Mantenerlas_Aparte)
                 {
                     builder.OpenElement(226, "button");
                     builder.AddAttribute(227, "class", "menu-item");

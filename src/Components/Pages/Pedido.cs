@@ -1,4 +1,5 @@
 using Maitre7.Shared.Models.DTOs;
+using Maitre7.Shared.Models.Enums;
 using Maitre7Shared.Models.DTOs;
 using PrivoLor.Helpers;
 using PrivoLor.Services;
@@ -368,7 +369,7 @@ public partial class Pedido : BaseComponentWithReintento
         var modoImpresion = EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina();
 
         // Modo línea: el check queda bloqueado en "Agrupa"
-        if (modoImpresion == 1)
+        if (modoImpresion == (int)ModoImpresionCocinaTablet.Sin_Agrupacion)
         {
             EstadoGlobalService.Notificar(
                 "El modo de impresión no permite agrupar productos.",
@@ -377,7 +378,7 @@ public partial class Pedido : BaseComponentWithReintento
         }
 
         // Modo producto: el check queda bloqueado en "No Agrupa"
-        if (modoImpresion == 2)
+        if (modoImpresion == (int)ModoImpresionCocinaTablet.Mantenerlas_Aparte)
         {
             AgrupaoNo = "No Agrupa";
             Preferences.Set("AGRUPACION_PEDIDO", AgrupaoNo);
