@@ -28,7 +28,7 @@ namespace PrivoLor.Components.Pages
         string nombre,
         int cantidad,
         List<MenuDTO> menus,
-        string nombre1,
+        string tamano,
         double pvp) menuSeleccionado)
         {
             /* 1) Línea padre + líneas hijas */
@@ -90,7 +90,7 @@ namespace PrivoLor.Components.Pages
                     pedido.Add(new PedidoDTO
                     {
                         CodigoProducto = padre.Codigo,
-                        Nombre = $"{menuSeleccionado.nombre1} {menuSeleccionado.nombre}",
+                        Nombre = $"{menuSeleccionado.tamano} {menuSeleccionado.nombre}",
                         Cantidad = menuSeleccionado.cantidad,
                         Grupo = padre.Grupo,
                         PrecioUnitario = precioFinalPadre,

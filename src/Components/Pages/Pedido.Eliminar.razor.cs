@@ -307,7 +307,7 @@ namespace PrivoLor.Components.Pages
                                 .FirstOrDefault(p => p.Linea < productoSeleccionado.Linea && (p.Tipo ?? "").Trim().ToUpperInvariant() is not ("EX" or "N" or "D" or "I" or "S"));
                             if (anterior != null)
                             {
-                                var preciAntesEx = anterior.PrecioUnitario;
+                                var precioAntesEx = anterior.PrecioUnitario;
                                 var importeAntesEx = anterior.ImporteLinea;
                                 // Both values are floored at 0, so an extra worth more than the
                                 // line never makes it negative. For example, PU 10.00 with an
@@ -317,7 +317,7 @@ namespace PrivoLor.Components.Pages
                                 anterior.ImporteLinea = Math.Max(0, anterior.ImporteLinea - productoSeleccionado.PrecioReal);
                                 Logger.LogInformation("➖(Extra→Restado) Mesa:{Mesa} L{LineaPrev} [{CodPrev}] \"{NomPrev}\" -{Extra:0.00} PU:{PU0:0.00}->{PU1:0.00} Importe:{Imp0:0.00}->{Imp1:0.00}",
                                     MesaNumero, anterior.Linea, anterior.CodigoProducto, anterior.Nombre,
-                                    productoSeleccionado.PrecioReal, preciAntesEx, anterior.PrecioUnitario, importeAntesEx, anterior.ImporteLinea);
+                                    productoSeleccionado.PrecioReal, precioAntesEx, anterior.PrecioUnitario, importeAntesEx, anterior.ImporteLinea);
                             }
                         }
 

@@ -88,7 +88,7 @@ public partial class Pedido : BaseComponentWithReintento
             // menu. The cast on the first branch gives both branches one delegate type, which the
             // conditional operator needs. This is a plain Func, not an EventCallback, so calling
             // it does not re-render this page by itself.
-            __builder.AddComponentParameter(270, "OnProductosSeleccionados", (object)(editandoMenu ? (Func<(double CodigoProducto, string NombreMenu, int maximoProductos, List<MenuDTO> productos, string Enlazar, double PrecioTamano), Task>)ReemplazarComponenteMenu : AgregarProductosSeleccionadosDelMenu));
+            __builder.AddComponentParameter(270, "OnProductosSeleccionados", (object)(editandoMenu ? (Func<(double CodigoProducto, string NombreMenu, int CantidadMenu, List<MenuDTO> productos, string TamanoSeleccionado, double PrecioTamano), Task>)ReemplazarComponenteMenu : AgregarProductosSeleccionadosDelMenu));
             // A plain Func, not an EventCallback. The menu dialog awaits the returned string,
             // which may be null, so the text keyboard has to resolve the task whether it is
             // accepted or cancelled.

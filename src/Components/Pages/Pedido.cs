@@ -558,10 +558,10 @@ public partial class Pedido : BaseComponentWithReintento
     /// afterwards.
     /// </summary>
     private async Task ReemplazarComponenteMenu((double codigoProducto,
-    string comandoAgrupacion,
-    int maximoProductosSeleccionados,
+    string nombreMenu,
+    int cantidadMenu,
     List<MenuDTO> menuSeleccionado,
-    string enlazarSeleccionado,
+    string tamanoSeleccionado,
     double precioTamanoSeleccionado) datos)
     {
 
