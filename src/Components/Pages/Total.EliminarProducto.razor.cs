@@ -79,8 +79,7 @@ namespace PrivoLor.Components.Pages
             {
                 // A recently served line blocks deletion. An older served line has its served
                 // state reverted in the database, and deletion then continues.
-                var puedeMarcarComoNoServido = EsServidoRecientemente(productoSeleccionado);
-                if (puedeMarcarComoNoServido)
+                if (EsServidoRecientemente(productoSeleccionado))
                 {
                     Logger.LogWarning("⛔(Del_Bloq_ServidoReciente) Mesa:{Mesa} L{Linea}", MesaNumero, productoSeleccionado.Linea);
                     EstadoGlobalService.Notificar("Este producto ha sido marcado como servido. Desmárcalo primero para poder eliminarlo.", "error");
@@ -282,24 +281,24 @@ namespace PrivoLor.Components.Pages
 
                 // The reverse of the subtotal case: the subtotal at Linea - 1 is removed together
                 // with its discount or surcharge, using the same pending-batch toggle.
-                var siguiente = pedido.FirstOrDefault(p => p.Linea == productoSeleccionado.Linea - 1 && p.Tipo == "S");
-                if (siguiente != null)
+                var subtotalPrevio = pedido.FirstOrDefault(p => p.Linea == productoSeleccionado.Linea - 1 && p.Tipo == "S");
+                if (subtotalPrevio != null)
                 {
-                    pedido.Remove(siguiente);
+                    pedido.Remove(subtotalPrevio);
                     if (!productosAgregados.Any(p => p.Tipo == "S"))
                     {
                         productosAgregados.Add(new PedidoDTO
                         {
-                            CodigoProducto = siguiente.CodigoProducto,
+                            CodigoProducto = subtotalPrevio.CodigoProducto,
                             Cantidad = -1,
-                            Nombre = siguiente.Nombre,
-                            PrecioUnitario = siguiente.PrecioUnitario,
-                            ImporteLinea = siguiente.PrecioUnitario,
-                            Linea = siguiente.Linea,
-                            Tipo = siguiente.Tipo,
+                            Nombre = subtotalPrevio.Nombre,
+                            PrecioUnitario = subtotalPrevio.PrecioUnitario,
+                            ImporteLinea = subtotalPrevio.PrecioUnitario,
+                            Linea = subtotalPrevio.Linea,
+                            Tipo = subtotalPrevio.Tipo,
                             NrMesa = MesaNumero,
-                            NrTienda = siguiente.NrTienda,
-                            Camarero = siguiente.Camarero
+                            NrTienda = subtotalPrevio.NrTienda,
+                            Camarero = subtotalPrevio.Camarero
                         });
                     }
                     else

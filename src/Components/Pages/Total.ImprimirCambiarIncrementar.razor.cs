@@ -172,9 +172,8 @@ namespace PrivoLor.Components.Pages
                 return;
             }
 
-            var numeroProductosAgregados = productosAgregados.Count();
             // Validación: Si hay productos sin confirmar, bloquear y avisar
-            if (numeroProductosAgregados > 0)
+            if (productosAgregados.Count() > 0)
             {
                 EstadoGlobalService.Notificar("Antes de cambiar de mesa debe Aceptar o Cancelar los cambios realizados en la cuenta", "info");
                 return;

@@ -180,7 +180,7 @@ namespace PrivoLor.Components.Pages
             CerrarPopover();
         }
 
-        private async Task ReemplazarComponenteMenu((double CodigoProducto, string CodigoMenuPadre, int Cantidad, List<MenuDTO> Componentes, string Nombre, double PrecioBase) datos)
+        private async Task ReemplazarComponenteMenu((double CodigoMenu, string NombreMenu, int CantidadMenu, List<MenuDTO> Componentes, string TamanoSeleccionado, double PrecioTamanoSeleccionado) datos)
         {
             var lineaOriginal = pedido.FirstOrDefault(p => p.Linea == lineaSeleccionadaMenu);
             if (lineaOriginal == null) return;
@@ -296,9 +296,9 @@ namespace PrivoLor.Components.Pages
             // 6. NUMERAR las líneas nuevas
             // Only the new lines are numbered, after the highest; the others keep the numbers the
             // server knows them by (the leftover units keep the original's).
-            int si = pedido.Max(p => p.Linea) + 1;
+            int siguienteLinea = pedido.Max(p => p.Linea) + 1;
             foreach (var p in pedido.Where(p => p.Linea == 0))
-                p.Linea = si++;
+                p.Linea = siguienteLinea++;
 
             // 7. Seleccionar línea reemplazada
             if (cantidadOriginal == 1)

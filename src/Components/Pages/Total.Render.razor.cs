@@ -278,9 +278,9 @@ namespace PrivoLor.Components.Pages
                                         // This is true for lines that are not type "S" and not
                                         // waiting for the kitchen. It controls only the served
                                         // toggle.
-                                        bool hayProductosMenuPendientes = (productoSeleccionado.Tipo != "S" && productoSeleccionado.EsperaCocina != 1);
+                                        bool mostrarOpcionServido = (productoSeleccionado.Tipo != "S" && productoSeleccionado.EsperaCocina != 1);
 
-                                        if (hayProductosMenuPendientes)
+                                        if (mostrarOpcionServido)
                                         {
                                             __builder2.OpenElement(97, "button");
                                             __builder2.AddAttribute(98, "class", "menu-item");
@@ -390,7 +390,7 @@ namespace PrivoLor.Components.Pages
                 __builder.AddComponentParameter(145, "Linea", lineaSeleccionadaMenu);
                 // These are plain delegates rather than EventCallbacks, so invoking them does not
                 // by itself re-render this page.
-                __builder.AddComponentParameter(146, "OnProductosSeleccionados", (object)new System.Func<(double CodigoProducto, string Referencia, int Linea, List<MenuDTO> ProductosLibres, string NombreAsociado, double PrecioAsociado), Task>(ReemplazarComponenteMenu));
+                __builder.AddComponentParameter(146, "OnProductosSeleccionados", (object)new System.Func<(double CodigoMenu, string NombreMenu, int CantidadMenu, List<MenuDTO> ProductosSeleccionados, string TamanoSeleccionado, double PrecioTamanoSeleccionado), Task>(ReemplazarComponenteMenu));
                 __builder.AddComponentParameter(147, "OnSolicitarNombre", (object)new System.Func<string, Task<string>>(AbrirTecladoTextoTotal));
                 __builder.AddComponentParameter(148, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)(() =>
                 {
