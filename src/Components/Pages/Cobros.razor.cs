@@ -134,12 +134,10 @@ namespace PrivoLor.Components.Pages
             EstadoGlobalService.MenuLateral = null;
             
 
-            var codigoImpreso = await CargarConReintento(
+            impresoFactura = await CargarConReintento(
                 () => MesaServicio.ObtenerImpresoFacturaAsync(MesaNumero, localyTpv.Local),
                 null,
                 nameof(OnInitializedAsync));
-
-            impresoFactura = codigoImpreso;
 
             // With invoice repetition or TicketBAI active, the invoice is printed during the
             // charge itself. An unprinted table (impresoFactura 0) may then still be charged.

@@ -274,9 +274,9 @@ namespace PrivoLor.Components.Pages
 
                 // Reached with no Bluetooth ticket when BT printing is off, RepetirFactura is
                 // false, or TBAI is active (TBAI prints further down).
-                var crear = await MesaServicio.CobrarFacturaDivisionAsync(factura);
+                var resultado = await MesaServicio.CobrarFacturaDivisionAsync(factura);
 
-                if (crear.Success)
+                if (resultado.Success)
                 {
                     // TicketBAI takes the opposite order to Verifactu: its QR exists only after
                     // the charge is confirmed, so printing follows a successful registration.
@@ -309,8 +309,8 @@ namespace PrivoLor.Components.Pages
                 else
                 {
                     Logger.LogError("❌(Div_Cobro_Fallo) Mesa:{Mesa} TipoCobro:{Tipo} Nombre:'{Nombre}' Error:{Error} ms:{Ms}",
-                        factura.NrMesa, factura.TipoCobro, factura.NombreCobro, crear.MensajeError ?? "(sin detalle)", sw.ElapsedMilliseconds);
-                    EstadoGlobalService.Notificar(crear.MensajeError, "error");
+                        factura.NrMesa, factura.TipoCobro, factura.NombreCobro, resultado.MensajeError ?? "(sin detalle)", sw.ElapsedMilliseconds);
+                    EstadoGlobalService.Notificar(resultado.MensajeError, "error");
                     NavigationManager.NavigateTo($"/total/{MesaNumero}");
                     await OnTerminar.InvokeAsync(false);
                 }

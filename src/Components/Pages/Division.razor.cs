@@ -63,7 +63,7 @@ namespace PrivoLor.Components.Pages
 
         private void EstablecerMenuLateral()
         {
-            EstadoGlobalService.MenuLateral = BuildMenuDivision; ;
+            EstadoGlobalService.MenuLateral = BuildMenuDivision;
         }
 
         protected override async Task OnInitializedAsync()
@@ -110,16 +110,15 @@ namespace PrivoLor.Components.Pages
             // Lines carrying this product code are dropped before anything else, so they never
             // appear in either list, never count toward the totals and can never be moved or sent.
             var filtrada = lista?
-                .Where(p => p.CodigoProducto != 9.9999999997e+11)
+                .Where(p => p.CodigoProducto != 999999999970)
                 .ToList();
-            var filtrada2 = filtrada; 
 
-            if (filtrada2 != null)
+            if (filtrada != null)
             {
                 // Any line of type "S" blocks the whole split: the page notifies and returns to
                 // the table total before filling the upper list, so the split page never shows
                 // such a table.
-                if (filtrada2.Any(p => p.Tipo == "S"))
+                if (filtrada.Any(p => p.Tipo == "S"))
                 {
                     EstadoGlobalService.Notificar("Esta mesa tiene descuento o incremento por lo que no se puede dividir, disculpa las molestias.", "info");
                     NavigationManager.NavigateTo($"/total/{MesaNumero}", forceLoad: false);
@@ -128,7 +127,7 @@ namespace PrivoLor.Components.Pages
             }
 
             // A null result from the service leaves the upper list empty.
-            productosDisponibles = filtrada2 ?? new();
+            productosDisponibles = filtrada ?? new();
 
         }
 
