@@ -23,7 +23,7 @@ namespace PrivoLor.Components.Pages
             if (isLoading)
             {
                 __builder.OpenComponent<PrivoLor.Components.Layout.LoadingSpinner>(0);
-                __builder.AddComponentParameter(1, "Texto", (object)"Enviando pedido...");
+                __builder.AddComponentParameter(1, "Texto", "Enviando pedido...");
                 __builder.CloseComponent();
             }
             else
@@ -31,14 +31,14 @@ namespace PrivoLor.Components.Pages
                 if (cargando)
                 {
                     __builder.OpenComponent<PrivoLor.Components.Layout.LoadingSpinner>(2);
-                    __builder.AddComponentParameter(3, "Texto", (object)"Cargando ...");
+                    __builder.AddComponentParameter(3, "Texto", "Cargando ...");
                     __builder.CloseComponent();
                 }
                 else
                 {
                     __builder.OpenComponent<MudBlazor.MudPaper>(4);
-                    __builder.AddComponentParameter(5, "Elevation", (object)0);
-                    __builder.AddComponentParameter(6, "Class", (object)"layout-container");
+                    __builder.AddComponentParameter(5, "Elevation", 0);
+                    __builder.AddComponentParameter(6, "Class", "layout-container");
                     __builder.AddAttribute(7, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
                     {
                         __builder2.OpenElement(8, "div");
@@ -47,7 +47,7 @@ namespace PrivoLor.Components.Pages
                         __builder2.AddAttribute(11, "class", "mesa-title no-select");
                         __builder2.AddContent(12, "Mesa nro.: ");
                         __builder2.OpenElement(13, "b");
-                        __builder2.AddContent(14, (object)MesaNumero);
+                        __builder2.AddContent(14, MesaNumero);
                         __builder2.CloseElement();
                         __builder2.CloseElement();
                         __builder2.CloseElement();
@@ -69,8 +69,8 @@ namespace PrivoLor.Components.Pages
                             // Each row's handlers capture that row's producto, since a foreach
                             // variable is new on every iteration. A double-click also fires two
                             // click events first, so SeleccionarLinea runs before AlternarServido.
-                            __builder2.AddAttribute(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Func<Task>)(() => SeleccionarLinea(producto.Linea))));
-                            __builder2.AddAttribute(24, "ondblclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() =>
+                            __builder2.AddAttribute(23, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Func<Task>)(() => SeleccionarLinea(producto.Linea))));
+                            __builder2.AddAttribute(24, "ondblclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Action)(() =>
                             {
                                 // Double-click toggles served for any row. The Tipo, kitchen-wait
                                 // and negative-line checks in the menu only decide whether that
@@ -196,7 +196,7 @@ namespace PrivoLor.Components.Pages
                         {
                             __builder2.OpenElement(62, "button");
                             __builder2.AddAttribute(63, "class", "btn-app btn-app-secondary action-button");
-                            __builder2.AddAttribute(64, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)Volver));
+                            __builder2.AddAttribute(64, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)Volver));
                             __builder2.AddMarkupContent(65, "❌ Volver");
                             __builder2.CloseElement();
                         }
@@ -204,7 +204,7 @@ namespace PrivoLor.Components.Pages
                         {
                             __builder2.OpenElement(66, "button");
                             __builder2.AddAttribute(67, "class", "btn-app btn-app-primary action-button");
-                            __builder2.AddAttribute(68, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)CobrarMesaAsync));
+                            __builder2.AddAttribute(68, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)CobrarMesaAsync));
                             __builder2.AddContent(69, "Cobro");
                             __builder2.CloseElement();
 
@@ -215,7 +215,7 @@ namespace PrivoLor.Components.Pages
                                 // symbol differ. A null productosAgregados counts as empty.
                                 __builder2.OpenElement(70, "button");
                                 __builder2.AddAttribute(71, "class", "btn-app btn-app-info action-button");
-                                __builder2.AddAttribute(72, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)Cancel));
+                                __builder2.AddAttribute(72, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)Cancel));
                                 __builder2.AddMarkupContent(73, "✔");
                                 __builder2.CloseElement();
                             }
@@ -223,7 +223,7 @@ namespace PrivoLor.Components.Pages
                             {
                                 __builder2.OpenElement(74, "button");
                                 __builder2.AddAttribute(75, "class", "btn-app btn-app-secondary action-button");
-                                __builder2.AddAttribute(76, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)Cancel));
+                                __builder2.AddAttribute(76, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)Cancel));
                                 __builder2.AddMarkupContent(77, "✖");
                                 __builder2.CloseElement();
                             }
@@ -231,14 +231,14 @@ namespace PrivoLor.Components.Pages
                             // Botón Invita
                             __builder2.OpenElement(78, "button");
                             __builder2.AddAttribute(79, "class", "btn-app btn-app-warning action-button");
-                            __builder2.AddAttribute(80, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)InvitarProducto));
+                            __builder2.AddAttribute(80, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)InvitarProducto));
                             __builder2.AddContent(81, "Invita");
                             __builder2.CloseElement();
 
                             __builder2.AddMarkupContent(82, "\r\n                ");
                             __builder2.OpenElement(83, "button");
                             __builder2.AddAttribute(84, "class", "btn-app btn-popover-trigger action-button");
-                            __builder2.AddAttribute(85, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => TogglePopover())));
+                            __builder2.AddAttribute(85, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Action)(() => TogglePopover())));
                             __builder2.AddMarkupContent(86, "☰");
                             __builder2.CloseElement();
                             // The menu exists in the DOM only while _isPopoverOpen is true, so its
@@ -249,7 +249,7 @@ namespace PrivoLor.Components.Pages
                                 __builder2.AddAttribute(88, "class", "popover-overlay");
                                 // The overlay covers the whole screen just below the menu (z-index
                                 // 998 against 999), so any tap outside the menu closes it.
-                                __builder2.AddAttribute(89, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => CerrarPopover())));
+                                __builder2.AddAttribute(89, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Action)(() => CerrarPopover())));
                                 __builder2.OpenElement(90, "div");
                                 __builder2.AddAttribute(91, "class", "menu-popover");
                                 // Stopping propagation keeps taps inside the menu from reaching
@@ -262,7 +262,7 @@ namespace PrivoLor.Components.Pages
                                 {
                                     __builder2.OpenElement(93, "button");
                                     __builder2.AddAttribute(94, "class", "menu-item");
-                                    __builder2.AddAttribute(95, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => AbrirDialogoReemplazo())));
+                                    __builder2.AddAttribute(95, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Action)(() => AbrirDialogoReemplazo())));
                                     __builder2.AddMarkupContent(96, "🔁 Reemplazar");
                                     __builder2.CloseElement();
                                 }
@@ -287,7 +287,7 @@ namespace PrivoLor.Components.Pages
                                             // The lambda reads LineaSeleccionada when tapped, not
                                             // when rendered, so it acts on whatever line is
                                             // selected at that moment.
-                                            __builder2.AddAttribute(99, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => AlternarServido(LineaSeleccionada))));
+                                            __builder2.AddAttribute(99, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Action)(() => AlternarServido(LineaSeleccionada))));
                                             __builder2.AddContent(100, productoSeleccionado.Servido ? "❌ Desmarcar servido" : "✅ Marcar como servido");
                                             __builder2.CloseElement();
                                         }
@@ -297,7 +297,7 @@ namespace PrivoLor.Components.Pages
                                         {
                                             __builder2.OpenElement(101, "button");
                                             __builder2.AddAttribute(102, "class", "menu-item");
-                                            __builder2.AddAttribute(103, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => MarcarParaEnviar(LineaSeleccionada))));
+                                            __builder2.AddAttribute(103, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Action)(() => MarcarParaEnviar(LineaSeleccionada))));
                                             __builder2.AddMarkupContent(104, "\r\n                                            🍽️ Marcar para Enviar\r\n                                        ");
                                             __builder2.CloseElement();
                                         }
@@ -306,7 +306,7 @@ namespace PrivoLor.Components.Pages
 
                                 __builder2.OpenElement(105, "button");
                                 __builder2.AddAttribute(106, "class", "menu-item");
-                                __builder2.AddAttribute(107, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)IncrementarCantidad));
+                                __builder2.AddAttribute(107, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)IncrementarCantidad));
                                 // Incrementar and Eliminar are always listed, but disabled when no
                                 // line is selected or the selected line is negative.
                                 __builder2.AddAttribute(108, "disabled", (LineaSeleccionada == -1 || EsLineaNegativaSeleccionada));
@@ -315,7 +315,7 @@ namespace PrivoLor.Components.Pages
                                 __builder2.AddMarkupContent(110, "\r\n                            ");
                                 __builder2.OpenElement(111, "button");
                                 __builder2.AddAttribute(112, "class", "menu-item");
-                                __builder2.AddAttribute(113, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (Func<Task>)EliminarProducto));
+                                __builder2.AddAttribute(113, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)EliminarProducto));
                                 __builder2.AddAttribute(114, "disabled", (LineaSeleccionada == -1 || EsLineaNegativaSeleccionada));
                                 __builder2.AddMarkupContent(115, "🗑 Eliminar");
                                 __builder2.CloseElement();
@@ -334,14 +334,14 @@ namespace PrivoLor.Components.Pages
             if (mostrarDialogoConfirmacionFactura)
             {
                 __builder.OpenComponent<PrivoLor.Components.Layout.DialogConfirmacion>(116);
-                __builder.AddComponentParameter(117, "Title", (object)"Confirmación");
+                __builder.AddComponentParameter(117, "Title", "Confirmación");
                 __builder.AddComponentParameter(118, "ContentText", textoDialogoFactura);
                 __builder.AddComponentParameter(119, "ButtonText", textoBotonAceptarFactura);
                 // Each dialog is rendered only while its flag is true, so Visible is always true
                 // here. Closing a dialog means clearing its flag.
                 __builder.AddComponentParameter(120, "Visible", mostrarDialogoConfirmacionFactura);
-                __builder.AddComponentParameter(121, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)ConfirmarImprimirFactura));
-                __builder.AddComponentParameter(122, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)(() =>
+                __builder.AddComponentParameter(121, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)ConfirmarImprimirFactura));
+                __builder.AddComponentParameter(122, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (System.Action)(() =>
                 {
                     // EventCallbacks created with this as receiver re-render the page after they
                     // run, which removes the dialog once its flag is false.
@@ -352,12 +352,12 @@ namespace PrivoLor.Components.Pages
             if (mostrarDialogoConfirmacion)
             {
                 __builder.OpenComponent<PrivoLor.Components.Layout.DialogConfirmacion>(123);
-                __builder.AddComponentParameter(124, "Title", (object)"");
+                __builder.AddComponentParameter(124, "Title", "");
                 __builder.AddComponentParameter(125, "ContentText", textoConfirmacion);
                 __builder.AddComponentParameter(126, "ButtonText", "Sí, Cambiar");
                 __builder.AddComponentParameter(127, "Visible", mostrarDialogoConfirmacion);
-                __builder.AddComponentParameter(128, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)ConfirmarCambioMesa));
-                __builder.AddComponentParameter(129, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)(() =>
+                __builder.AddComponentParameter(128, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)ConfirmarCambioMesa));
+                __builder.AddComponentParameter(129, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (System.Action)(() =>
                 {
                     mostrarDialogoConfirmacion = false;
                 })));
@@ -366,12 +366,12 @@ namespace PrivoLor.Components.Pages
             if (mostrarDialogoConfirmacionEliminarProducto)
             {
                 __builder.OpenComponent<PrivoLor.Components.Layout.DialogConfirmacion>(130);
-                __builder.AddComponentParameter(131, "Title", (object)"Eliminar producto principal");
+                __builder.AddComponentParameter(131, "Title", "Eliminar producto principal");
                 __builder.AddComponentParameter(132, "ContentText", textoDialogoEliminarProducto);
                 __builder.AddComponentParameter(133, "ButtonText", "Eliminar");
                 __builder.AddComponentParameter(134, "Visible", mostrarDialogoConfirmacionEliminarProducto);
-                __builder.AddComponentParameter(135, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)ConfirmarEliminarProducto));
-                __builder.AddComponentParameter(136, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)(() =>
+                __builder.AddComponentParameter(135, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)ConfirmarEliminarProducto));
+                __builder.AddComponentParameter(136, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (System.Action)(() =>
                 {
                     mostrarDialogoConfirmacionEliminarProducto = false;
                 })));
@@ -390,9 +390,9 @@ namespace PrivoLor.Components.Pages
                 __builder.AddComponentParameter(145, "Linea", lineaSeleccionadaMenu);
                 // These are plain delegates rather than EventCallbacks, so invoking them does not
                 // by itself re-render this page.
-                __builder.AddComponentParameter(146, "OnProductosSeleccionados", (object)new System.Func<(double CodigoMenu, string NombreMenu, int CantidadMenu, List<MenuDTO> ProductosSeleccionados, string TamanoSeleccionado, double PrecioTamanoSeleccionado), Task>(ReemplazarComponenteMenu));
-                __builder.AddComponentParameter(147, "OnSolicitarNombre", (object)new System.Func<string, Task<string>>(AbrirTecladoTextoTotal));
-                __builder.AddComponentParameter(148, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)(() =>
+                __builder.AddComponentParameter(146, "OnProductosSeleccionados", new System.Func<(double CodigoMenu, string NombreMenu, int CantidadMenu, List<MenuDTO> ProductosSeleccionados, string TamanoSeleccionado, double PrecioTamanoSeleccionado), Task>(ReemplazarComponenteMenu));
+                __builder.AddComponentParameter(147, "OnSolicitarNombre", new System.Func<string, Task<string>>(AbrirTecladoTextoTotal));
+                __builder.AddComponentParameter(148, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (System.Action)(() =>
                 {
                     mostrarDialogoMenu = false;
                 })));
@@ -406,8 +406,8 @@ namespace PrivoLor.Components.Pages
                 __builder.AddComponentParameter(152, "ButtonText", textoBotonInvitar);
                 __builder.AddComponentParameter(153, "Visible", mostrarDialogoInvitar);
                 // Accept here is a synchronous Action.
-                __builder.AddComponentParameter(154, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)ConfirmarInvitacionProducto));
-                __builder.AddComponentParameter(155, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (System.Action)(() =>
+                __builder.AddComponentParameter(154, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (System.Action)ConfirmarInvitacionProducto));
+                __builder.AddComponentParameter(155, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (System.Action)(() =>
                 {
                     mostrarDialogoInvitar = false;
                 })));
@@ -421,9 +421,9 @@ namespace PrivoLor.Components.Pages
                 __builder.AddComponentParameter(158, "ContentText", textoCancelar);
                 __builder.AddComponentParameter(159, "ButtonText", botonCancelar);
                 __builder.AddComponentParameter(160, "Visible", mostrarDialogoCancelar);
-                __builder.AddComponentParameter(161, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)BtnConfirmarCancelar));
+                __builder.AddComponentParameter(161, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)BtnConfirmarCancelar));
                 // Cancelling this dialog does more than close it: it runs CancelarYSalir.
-                __builder.AddComponentParameter(162, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)CancelarYSalir));
+                __builder.AddComponentParameter(162, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)CancelarYSalir));
                 __builder.CloseComponent();
             }
             if (mostrarTecladoNumerico)
@@ -431,8 +431,8 @@ namespace PrivoLor.Components.Pages
                 __builder.OpenComponent<PrivoLor.Components.Layout.TecladoNumerico>(163);
                 __builder.AddComponentParameter(164, "Titulo", tituloTecladoNumerico);
                 // The keypad reports a nullable value, so AceptarTecladoNumerico can receive null.
-                __builder.AddComponentParameter(165, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback<double?>)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<double?>((object)this, (Func<double?, Task>)AceptarTecladoNumerico));
-                __builder.AddComponentParameter(166, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)CancelarTecladoNumerico));
+                __builder.AddComponentParameter(165, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<double?>(this, (Func<double?, Task>)AceptarTecladoNumerico));
+                __builder.AddComponentParameter(166, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)CancelarTecladoNumerico));
                 __builder.CloseComponent();
             }
             if (_mostrarDialogoValidacionUnidades)
@@ -450,12 +450,12 @@ namespace PrivoLor.Components.Pages
                 // Accept only closes this dialog. Leaving the table happens only through the
                 // cancel button, which runs AbandonarYSalirDeMesa.
                 __builder.AddComponentParameter(174, "OnAceptar",
-                    (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create(
-                        (object)this, (System.Action)(CerrarDialogoValidacionUnidades)));
+                    Microsoft.AspNetCore.Components.EventCallback.Factory.Create(
+                        this, (System.Action)(CerrarDialogoValidacionUnidades)));
 
                 __builder.AddComponentParameter(175, "OnCancelar",
-                    (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create(
-                        (object)this, (Func<Task>)(AbandonarYSalirDeMesa)));
+                    Microsoft.AspNetCore.Components.EventCallback.Factory.Create(
+                        this, (Func<Task>)(AbandonarYSalirDeMesa)));
                 __builder.CloseComponent();
             }
             if (_mostrarDialogoMotivoAnulacion)
@@ -463,10 +463,10 @@ namespace PrivoLor.Components.Pages
                 __builder.OpenComponent<PrivoLor.Components.Layout.DialogMotivoAnulacion>(176);
                 __builder.AddComponentParameter(177, "Visible", _mostrarDialogoMotivoAnulacion);
                 __builder.AddComponentParameter(178, "OnAceptar",
-                    (Microsoft.AspNetCore.Components.EventCallback<string>)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this,
+                    Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this,
                         (Func<string, Task>)(OnMotivoAnulacionSeleccionadoAsync)));
                 __builder.AddComponentParameter(179, "OnCancelar",
-                    (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this,
+                    Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this,
                         (Func<Task>)(OnCancelarMotivoAnulacionAsync)));
                 __builder.CloseComponent();
             }
@@ -481,10 +481,10 @@ namespace PrivoLor.Components.Pages
                 __builder.AddComponentParameter(183, "ButtonText", "Sí, con reserva");
                 __builder.AddComponentParameter(184, "CancelButtonText", "No, abrir libre");
                 __builder.AddComponentParameter(185, "Visible", true);
-                __builder.AddComponentParameter(186, "OnAceptar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)ConfirmarReservaMesa));
+                __builder.AddComponentParameter(186, "OnAceptar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)ConfirmarReservaMesa));
                 // The "No, abrir libre" button calls RechazarReservaMesa rather than only closing
                 // the dialog.
-                __builder.AddComponentParameter(187, "OnCancelar", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create((object)this, (Func<Task>)RechazarReservaMesa));
+                __builder.AddComponentParameter(187, "OnCancelar", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)RechazarReservaMesa));
                 __builder.CloseComponent();
             }
             __builder.OpenComponent<PrivoLor.Components.Layout.DialogReintento>(188);
