@@ -946,13 +946,13 @@ namespace PrivoLor.Components.Pages
                 // Ancho de impresión (58/80) elegido por el usuario en Ajustes.
                 var es80 = Preferences.Get("FormatoImpresion", "80") == "80";
 
-                var textoProforma = await FacturaPrinterService.GenerarFacturaAsync(factura.NrMesa, factura.LocalyTpv, es80, factura, factura.Lineas, qrVF);
+                var textoFactura = await FacturaPrinterService.GenerarFacturaAsync(factura.NrMesa, factura.LocalyTpv, es80, factura, factura.Lineas, qrVF);
 
                 var macBT = Preferences.Get("MacImpresora", "");
                 var nombreBT = Preferences.Get("NombreImpresora", "");
 
                 var ok = await FuncionesComunesHelper.ImprimirBtAsync(
-                    textoProforma, macBT, nombreBT,
+                    textoFactura, macBT, nombreBT,
                     ImpresoraBluetoothService, EstadoGlobalService, Logger,
                     mesaSeleccionada: factura.NrMesa);
 
@@ -1265,7 +1265,6 @@ namespace PrivoLor.Components.Pages
         }
         
 
-        // 👉 Nuevo método en Cobros.razor.cs
         private async Task RegistrarOperacionDojoAsync(DojoCobroResultado resultadoDojo)
         {
             // When the terminal reports no operation date, the device's local time is used.

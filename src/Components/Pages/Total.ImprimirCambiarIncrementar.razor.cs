@@ -98,9 +98,9 @@ namespace PrivoLor.Components.Pages
                         EstadoGlobalService.Notificar("✅ QR Verifactu recibido correctamente", "success");
                         Logger.LogInformation("📦(Total) QRVF recibido: {QrVF}", qrVF);
                         bool usarFormato80 = Preferences.Get("FormatoImpresion", "80") == "80";
-                        var facturaBytes = await FacturaPrinterService.GenerarFacturaAsync(MesaNumero, localyTpv, usarFormato80, null, null, qrVF);
+                        var textoFactura = await FacturaPrinterService.GenerarFacturaAsync(MesaNumero, localyTpv, usarFormato80, null, null, qrVF);
                         printedOk = await FuncionesComunesHelper.ImprimirBtAsync(
-                            facturaBytes, macImpresora, nombreImpresora,
+                            textoFactura, macImpresora, nombreImpresora,
                             ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaNumero);
                         // The table is marked as printed only after the printer confirms, so a
                         // failed print leaves it unmarked and it can be printed again.
@@ -112,10 +112,10 @@ namespace PrivoLor.Components.Pages
                 {
                     // BT no Verifactu: flujo original → imprimir desde (Total)
                     bool usarFormato80 = Preferences.Get("FormatoImpresion", "80") == "80";
-                    var facturaBytes = await FacturaPrinterService.GenerarFacturaAsync(MesaNumero, localyTpv, usarFormato80);
+                    var textoFactura = await FacturaPrinterService.GenerarFacturaAsync(MesaNumero, localyTpv, usarFormato80);
 
                     printedOk = await FuncionesComunesHelper.ImprimirBtAsync(
-                        facturaBytes, macImpresora, nombreImpresora,
+                        textoFactura, macImpresora, nombreImpresora,
                         ImpresoraBluetoothService, EstadoGlobalService, Logger, mesaSeleccionada: MesaNumero);
                     if (printedOk)
                         await FuncionesComunesHelper.MarcarMesaBtComoImpresaAsync(MesaNumero, localyTpv, MesaServicio, Logger);
