@@ -533,9 +533,9 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
                 StateHasChanged();
             }
 
-            var menu = EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina();
+            var modoImpresion = EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina();
             // Kitchen print modes 1 and 2 force the AGRUPACION_PEDIDO preference to "No Agrupa".
-            if (menu == 2 || menu == 1)
+            if (modoImpresion == 2 || modoImpresion == 1)
                 Preferences.Set("AGRUPACION_PEDIDO", "No Agrupa");
         }
         catch (Exception ex)
@@ -815,7 +815,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             builder.AddComponentParameter(43, "Terminales", terminales);
             builder.AddComponentParameter(44, "OnAceptar", EventCallback.Factory.Create<LocalyTpvDTO>(this, GuardarCodigoTerminal));
             builder.AddComponentParameter(45, "OnCancelar", EventCallback.Factory.Create(this, CerrarModal));
-            builder.AddComponentParameter(46, "InicioService", (IInicioService?)_inicioService);
+            builder.AddComponentParameter(46, "InicioService", _inicioService);
             builder.CloseComponent();
         }
         else if (!_datosCargados)
