@@ -203,13 +203,13 @@ namespace PrivoLor.Components.Layout
         protected override async Task OnParametersSetAsync()
         {
             // Firma determinista: mismas terminales en el mismo orden => misma firma
-            var ordenado = Terminales == null
+            var firma = Terminales == null
                 ? "null"
                 : string.Join(";", Terminales
                     .Select(t => $"{t.Tienda}|{t.Clave}|{t.Nombre}"));
 
             // Si ya estaba inicializado y llegan las mismas terminales => NO reinicializar ni resetear selección
-            if (_initDone && _firmaTerminales == ordenado)
+            if (_initDone && _firmaTerminales == firma)
             {
                 Logger.LogInformation(
                     "🟡 [NumeroTerminal] OnParametersSetAsync omitido (ya inicializado). SelectedTienda={SelectedTienda} SelectedTerminal={SelectedTerminal}",
@@ -219,7 +219,7 @@ namespace PrivoLor.Components.Layout
 
             // The signature is stored before initialisation runs. If InicializarAsync fails, the
             // same list arriving again is still skipped and does not retry.
-            _firmaTerminales = ordenado;
+            _firmaTerminales = firma;
             _initDone = true;
 
             Logger.LogInformation(
