@@ -48,15 +48,15 @@ namespace PrivoLor.Components.Layout
         /// </summary>
         public void Dispose() => EstadoGlobalService.OnNotificar -= Mostrar;
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             if (Visible)
             {
-                __builder.OpenElement(0, "div");
+                builder.OpenElement(0, "div");
                 // TipoClase is lowercased in Mostrar, so the CSS style class must be lowercase.
-                __builder.AddAttribute(1, "class", "snackbar " + TipoClase);
-                __builder.AddContent(2, Mensaje);
-                __builder.CloseElement();
+                builder.AddAttribute(1, "class", "snackbar " + TipoClase);
+                builder.AddContent(2, Mensaje);
+                builder.CloseElement();
             }
         }
     }
