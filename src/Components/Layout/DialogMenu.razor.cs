@@ -683,7 +683,7 @@ namespace PrivoLor.Components.Layout
 
         private void ImagenCargada(double codigoProducto)
         {
-            // The re-render makes line 233 switch this image to display:block.
+            // The re-render makes RenderTarjetaProducto switch this image to display:block.
             imagenesCargadas.Add(codigoProducto);
             StateHasChanged();
         }
