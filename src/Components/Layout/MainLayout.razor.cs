@@ -1,4 +1,5 @@
 using Maitre7.Shared.Models.DTOs;
+using Maitre7.Shared.Models.Enums;
 using Maitre7Shared.Models.DTOs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -535,7 +536,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
 
             var modoImpresion = EstadoGlobalService.Configuracion.ObtenerModoImpresionCocina();
             // Kitchen print modes 1 and 2 force the AGRUPACION_PEDIDO preference to "No Agrupa".
-            if (modoImpresion == 2 || modoImpresion == 1)
+            if (modoImpresion == (int)ModoImpresionCocinaTablet.Mantenerlas_Aparte || modoImpresion == (int)ModoImpresionCocinaTablet.Sin_Agrupacion)
                 Preferences.Set("AGRUPACION_PEDIDO", "No Agrupa");
         }
         catch (Exception ex)
